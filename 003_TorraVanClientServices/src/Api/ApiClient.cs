@@ -783,7 +783,7 @@ public sealed class ApiClient : IDisposable
 
     private async Task<T> PatchJsonAsync<T>(string path, object? payload, CancellationToken cancellationToken)
     {
-        return await SendJsonAsync<T>(HttpMethod.Patch, path, payload, cancellationToken, allowAuthRetry: true).ConfigureAwait(false);
+        return await SendJsonAsync<T>(new HttpMethod("PATCH"), path, payload, cancellationToken, allowAuthRetry: true).ConfigureAwait(false);
     }
 
     private async Task<T> PutJsonAsync<T>(string path, object? payload, CancellationToken cancellationToken)
@@ -946,13 +946,9 @@ public sealed class ApiClient : IDisposable
     /// </summary>
     private static HttpClient CreateHttpClient()
     {
-        return new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new HttpClientHandler
         {
-            MaxConnectionsPerServer = 16,
-            EnableMultipleHttp2Connections = true,
-            // 复用连接回收：10 分钟总生命周期 + 2 分钟空闲超时，避免反复新建 TCP 与 TLS 会话。
-            PooledConnectionLifetime = TimeSpan.FromMinutes(10),
-            PooledConnectionIdleTimeout = TimeSpan.FromMinutes(2)
+            MaxConnectionsPerServer = 16
         })
         {
             // This is a whole-request limit for the buffered calls, and it includes sending an
@@ -968,7 +964,7 @@ public sealed class ApiClient : IDisposable
     private static async Task<T> ReadJsonAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
         return await JsonSerializer.DeserializeAsync<T>(stream, JsonOptions, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidOperationException("服务端返回了空响应。");
     }

@@ -30,7 +30,7 @@ internal sealed class ProgressableStreamContent : HttpContent
         return SerializeToStreamAsync(stream, context, CancellationToken.None);
     }
 
-    protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
+    private async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
     {
         // Rewinds so a retried send re-uploads from the start; a non-seekable stream is read from
         // wherever it stands.

@@ -360,8 +360,8 @@ public sealed class CloudSaveService
     private static async Task<string> ComputeFileSha256Async(string path, CancellationToken cancellationToken)
     {
         using var sha = SHA256.Create();
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 1024 * 1024, useAsync: true);
-        var hash = await sha.ComputeHashAsync(stream, cancellationToken).ConfigureAwait(false);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 1024 * 1024, useAsync: true);
+        var hash = sha.ComputeHash(stream);
         // 32 hash bytes become 64 lowercase hex characters.
         return Convert.ToHexString(hash).ToLowerInvariant();
     }

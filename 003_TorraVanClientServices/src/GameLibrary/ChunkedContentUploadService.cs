@@ -309,7 +309,7 @@ public sealed class ChunkedContentUploadService
                 Path = relativePath,
             };
             using var fileHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSizeBytes, useAsync: true);
+            using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSizeBytes, useAsync: true);
             var buffer = new byte[ChunkSizeBytes];
             var offset = 0L;
             while (true)
@@ -400,7 +400,7 @@ public sealed class ChunkedContentUploadService
                     await executionController.WaitIfPausedAsync(cancellationToken).ConfigureAwait(false);
                 }
                 var relativePath = Path.GetRelativePath(extractedRoot, filePath).Replace('/', '\\');
-                await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSizeBytes, useAsync: true);
+                using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSizeBytes, useAsync: true);
                 var buffer = new byte[ChunkSizeBytes];
                 while (true)
                 {

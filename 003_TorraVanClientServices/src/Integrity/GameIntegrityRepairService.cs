@@ -126,7 +126,7 @@ public sealed class GameIntegrityRepairService
             return string.Empty;
         }
 
-        var segments = normalized.Split('\\', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var segments = normalized.Split('\\', StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         if (segments.Length == 0 || segments.Any(part => part is "." or ".."))
         {
             return string.Empty;

@@ -193,7 +193,7 @@ public sealed class GameIntegrityService
 
             // Rooting and GetFullPath resolve anything NormalizeManagedRelativePath left in place.
             // The result is checked against installRoot before any file access.
-            var absolutePath = Path.GetFullPath(Path.Combine(installRoot, relativePath));
+            var absolutePath = Path.GetFullPath(Path.Combine(installRoot, relativePath.Replace('\\', Path.DirectorySeparatorChar)));
             if (!IsPathUnderRoot(absolutePath, installRoot))
             {
                 result.Issues.Add(new GameIntegrityIssue
@@ -343,7 +343,7 @@ public sealed class GameIntegrityService
         // Empty and whitespace-only segments are dropped, so "a\\\\b" and "a\\ \\b" both become
         // "a\\b". Any "." or ".." segment rejects the whole path rather than resolving it. For
         // example, "bin/../x.dll" returns empty.
-        var parts = normalized.Split('\\', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = normalized.Split('\\', StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         if (parts.Length == 0 || parts.Any(part => part == "." || part == ".."))
         {
             return string.Empty;
@@ -366,8 +366,8 @@ public sealed class GameIntegrityService
         using var sha256 = SHA256.Create();
         // A 1 MiB buffer and async I/O are used for large game files. FileShare.Read lets other
         // readers open the file while it is being hashed.
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
-        var hash = await sha256.ComputeHashAsync(stream, cancellationToken).ConfigureAwait(false);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
+        var hash = sha256.ComputeHash(stream);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 }

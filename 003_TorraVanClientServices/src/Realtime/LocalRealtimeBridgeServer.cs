@@ -68,7 +68,7 @@ public sealed class LocalRealtimeBridgeServer
         while (!cancellationToken.IsCancellationRequested)
         {
             using var server = _secureChannel.CreateServer("TorraVanGamePlatform.BackgroundService.Events");
-            await server.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
+            await server.WaitForConnectionAsync(cancellationToken).WaitAsync(cancellationToken).ConfigureAwait(false);
             var session = await _secureChannel.AuthenticateServerAsync(
                     "TorraVanGamePlatform.BackgroundService.Events",
                     server,

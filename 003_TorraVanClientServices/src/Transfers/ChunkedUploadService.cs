@@ -33,7 +33,7 @@ public sealed class ChunkedUploadService
         // without resending them.
         var uploaded = status.ReceivedChunks.ToHashSet();
 
-        await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, DefaultChunkSize, true);
+        using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, DefaultChunkSize, true);
         // Reads use the size the server returns when it gives one; otherwise the default is used.
         var buffer = new byte[session.ChunkSizeBytes > 0 ? session.ChunkSizeBytes : DefaultChunkSize];
         var index = 0;
@@ -124,7 +124,7 @@ public sealed class ChunkedUploadService
                 return;
             }
 
-            await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, chunkSize, true);
+            using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, chunkSize, true);
             for (var index = 0; index < totalChunks; index++)
             {
                 if (uploaded.Contains(index))

@@ -46,8 +46,8 @@ public sealed class ResumableDownloadService
             existingLength = 0L;
         }
 
-        await using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-        await using var output = new FileStream(
+        using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        using var output = new FileStream(
             targetPath,
             append ? FileMode.Append : FileMode.Create,
             FileAccess.Write,
