@@ -24,7 +24,7 @@ internal sealed class BackgroundServiceHost
     private const int RecentRealtimeMessageLimit = 512;
     private const string IntegrityRepairNotificationMessage = "我们刚刚检测到您游戏库中的游戏被篡改，我们已自动修复。";
 
-    private readonly AutoUpdateCoordinator _coordinator = new(null!, null!, null!, null!, null!, null!);
+    private readonly AutoUpdateCoordinator _coordinator;
     private readonly LocalRealtimeBridgeServer _bridgeServer = new();
     private readonly BackgroundServiceWebSocketClient _webSocketClient = new();
     private readonly SettingsManager _settingsManager = new(null!);
@@ -51,15 +51,16 @@ internal sealed class BackgroundServiceHost
             _cloudSaveService,
             null,
             EnqueueCloudSaveUploadTaskAsync);
+        _coordinator = new AutoUpdateCoordinator(_settingsManager, _authSessionService, new LibraryIndexService(), new GameInstallationService(), _gamePlaySessionTracker, DispatchClientNotificationAsync);
         _integrityCoordinator = new GameIntegrityCoordinator(
-            null!,
-            null!,
-            null!,
-            null!,
-            null!,
-            null!,
-            null!,
-            null!,
+            _settingsManager,
+            _authSessionService,
+            new LibraryIndexService(),
+            new GameIntegrityService(),
+            new GameIntegrityRepairService(),
+            new LockingProcessService(),
+            _gamePlaySessionTracker,
+            _coordinator,
             DispatchIntegrityRepairSucceededAsync,
             logService.Info,
             logService.Error);
@@ -138,7 +139,7 @@ internal sealed class BackgroundServiceHost
     /// </summary>
     private async Task<(string WebSocketUrl, string AccessToken)?> BuildWebSocketConnectInfoAsync(CancellationToken cancellationToken)
     {
-        using var api = new ApiClient("https://game.platform.example/api/v1");
+        using var api = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
         var refresh = await _authSessionService.RefreshSessionAsync(api, "windows-background-service", cancellationToken).ConfigureAwait(false);
         if (refresh.Invalidated)
         {
@@ -162,7 +163,7 @@ internal sealed class BackgroundServiceHost
             ["username"] = payload.User.Username,
         });
 
-        var apiBase = new Uri("https://game.platform.example/api/v1".TrimEnd('/'));
+        var apiBase = new Uri(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl.TrimEnd('/'));
         var builder = new UriBuilder(apiBase)
         {
             Scheme = apiBase.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase) ? "wss" : "ws",
@@ -324,7 +325,7 @@ internal sealed class BackgroundServiceHost
     /// </summary>
     private async Task DrainPendingRealtimeEventsAsync(string accessToken, CancellationToken cancellationToken)
     {
-        using var api = new ApiClient("https://game.platform.example/api/v1");
+        using var api = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
         api.SetAccessToken(accessToken);
         var pendingEvents = await api.GetPendingRealtimeEventsAsync(cancellationToken).ConfigureAwait(false);
         if (pendingEvents.Count == 0)
@@ -365,7 +366,7 @@ internal sealed class BackgroundServiceHost
             return;
         }
 
-        using var api = new ApiClient("https://game.platform.example/api/v1");
+        using var api = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
         api.SetAccessToken(accessToken);
         await api.AcknowledgeRealtimeEventsAsync([messageId], cancellationToken).ConfigureAwait(false);
     }
@@ -493,7 +494,8 @@ internal sealed class BackgroundServiceHost
                 ["executable_path"] = payload.Record.ExecutablePath,
                 ["save_path"] = payload.Record.SavePath,
             });
-            using var api = new ApiClient("https://game.platform.example/api/v1");
+            var api = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
+            api.SetAccessTokenRefreshHandler(async ct => (await _authSessionService.RefreshSessionAsync(api, "windows-background-service", ct).ConfigureAwait(false)).Success);
             // A null result means the game did not start, and that maps to Success = false below.
             var started = await _gamePlaySessionTracker.LaunchAndTrackAsync(api, payload.Record, null, token).ConfigureAwait(false);
             _logService.Info("background.play_session.track_result", "后台服务已处理启动游戏请求。", new Dictionary<string, object?>

@@ -45,7 +45,7 @@ public sealed class AutoUpdateBackgroundServiceServer
             {
                 break;
             }
-            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            catch (Exception)
             {
                 // 管道创建或等待失败（例如实例暂时用尽）时稍后重试。
                 await DelayQuietlyAsync(TimeSpan.FromSeconds(1), cancellationToken).ConfigureAwait(false);

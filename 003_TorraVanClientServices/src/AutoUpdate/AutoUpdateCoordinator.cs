@@ -41,8 +41,7 @@ public sealed class AutoUpdateCoordinator
         LibraryIndexService libraryIndexService,
         GameInstallationService installationService,
         GamePlaySessionTracker playSessionTracker,
-        Func<string, string, string, Task> notificationDispatcher,
-        string? stateFilePath = null)
+        Func<string, string, string, Task> notificationDispatcher)
     {
         _settingsManager = settingsManager;
         _authSessionService = authSessionService;
@@ -50,7 +49,7 @@ public sealed class AutoUpdateCoordinator
         _installationService = installationService;
         _playSessionTracker = playSessionTracker;
         _notificationDispatcher = notificationDispatcher;
-        _stateFilePath = string.IsNullOrWhiteSpace(stateFilePath) ? AppPaths.AutoUpdateStateFilePath : stateFilePath!;
+        _stateFilePath = AppPaths.AutoUpdateStateFilePath;
         _state = StateFileStore.Read<AutoUpdateBackgroundServiceState>(_stateFilePath) ?? new AutoUpdateBackgroundServiceState();
     }
 

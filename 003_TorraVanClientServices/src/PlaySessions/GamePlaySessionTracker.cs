@@ -44,8 +44,6 @@ public sealed class GamePlaySessionTracker
         _cloudSaveUploadTaskHandler = cloudSaveUploadTaskHandler;
     }
 
-    public IReadOnlyCollection<TrackedGamePlaySession> ActiveSessions => _activeSessions.Values.ToList();
-
     public bool IsGameRunning(int gameId) => _activeSessions.ContainsKey(gameId);
 
     /// <summary>

@@ -29,8 +29,6 @@ public sealed class SettingsManager
         _settingsFilePath = string.IsNullOrWhiteSpace(settingsFilePath) ? AppPaths.SettingsFilePath : settingsFilePath!;
     }
 
-    public string SettingsFilePath => _settingsFilePath;
-
     public ClientSettings Load()
         => StateFileStore.Read<ClientSettings>(_settingsFilePath) ?? new ClientSettings();
 

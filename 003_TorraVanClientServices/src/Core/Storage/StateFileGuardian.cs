@@ -51,20 +51,13 @@ public sealed class StateFileGuardian : IDisposable
         }
     }
 
-    /// <summary>
-    /// 检查一次所有受守护的文件；返回本次从备份恢复的文件。
-    /// </summary>
-    public IReadOnlyList<string> CheckAll()
+    private static void CheckAll()
     {
-        var restored = new List<string>();
         foreach (var path in AppPaths.GuardedStateFiles)
         {
             try
             {
-                if (CheckFile(path))
-                {
-                    restored.Add(path);
-                }
+                CheckFile(path);
             }
             catch (IOException)
             {
@@ -73,8 +66,6 @@ public sealed class StateFileGuardian : IDisposable
             {
             }
         }
-
-        return restored;
     }
 
     public void Dispose()
