@@ -126,7 +126,7 @@ internal static class Program
         try
         {
             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-            using var apiClient = new ApiClient("https://game.example/api/v1");
+            using var apiClient = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
             var uploadCoordinator = new ClientLogUploadCoordinator();
             uploadCoordinator.UploadCurrentSessionAsync(apiClient, logService, timeoutCts.Token).GetAwaiter().GetResult();
         }
@@ -202,7 +202,7 @@ internal static class Program
 
         var segments = uri.AbsolutePath
             .Trim('/')
-            .Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split('/').Select(segment => segment.Trim()).Where(segment => segment.Length > 0).ToArray();
         return segments.Length >= 1
                && int.TryParse(segments[0], out gameId)
                && gameId > 0;
@@ -258,7 +258,7 @@ internal static class Program
 
         var segments = uri.AbsolutePath
             .Trim('/')
-            .Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split('/').Select(segment => segment.Trim()).Where(segment => segment.Length > 0).ToArray();
         return segments.Length >= 1
                && int.TryParse(segments[0], out gameId)
                && gameId > 0;

@@ -25,7 +25,7 @@ internal sealed class ClientSingleInstanceManager : IDisposable
             // Waits up to 2000 ms. Any failure, timeout or no listener, yields false without
             // distinguishing the cause.
             await pipe.ConnectAsync(2000, cancellationToken).ConfigureAwait(false);
-            using var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true)
+            using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true)
             {
                 AutoFlush = true
             };
@@ -47,7 +47,7 @@ internal sealed class ClientSingleInstanceManager : IDisposable
             // comes back round. Cancellation surfaces as an exception from the wait.
             using var server = new NamedPipeServerStream("TorraVanGamePlatform.ClientActivation", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             await server.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
-            using var reader = new StreamReader(server, Encoding.UTF8, true, leaveOpen: true);
+            using var reader = new StreamReader(server, Encoding.UTF8, true, 1024, leaveOpen: true);
             var command = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(command))
             {

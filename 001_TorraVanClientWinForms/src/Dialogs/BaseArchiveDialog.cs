@@ -136,7 +136,7 @@ public abstract class BaseArchiveDialog : Form
         }
 
         var parts = normalized
-            .Split('\\', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split(['\\'], StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()).Where(part => part.Length > 0)
             .ToList();
         if (parts.Count == 0 || parts.Any(part => part == "." || part == ".."))
         {

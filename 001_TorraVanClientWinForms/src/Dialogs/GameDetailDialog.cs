@@ -99,7 +99,7 @@ public sealed class GameDetailDialog : Form
             Enabled = primaryActionEnabled,
             TabIndex = 1,
         };
-        UiTheme.StyleButton(_downloadButton, primary: true, acceptButton: true);
+        UiTheme.StyleButton(_downloadButton, primary: true);
 
         _copyShareLinkButton.Click += (_, _) =>
         {

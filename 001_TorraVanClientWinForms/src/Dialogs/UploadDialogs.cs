@@ -132,7 +132,7 @@ public sealed class GameUploadDialog : BaseArchiveDialog
     private readonly CheckBox _allowFileModificationsCheckBox;
 
     public GameUploadDialog(UploadPackageInspector inspector)
-        : base("上传游戏", inspector, requireRootDirectory: false, preferredSize: new Size(680, 560))
+        : base("上传游戏", inspector, platformPackage: false, minimumSize: new Size(680, 560))
     {
         _titleBox = AddTextField("游戏名称", "游戏名称");
         _versionBox = AddTextField("版本", "版本");
@@ -220,7 +220,7 @@ public sealed class GameReleaseDialog : BaseArchiveDialog
     private readonly CheckBox _allowFileModificationsCheckBox;
 
     public GameReleaseDialog(string currentVersion, string? currentSavePath, string gameTitle, UploadPackageInspector inspector)
-        : base($"更新游戏 - {gameTitle}", inspector, requireRootDirectory: false, preferredSize: new Size(680, 500))
+        : base($"更新游戏 - {gameTitle}", inspector, platformPackage: false, minimumSize: new Size(680, 500))
     {
         _gameTitle = gameTitle.Trim();
         AddInfoLine($"当前版本：{currentVersion}");
@@ -311,7 +311,7 @@ public sealed class PlatformClientReleaseDialog : BaseArchiveDialog
         PlatformClientPackageBuilder? packageBuilder = null,
         InstallerPackageBuilder? installerPackageBuilder = null,
         string? defaultSourceDirectory = null)
-        : base("发布平台客户端", inspector, requireRootDirectory: true, preferredSize: new Size(640, 260))
+        : base("发布平台客户端", inspector, platformPackage: true, minimumSize: new Size(640, 260))
     {
         _packageBuilder = packageBuilder ?? new PlatformClientPackageBuilder(null);
         _installerPackageBuilder = installerPackageBuilder ?? new InstallerPackageBuilder(null);
@@ -432,7 +432,6 @@ public sealed class PlatformClientReleaseDialog : BaseArchiveDialog
         using var dialog = new FolderBrowserDialog
         {
             Description = "请选择新版本平台客户端的发布输出目录",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false
         };
 

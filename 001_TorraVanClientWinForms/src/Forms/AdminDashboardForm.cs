@@ -298,8 +298,8 @@ internal sealed class AdminDashboardForm : Form
         using var dialog = new PlatformClientReleaseDialog(
             _uploadPackageInspector,
             _platformClientPackageBuilder,
-            stagingRootOverride: null,
-            runtimeRoot: RuntimeInfo.ApplicationRoot);
+            installerPackageBuilder: null,
+            defaultSourceDirectory: RuntimeInfo.ApplicationRoot);
 
         if (dialog.ShowDialog(this) != DialogResult.OK)
         {

@@ -18,12 +18,10 @@ using TorraVan.Client.WinForms.Tasks;
 using DrawingRectangle = System.Drawing.Rectangle;
 using FileStream = System.IO.FileStream;
 using TorraVan.Client.Core.Platform;
-using TorraVan.Client.Core.Security;
 using TorraVan.Client.Core.Logging;
 using TorraVan.Client.Core.Utilities;
 using TorraVan.Client.Services.AutoUpdate;
 using TorraVan.Client.Services.Authentication;
-using TorraVan.Client.Services.Backup;
 using TorraVan.Client.Services.CloudSaves;
 using TorraVan.Client.Services.Logging;
 using TorraVan.Client.Services.PlaySessions;
@@ -40,7 +38,7 @@ namespace TorraVan.Client.WinForms.Presentation;
 public sealed partial class ClientController
 {
 private ClientSettings _settings = new();
-private ApiClient _apiClient = new("https://games-platform.example/api/v1");
+private ApiClient _apiClient = new(RuntimeInfo.ApiBaseUrl);
 private string _currentRefreshToken = string.Empty;
 private Dictionary<int, InstalledGameRecord> _libraryIndex = [];
 private HashSet<int> _followedDeveloperIds = [];
@@ -161,7 +159,7 @@ private void ShowMainForm(UserProfile user)
     // startup work runs fire-and-forget without awaiting.
     _ = UpdateRealtimeClientStateAsync(HasBlockingTasks ? "busy" : "ready");
     _ = InitializeMainScreenAsync();
-    _ = EnsureBackgroundServiceStateAsync();
+    _ = EnsureBackgroundServiceStateAsync(false);
     _ = TryLaunchPendingGameAsync();
     _ = TryOpenPendingGameDetailAsync();
 }

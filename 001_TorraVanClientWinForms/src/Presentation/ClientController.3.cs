@@ -1,19 +1,14 @@
 using TorraVan.Client.Core.Models;
 using TorraVan.Client.Core.Configuration;
-using TorraVan.Client.Core.Constants;
 using TorraVan.Client.Core.Logging;
 using TorraVan.Client.Services.Api;
-using TorraVan.Client.Services.DownloadSessions;
 using TorraVan.Client.Services.GameLibrary;
 using TorraVan.Client.Services.CloudSaves;
-using TorraVan.Client.Services.Payouts;
 using TorraVan.Client.Services.Realtime;
-using TorraVan.Client.Services.Runtime;
 using TorraVan.Client.Services.Transfers;
 using TorraVan.Client.WinForms.Application;
 using TorraVan.Client.WinForms.Forms;
 using TorraVan.Client.WinForms.Tasks;
-using TorraVan.Client.WinForms.Validation;
 using System.Text.Json;
 
 namespace TorraVan.Client.WinForms.Presentation;
@@ -169,7 +164,7 @@ public sealed partial class ClientController
     {
         // Runs the exit without awaiting it because the tray handler is synchronous; errors in
         // that task are not seen here.
-        _ = HandleExitAsync(force: false);
+        _ = HandleExitAsync(bypassActionCheck: false);
     }
 
     /// <summary>
@@ -474,7 +469,7 @@ public sealed partial class ClientController
 
         try
         {
-            CloudSaveTransferResult transferResult = await _cloudSaveService.UploadAfterPlayAsync(
+            CloudSaveUploadResult transferResult = await _cloudSaveService.UploadAfterPlayAsync(
                 _apiClient,
                 task.Record,
                 task.BaselineSaveContentHash,
@@ -540,7 +535,7 @@ public sealed partial class ClientController
     {
         try
         {
-            CloudSaveTransferResult transferResult = await _cloudSaveService.UploadAfterPlayAsync(
+            CloudSaveUploadResult transferResult = await _cloudSaveService.UploadAfterPlayAsync(
                 _apiClient,
                 task.Record,
                 task.BaselineSaveContentHash,

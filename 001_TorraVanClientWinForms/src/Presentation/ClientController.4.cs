@@ -68,7 +68,7 @@ public sealed partial class ClientController
     /// Async void: exceptions must not escape, so every failure after the index lookup is shown as
     /// status text and as a message box.
     /// </summary>
-    private async void LaunchInstalledGameAsync(GameSummary game)
+    private async Task LaunchInstalledGameAsync(GameSummary game)
     {
         if (!_libraryIndex.TryGetValue(game.Id, out var installed))
         {

@@ -14,7 +14,6 @@ using MessageBox = System.Windows.Forms.MessageBox;
 using MessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
 using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
 using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using StartupCoordinator = TorraVan.Client.WinForms.Bootstrap.StartupCoordinator;
 
 namespace TorraVan.Client.WinForms.Presentation;
 
@@ -71,7 +70,7 @@ public sealed partial class ClientController
         // Empty and whitespace-only segments are dropped. For example, " saves//slot1/ " becomes
         // "saves\slot1". Any "." or ".." segment rejects the whole path, so the result can never
         // climb out of the install folder.
-        var segments = normalized.Split('\\', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        var segments = normalized.Split('\\').Select(part => part.Trim()).Where(part => part.Length > 0).ToList();
         if (segments.Count == 0 || segments.Any(part => part == "." || part == ".."))
         {
             return string.Empty;
@@ -551,15 +550,7 @@ public sealed partial class ClientController
                 records,
                 async follow =>
                 {
-                    await _apiClient.UnfollowDeveloperAsync(follow.UserId).ConfigureAwait(true);
-                    // The unfollowed record is removed from the list the dialog was built from.
-                    // The personal center is then reopened on top. Because the items cache is not
-                    // cleared here, its follow count comes from the last load.
-                    records.Remove(follow);
-                    await OpenPersonalCenterAsync().ConfigureAwait(true);
-                    // This closes the follows dialog only after the reopened personal center has
-                    // returned.
-                    dialog?.Close();
+                    await OpenDeveloperProfileAsync(follow.UserId).ConfigureAwait(true);
                 });
             using (dialog)
             {

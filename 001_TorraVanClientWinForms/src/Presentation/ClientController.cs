@@ -102,7 +102,7 @@ public sealed partial class ClientController
             _settings.UploadPermissionNotificationMode,
             _settings.FollowedDeveloperNotificationMode,
             _settings.CloudSaveUploadSuccessNotificationMode,
-            canConfigureUploadPermissionNotification: !(_currentUser?.CanUpload ?? false));
+            showUploadPermissionNotificationSetting: !(_currentUser?.CanUpload ?? false));
         // The dialog is disposed on every exit, including the early returns and a thrown
         // exception.
         try
@@ -753,7 +753,7 @@ public sealed partial class ClientController
         _adminForm.Show(_mainForm);
         // The first refresh runs in the background and is not awaited, so its exceptions are not
         // observed here.
-        _ = _adminForm.RefreshAllAsync();
+        _adminForm.RefreshAllAsync();
     }
 
     private void OpenTaskManager()

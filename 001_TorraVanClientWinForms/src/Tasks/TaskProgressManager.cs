@@ -405,7 +405,7 @@ public sealed class TaskProgressSession : IDisposable
         // throttled.
         _manager.UpdateProgress(_taskId, statusText);
 
-        var now = Environment.TickCount64;
+        var now = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
         var shouldUpdateUi = false;
         lock (_sync)
         {
