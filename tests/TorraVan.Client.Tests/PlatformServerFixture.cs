@@ -1,0 +1,109 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace TorraVan.Client.Tests;
+
+/// <summary>
+/// Starts the platform server stand-in (stubs/PlatformServer, built with the solution) once for the
+/// tests of the "platform" collection, on a free loopback port with its own data folder, and reads
+/// the e-mail codes that it prints.
+/// </summary>
+public sealed class PlatformServerFixture : IDisposable
+{
+    public const string AdminName = "admin";
+    public const string AdminPassword = "Admin123!";
+    private readonly Process _process;
+    private readonly List<string> _output = new();
+
+    public PlatformServerFixture()
+    {
+        var root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "TorraVan.Client.sln")))
+        {
+            root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
+        }
+
+        var serverDll = Directory.GetFiles(Path.Combine(root, "stubs", "PlatformServer", "bin"), "PlatformServer.dll", SearchOption.AllDirectories)[0];
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        DataDirectory = Path.Combine(Path.GetTempPath(), "tv-test-server-" + Guid.NewGuid().ToString("N"));
+        BaseUrl = $"http://127.0.0.1:{port}/api/v1";
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" --urls http://127.0.0.1:{port} --data \"{DataDirectory}\" --admin {AdminName}:{AdminPassword}")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) { lock (_output) { _output.Add(e.Data); } } };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) { lock (_output) { _output.Add(e.Data); } } };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        using var http = new HttpClient();
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (true)
+        {
+            try
+            {
+                if (http.GetAsync(BaseUrl + "/categories").GetAwaiter().GetResult().IsSuccessStatusCode)
+                {
+                    break;
+                }
+            }
+            catch (HttpRequestException) when (DateTime.UtcNow < deadline && !_process.HasExited)
+            {
+            }
+
+            if (DateTime.UtcNow >= deadline || _process.HasExited)
+            {
+                throw new InvalidOperationException("platform server stand-in did not start: " + string.Join("\n", _output));
+            }
+
+            Thread.Sleep(200);
+        }
+    }
+
+    public string BaseUrl { get; }
+
+    public string DataDirectory { get; }
+
+    /// <summary>The newest e-mail code the server printed for this address.</summary>
+    public string MailCode(string email)
+    {
+        lock (_output)
+        {
+            var line = _output.Last(text => text.StartsWith("[mail] to " + email + ":", StringComparison.Ordinal));
+            return Regex.Match(line.Substring(line.IndexOf(':')), @"\d{4,8}").Value;
+        }
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            _process.Kill();
+            _process.WaitForExit(5000);
+        }
+        catch (InvalidOperationException)
+        {
+        }
+
+        try
+        {
+            Directory.Delete(DataDirectory, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
+
+[CollectionDefinition("platform")]
+public sealed class PlatformCollection : ICollectionFixture<PlatformServerFixture>
+{
+}
