@@ -109,7 +109,7 @@ static class AccountRoutes
                 throw new ApiError(400, "当前密码错误。");
 
             SetPassword(user, newPassword);
-            return Api.Msg("密码修改成功，请重新登录。");
+            return Api.Msg("密码修改成功。");
         });
 
         api.On("POST", "/auth/reset-password/email-code", (c, b) =>

@@ -72,13 +72,21 @@ public sealed class PlatformServerFixture : IDisposable
 
     public string DataDirectory { get; }
 
-    /// <summary>The newest e-mail code the server printed for this address.</summary>
+    /// <summary>The newest e-mail code the server printed for this address (its console is read in the background).</summary>
     public string MailCode(string email)
     {
-        lock (_output)
+        for (var attempt = 0; ; attempt++)
         {
-            var line = _output.Last(text => text.StartsWith("[mail] to " + email + ":", StringComparison.Ordinal));
-            return Regex.Match(line.Substring(line.IndexOf(':')), @"\d{4,8}").Value;
+            lock (_output)
+            {
+                var line = _output.LastOrDefault(text => text.StartsWith("[mail] to " + email + ":", StringComparison.Ordinal));
+                if (line is not null || attempt == 50)
+                {
+                    return Regex.Match(line!.Substring(line.IndexOf(':')), @"\d{4,8}").Value;
+                }
+            }
+
+            Thread.Sleep(100);
         }
     }
 

@@ -172,8 +172,61 @@ public abstract class BaseArchiveDialog : Form
         });
     }
 
+    /// <summary>
+    /// Lays the fields out in the given order. "package" and "entry" name their own rows; every
+    /// other name takes the next field added without a key. Rows not named (info lines, extra
+    /// fields) stay in front of the next named row, the package summary stays after the package.
+    /// </summary>
     protected void SetFieldOrder(IReadOnlyList<string> order)
     {
+        var rows = Enumerable.Range(0, _formLayout.RowCount)
+            .Select(row => (Controls: _formLayout.Controls.Cast<Control>().Where(control => _formLayout.GetRow(control) == row).ToList(), Style: _formLayout.RowStyles[row]))
+            .ToList();
+        var unnamed = new Queue<Control>(_fieldControls.Where(pair => Guid.TryParse(pair.Key, out _)).Select(pair => pair.Value).OrderBy(_formLayout.GetRow));
+        var rank = new Dictionary<int, int>();
+        for (var index = 0; index < order.Count; index++)
+        {
+            var control = _fieldControls.TryGetValue(order[index], out var named) ? named : unnamed.Count > 0 ? unnamed.Dequeue() : null;
+            if (control is not null)
+            {
+                rank[_formLayout.GetRow(control)] = index;
+            }
+        }
+
+        var groups = new List<(int Rank, List<int> Rows)>();
+        var pending = new List<int>();
+        for (var row = 0; row < rows.Count; row++)
+        {
+            if (rank.TryGetValue(row, out var position))
+            {
+                pending.Add(row);
+                groups.Add((position, pending));
+                pending = [];
+            }
+            else if (groups.Count > 0 && rows[row].Controls.Contains(_packageInfoLabel))
+            {
+                groups[groups.Count - 1].Rows.Add(row);
+            }
+            else
+            {
+                pending.Add(row);
+            }
+        }
+
+        var newOrder = groups.OrderBy(group => group.Rank).SelectMany(group => group.Rows).Concat(pending).ToList();
+        _formLayout.SuspendLayout();
+        _formLayout.RowStyles.Clear();
+        for (var index = 0; index < newOrder.Count; index++)
+        {
+            foreach (var control in rows[newOrder[index]].Controls)
+            {
+                _formLayout.SetRow(control, index);
+            }
+
+            _formLayout.RowStyles.Add(rows[newOrder[index]].Style);
+        }
+
+        _formLayout.ResumeLayout();
     }
 
     protected string? ValidateArchiveSelection()
@@ -239,6 +292,14 @@ public abstract class BaseArchiveDialog : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
+        // Mono raises FormClosing as soon as the OK button sets DialogResult, before the Click
+        // handler that reports the error, so invalid input is kept open here.
+        if (DialogResult == DialogResult.OK && !string.IsNullOrWhiteSpace(ValidateDialogPayload()))
+        {
+            e.Cancel = true;
+            return;
+        }
+
         // The Cancel button is disabled during a check, but the title-bar close still raises
         // UserClosing. That close is refused so the background inspection never finishes against a
         // closed form.
@@ -368,7 +429,7 @@ public abstract class BaseArchiveDialog : Form
         _formLayout.Controls.Add(control, 1, _formLayout.RowCount);
         // Multiline rows take a percentage height so they absorb spare vertical space. All other
         // rows size to their content.
-        _formLayout.RowStyles.Add(new RowStyle(control is TextBox { Multiline: true } ? SizeType.Percent : SizeType.AutoSize));
+        _formLayout.RowStyles.Add(new RowStyle(control is TextBox { Multiline: true } ? SizeType.Percent : SizeType.AutoSize, 100f));
         _fieldControls[key] = control;
         _formLayout.RowCount++;
     }

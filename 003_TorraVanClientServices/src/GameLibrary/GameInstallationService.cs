@@ -152,17 +152,13 @@ public sealed class GameInstallationService
             pending.Add(item);
         }
 
-        var stagingRoot = Path.Combine(library, ".torravan-staging", $"{gameId}-{Guid.NewGuid():N}");
-        try
-        {
-            await DownloadEntriesAsync(api, manifest, pending, stagingRoot, progress, executionController, cancellationToken).ConfigureAwait(false);
-            cancellationToken.ThrowIfCancellationRequested();
-            ReplaceEntries(pending, stagingRoot, installDir, progress, lockedFileHandler);
-        }
-        finally
-        {
-            TryDeleteDirectory(stagingRoot);
-        }
+        // The staging folder is kept per release until the files are in place, so a cancelled or
+        // failed download started again goes on from the chunks already fetched.
+        var stagingRoot = Path.Combine(library, ".torravan-staging", $"{gameId}-{release.ReleaseId}");
+        await DownloadEntriesAsync(api, manifest, pending, stagingRoot, progress, executionController, cancellationToken).ConfigureAwait(false);
+        cancellationToken.ThrowIfCancellationRequested();
+        ReplaceEntries(pending, stagingRoot, installDir, progress, lockedFileHandler);
+        TryDeleteDirectory(stagingRoot);
 
         foreach (var directory in manifest.Directories ?? new List<string>())
         {
@@ -215,7 +211,7 @@ public sealed class GameInstallationService
             Directory.CreateDirectory(Path.GetDirectoryName(stagingPath)!);
             using var fileHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var written = 0L;
-            using (var output = new FileStream(stagingPath, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var output = new FileStream(stagingPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             {
                 foreach (var chunk in item.Entry.Chunks.OrderBy(chunk => chunk.Offset))
                 {
@@ -230,18 +226,26 @@ public sealed class GameInstallationService
                         throw new InvalidDataException($"文件清单中的内容块不连续：{item.RelativePath}");
                     }
 
-                    var raw = await FetchChunkAsync(api, chunk.RawSha256, compression, cancellationToken).ConfigureAwait(false);
+                    var staged = ReadStagedChunk(output, chunk);
+                    var raw = staged ?? await FetchChunkAsync(api, chunk.RawSha256, compression, cancellationToken).ConfigureAwait(false);
                     if (raw.Length != chunk.RawSize || !string.Equals(Sha256Hex(raw), chunk.RawSha256.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         throw new InvalidDataException($"内容块校验失败：{chunk.RawSha256}");
                     }
 
-                    await output.WriteAsync(raw, 0, raw.Length, cancellationToken).ConfigureAwait(false);
+                    if (staged is null)
+                    {
+                        output.Position = written;
+                        await output.WriteAsync(raw, 0, raw.Length, cancellationToken).ConfigureAwait(false);
+                    }
+
                     fileHash.AppendData(raw);
                     written += raw.Length;
                     doneBytes += raw.Length;
                     progress?.Invoke("download", (int)Math.Min(100, doneBytes * 100 / totalBytes), $"正在下载：{item.RelativePath}");
                 }
+
+                output.SetLength(written);
             }
 
             if (written != item.Entry.Size || !string.Equals(Convert.ToHexString(fileHash.GetHashAndReset()), (item.Entry.Sha256 ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase))
@@ -249,6 +253,24 @@ public sealed class GameInstallationService
                 throw new InvalidDataException($"文件校验失败：{item.RelativePath}");
             }
         }
+    }
+
+    /// <summary>A chunk already in the staged file from an earlier attempt, when its hash still matches.</summary>
+    private static byte[]? ReadStagedChunk(FileStream output, PackageManifestFileChunk chunk)
+    {
+        if (output.Length < chunk.Offset + chunk.RawSize)
+        {
+            return null;
+        }
+
+        var data = new byte[chunk.RawSize];
+        output.Position = chunk.Offset;
+        for (var read = 0; read < data.Length;)
+        {
+            read += output.Read(data, read, data.Length - read);
+        }
+
+        return string.Equals(Sha256Hex(data), chunk.RawSha256.Trim(), StringComparison.OrdinalIgnoreCase) ? data : null;
     }
 
     private static async Task<byte[]> FetchChunkAsync(ApiClient api, string rawSha256, string compression, CancellationToken cancellationToken)

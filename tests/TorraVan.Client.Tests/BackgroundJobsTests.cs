@@ -1,0 +1,206 @@
+using System.Diagnostics;
+using TorraVan.Client.Core.Configuration;
+using TorraVan.Client.Core.Models;
+using TorraVan.Client.Core.Platform;
+using TorraVan.Client.Services.Api;
+using TorraVan.Client.Services.Authentication;
+using TorraVan.Client.Services.AutoUpdate;
+using TorraVan.Client.Services.GameLibrary;
+using TorraVan.Client.Services.PlaySessions;
+using TorraVan.Client.Services.Processes;
+using TorraVan.Client.Services.Realtime;
+using Xunit;
+
+namespace TorraVan.Client.Tests;
+
+/// <summary>
+/// The background service's jobs against the platform server stand-in: realtime events over the
+/// WebSocket, the auto-update loop, and the Restart Manager stand-in (stubs/RestartManager) that
+/// tells them whether a game's files are in use.
+/// </summary>
+[Collection("platform")]
+public sealed class BackgroundJobsTests : IDisposable
+{
+    private readonly PlatformServerFixture _server;
+    private readonly TempDirectory _temp = new();
+    private readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+    private ApiClient? _admin;
+    private ApiClient? _developer;
+
+    public BackgroundJobsTests(PlatformServerFixture server) => _server = server;
+
+    public void Dispose()
+    {
+        _admin?.Dispose();
+        _developer?.Dispose();
+        _temp.Dispose();
+    }
+
+    private async Task<(ApiClient Api, AuthPayload Auth)> UserAsync(string name, bool register = true)
+    {
+        var api = new ApiClient(_server.BaseUrl);
+        var password = name == PlatformServerFixture.AdminName ? PlatformServerFixture.AdminPassword : "Passw0rd!";
+        if (register)
+        {
+            await api.SendRegisterEmailCodeAsync(name, name + "@example.com", password);
+            await api.RegisterAsync(name, name + "@example.com", password, _server.MailCode(name + "@example.com"));
+        }
+
+        var auth = await api.LoginAsync(name, password, "tests");
+        api.SetAccessToken(auth.AccessToken);
+        return (api, auth);
+    }
+
+    private async Task<int> DeveloperAsync()
+    {
+        _admin ??= (await UserAsync(PlatformServerFixture.AdminName, register: false)).Api;
+        if (_developer is null)
+        {
+            _developer = (await UserAsync("bgdev" + _tag)).Api;
+            await _admin.AdminReviewUploadPermissionAsync((await _developer.RequestUploadPermissionAsync("Bg" + _tag, "background job test game")).Id, true, null);
+        }
+
+        return (await _developer.GetMeAsync()).Id;
+    }
+
+    /// <summary>Publishes folder "Bg{tag}" (game.exe, data\level.txt) as a new game or a new release of it.</summary>
+    private async Task<int> PublishAsync(string version, int? gameId = null)
+    {
+        await DeveloperAsync();
+        var source = "src" + version;
+        _temp.WriteFile(new byte[] { 0x4D, 0x5A, 2 }, source, "Bg" + _tag, "game.exe");
+        _temp.WriteFile(System.Text.Encoding.UTF8.GetBytes("level " + version), source, "Bg" + _tag, "data", "level.txt");
+        var archive = _temp.Combine(source + ".7z");
+        new SevenZipService().CreateArchive(archive, _temp.Combine(source), new[] { "Bg" + _tag });
+        var manifest = await new ChunkedContentUploadService().UploadPackageContentAsync(_developer!, archive);
+        _ = gameId is int id
+            ? await _developer!.CreateGameReleaseChunkedAsync(id, version, "game.exe", "saves", false, manifest, "v" + version)
+            : await _developer!.SubmitGameAsync("Bg" + _tag, version, "A background job test game.", "game.exe", "saves", false, manifest, null);
+        var submission = (await _admin!.AdminListPendingSubmissionsAsync()).Single(item => item.Title == "Bg" + _tag);
+        var categoryId = gameId is null ? (await _admin.AdminCreateCategoryAsync("Bg" + version + _tag)).Id : (int?)null;
+        await _admin.AdminReviewSubmissionAsync(submission.Id, true, categoryId, null);
+        return (await _developer.ListMySubmissionsAsync()).First(item => item.Id == submission.Id).GameId!.Value;
+    }
+
+    [Fact]
+    public async Task LockingProcesses_AreThoseHoldingAFileOrAFileInAFolder_UntilTheyLetGo()
+    {
+        var file = _temp.WriteFile(new byte[] { 1 }, "held", "sub", "a.bin");
+        var service = new LockingProcessService();
+        var self = Process.GetCurrentProcess().Id;
+        using (File.OpenRead(file))
+        {
+            Assert.Contains(service.FindLockingProcesses(new[] { file }), item => item.Pid == self && item.AppName.Length > 0);
+            Assert.Contains(service.FindLockingProcesses(new[] { _temp.Combine("held") }), item => item.Pid == self);
+        }
+
+        Assert.DoesNotContain(service.FindLockingProcesses(new[] { file }), item => item.Pid == self);
+        using var child = Process.Start(new ProcessStartInfo("sh", $"-c \"exec sleep 30 < '{file}'\"") { UseShellExecute = false })!;
+        try
+        {
+            await Task.Delay(500);
+            Assert.Equal(new[] { (child.Id, "sleep") }, service.FindLockingProcesses(new[] { file, file }).Select(item => (item.Pid, item.AppName)));
+        }
+        finally
+        {
+            child.Kill();
+        }
+
+        Assert.Empty(service.FindLockingProcesses(new[] { _temp.Combine("missing.bin"), " " }));
+    }
+
+    [Fact]
+    public async Task RealtimeEvent_ReachesTheServiceOverTheWebSocket_AndIsGoneFromPendingOnceAcked()
+    {
+        var (player, auth) = await UserAsync("bgp" + _tag);
+        using (player)
+        {
+            await player.FollowDeveloperAsync(await DeveloperAsync());
+            var received = new TaskCompletionSource<RealtimeEnvelope>();
+            using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            var socketUrl = new UriBuilder(_server.BaseUrl + "/realtime/ws") { Scheme = "ws" }.Uri.ToString();
+            var running = new BackgroundServiceWebSocketClient().RunAsync(
+                _ => Task.FromResult<(string, string)?>((socketUrl, auth.AccessToken)),
+                (_, _) => Task.CompletedTask,
+                async (envelope, token, ct) =>
+                {
+                    if (envelope.Type == "ping")
+                    {
+                        return;
+                    }
+
+                    using var api = new ApiClient(_server.BaseUrl);
+                    api.SetAccessToken(token);
+                    await api.AcknowledgeRealtimeEventsAsync(new[] { envelope.MessageId }, ct);
+                    received.TrySetResult(envelope);
+                },
+                (_, _) => { },
+                (_, _) => { },
+                stop.Token);
+            await Task.Delay(1500);
+            var gameId = await PublishAsync("1.0.0.0");
+
+            Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(30_000)));
+            Assert.Equal("followed_developer_game_published", received.Task.Result.Type);
+            Assert.Contains($"\"game_id\":{gameId},", System.Text.Json.JsonSerializer.Serialize(received.Task.Result.Payload));
+            Assert.Empty(await player.GetPendingRealtimeEventsAsync());
+            stop.Cancel();
+            await running;
+        }
+    }
+
+    [Fact]
+    public async Task AutoUpdateLoop_InstallsANewReleaseOfAnIdleGame_WaitsWhileItsFilesAreHeld_OnlyTellsInCheckOnlyMode()
+    {
+        // The coordinator reaches the server at RuntimeInfo.ApiBaseUrl, as the service does.
+        Environment.SetEnvironmentVariable(RuntimeInfo.ApiBaseUrlEnvironmentVariable, _server.BaseUrl);
+        var gameId = await PublishAsync("1.0.0.0");
+        var (player, auth) = await UserAsync("bgu" + _tag);
+        var library = _temp.Combine("library");
+        var settingsManager = new SettingsManager(_temp.Combine("settings.json"));
+        settingsManager.Save(new ClientSettings { RefreshToken = auth.RefreshToken, GameLibraryPath = library, AutoUpdateMode = AutoUpdateMode.AutoDownloadAndInstall });
+        var notices = new List<string>();
+        var coordinator = new AutoUpdateCoordinator(settingsManager, new ClientAuthSessionService(settingsManager), new LibraryIndexService(), new GameInstallationService(), new GamePlaySessionTracker(),
+            (type, _, _) => { lock (notices) { notices.Add(type); } return Task.CompletedTask; });
+        using var stop = new CancellationTokenSource();
+        var loop = coordinator.RunLoopAsync(stop.Token);
+        async Task<string?> CheckAsync()
+        {
+            var before = coordinator.LoadState().LastCheckCompletedAt;
+            coordinator.RequestRefresh();
+            for (var i = 0; i < 300 && coordinator.LoadState().LastCheckCompletedAt == before; i++)
+            {
+                await Task.Delay(100);
+            }
+
+            return coordinator.LoadState().Games.SingleOrDefault(game => game.GameId == gameId)?.Status;
+        }
+
+        // An empty library clears what an earlier run (the state file is per user) knew.
+        Assert.Null(await CheckAsync());
+        var record = (await new GameInstallationService().InstallGameAsync(player, library, await player.GetGameSummaryAsync(gameId), await player.GetReleaseInfoAsync(gameId), null)).Record;
+        player.Dispose();
+        await PublishAsync("1.1.0.0", gameId);
+        using (File.OpenRead(record.ExecutablePath))
+        {
+            Assert.Equal("waiting_for_game_exit", await CheckAsync());
+        }
+
+        Assert.Equal("updated", await CheckAsync());
+        var level = Path.Combine(record.InstallDir, "data", "level.txt");
+        Assert.Equal("level 1.1.0.0", File.ReadAllText(level));
+        Assert.Equal("1.1.0.0", new LibraryIndexService().LoadLibraryIndex(library)[gameId].Version);
+
+        settingsManager.Save(new ClientSettings { RefreshToken = settingsManager.Load().RefreshToken, GameLibraryPath = library, AutoUpdateMode = AutoUpdateMode.AutoCheckOnly });
+        await PublishAsync("1.2.0.0", gameId);
+        Assert.Equal("update_available", await CheckAsync());
+        Assert.Equal("update_available", await CheckAsync());
+        settingsManager.Save(new ClientSettings { RefreshToken = settingsManager.Load().RefreshToken, GameLibraryPath = library, AutoUpdateMode = AutoUpdateMode.Disabled });
+        await CheckAsync();
+
+        Assert.Equal("level 1.1.0.0", File.ReadAllText(level));
+        Assert.Equal(new[] { "game_update_installed", "game_update_available" }, notices);
+        stop.Cancel();
+        await loop;
+    }
+}
