@@ -447,6 +447,7 @@ private async Task HandleLogoutAsync()
     _currentRefreshToken = string.Empty;
     _currentUser = null;
     _followedDeveloperIds = [];
+    _personalCenterItemsCache = [];
     // Local state is cleared before showing the login form so the new form and realtime state
     // report no signed-in user.
     _settings = _authSessionService.ClearSession(_settings);
@@ -680,6 +681,7 @@ private Task HandlePlatformClientReleasePublishedAsync(PlatformClientReleasePubl
 
 private Task HandleUploadPermissionReviewedAsync(UploadPermissionReviewedEvent permissionEvent)
 {
+    _personalCenterItemsCache = [];
     var resultText = permissionEvent.Approved ? "已通过" : "已被拒绝";
     var commentText = string.IsNullOrWhiteSpace(permissionEvent.ReviewComment)
         ? string.Empty

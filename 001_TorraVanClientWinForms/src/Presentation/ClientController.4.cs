@@ -65,7 +65,7 @@ public sealed partial class ClientController
     }
 
     /// <summary>
-    /// Async void: exceptions must not escape, so every failure after the index lookup is shown as
+    /// Exceptions must not escape, so every failure after the index lookup is shown as
     /// status text and as a message box.
     /// </summary>
     private async Task LaunchInstalledGameAsync(GameSummary game)
