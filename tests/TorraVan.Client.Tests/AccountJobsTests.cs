@@ -42,7 +42,7 @@ public sealed class AccountJobsTests : IDisposable
         Assert.Equal("验证码错误或已过期。", ApiClient.ExtractErrorMessage(wrong));
         Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync(name, "Secret123", ClientName))).StatusCode);
 
-        var made = await api.RegisterAsync(name, email, "Secret123", MailCode(email));
+        var made = await api.RegisterAsync(name, email, "Secret123", _server.MailCode(email));
         Assert.Equal("注册成功，请登录。", made.Message);
         Assert.Equal(email, (await api.LoginAsync(name, "Secret123", ClientName)).User.Email);
     }
@@ -50,8 +50,8 @@ public sealed class AccountJobsTests : IDisposable
     [Fact]
     public async Task Login_WrongPasswordShowsServerText_AutoLoginRestoresTheSessionFromTheStoredToken()
     {
-        var (name, _) = await RegisterAsync("Secret123");
-        using var api = new ApiClient(_server.BaseUrl);
+        var (name, _) = NewIdentity();
+        var api = (await _server.UserAsync(name, "Secret123")).Api;
         Assert.Equal("用户名或密码错误。", ApiClient.ExtractErrorMessage(await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync(name, "wrong-pass", ClientName))));
 
         var payload = await api.LoginAsync(name, "Secret123", ClientName);
@@ -67,8 +67,8 @@ public sealed class AccountJobsTests : IDisposable
     [Fact]
     public async Task Logout_RevokesTheRefreshTokenOnTheServer_AndClearsItLocally()
     {
-        var (name, _) = await RegisterAsync("Secret123");
-        using var api = new ApiClient(_server.BaseUrl);
+        var (name, _) = NewIdentity();
+        var api = (await _server.UserAsync(name, "Secret123")).Api;
         var payload = await api.LoginAsync(name, "Secret123", ClientName);
         var settings = new ClientSettings { LastUsername = name, RefreshToken = payload.RefreshToken };
         _settingsManager.Save(settings);
@@ -84,12 +84,12 @@ public sealed class AccountJobsTests : IDisposable
     [Fact]
     public async Task ForgotPassword_MailedCodeSetsTheNewPassword_TheOldOneStopsWorking()
     {
-        var (name, email) = await RegisterAsync("Secret123");
-        using var api = new ApiClient(_server.BaseUrl);
-        var registerCode = MailCode(email);
+        var (name, email) = NewIdentity();
+        var api = (await _server.UserAsync(name, "Secret123")).Api;
+        var registerCode = _server.MailCode(email);
 
         await api.SendResetPasswordEmailCodeAsync(name);
-        await api.ResetPasswordAsync(name, MailCode(email, registerCode), "Reset2026");
+        await api.ResetPasswordAsync(name, _server.MailCode(email, registerCode), "Reset2026");
 
         await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync(name, "Secret123", ClientName));
         Assert.Equal(name, (await api.LoginAsync(name, "Reset2026", ClientName)).User.Username);
@@ -98,8 +98,8 @@ public sealed class AccountJobsTests : IDisposable
     [Fact]
     public async Task PersonalCenter_EditAndPasswordChangeAreSaved_DialogsRefuseInvalidEntries()
     {
-        var (name, email) = await RegisterAsync("Secret123");
-        using var api = new ApiClient(_server.BaseUrl);
+        var (name, email) = NewIdentity();
+        var api = (await _server.UserAsync(name, "Secret123")).Api;
         var payload = await api.LoginAsync(name, "Secret123", ClientName);
 
         var renamed = name + "x";
@@ -126,8 +126,8 @@ public sealed class AccountJobsTests : IDisposable
     [Fact]
     public async Task ExpiredAccessToken_IsRefreshedOnceAndTheActionGoesOn_ARevokedSessionIsCleared()
     {
-        var (name, email) = await RegisterAsync("Secret123");
-        using var api = new ApiClient(_server.BaseUrl);
+        var (name, email) = NewIdentity();
+        var api = (await _server.UserAsync(name, "Secret123")).Api;
         var refreshes = 0;
         api.SetAccessTokenRefreshHandler(async ct => { refreshes++; return (await _auth.RefreshSessionAsync(api, ClientName, ct)).Success; });
         _settingsManager.Save(new ClientSettings { RefreshToken = (await api.LoginAsync(name, "Secret123", ClientName)).RefreshToken });
@@ -148,36 +148,6 @@ public sealed class AccountJobsTests : IDisposable
     {
         var name = "acct" + Guid.NewGuid().ToString("N").Substring(0, 10);
         return (name, name + "@example.com");
-    }
-
-    private async Task<(string Name, string Email)> RegisterAsync(string password)
-    {
-        var (name, email) = NewIdentity();
-        using var api = new ApiClient(_server.BaseUrl);
-        await api.SendRegisterEmailCodeAsync(name, email, password);
-        await api.RegisterAsync(name, email, password, MailCode(email));
-        return (name, email);
-    }
-
-    /// <summary>The stand-in's console is read asynchronously: waits for the newest code (one other than "previous").</summary>
-    private string MailCode(string email, string? previous = null)
-    {
-        for (var attempt = 0; ; attempt++)
-        {
-            try
-            {
-                var code = _server.MailCode(email);
-                if (code != previous || attempt == 50)
-                {
-                    return code;
-                }
-            }
-            catch (InvalidOperationException) when (attempt < 50)
-            {
-            }
-
-            Thread.Sleep(100);
-        }
     }
 
     private static Dictionary<string, TextBox> AllTextBoxes(Control root)

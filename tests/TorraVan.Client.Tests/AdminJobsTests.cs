@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using TorraVan.Client.Core.Models;
 using TorraVan.Client.Services.Api;
 using TorraVan.Client.Services.GameLibrary;
 using TorraVan.Client.WinForms.Dialogs;
@@ -18,42 +17,16 @@ public sealed class AdminJobsTests : IDisposable
     private readonly PlatformServerFixture _server;
     private readonly TempDirectory _temp = new();
     private readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 8);
-    private readonly List<ApiClient> _clients = new();
 
     public AdminJobsTests(PlatformServerFixture server) => _server = server;
 
-    public void Dispose()
-    {
-        _clients.ForEach(client => client.Dispose());
-        _temp.Dispose();
-    }
-
-    private async Task<(ApiClient Api, UserProfile User)> UserAsync(string name, string password = "Passw0rd!")
-    {
-        var api = new ApiClient(_server.BaseUrl);
-        _clients.Add(api);
-        if (name == PlatformServerFixture.AdminName)
-        {
-            password = PlatformServerFixture.AdminPassword;
-        }
-        else
-        {
-            var email = name + "@example.com";
-            await api.SendRegisterEmailCodeAsync(name, email, password);
-            await Task.Delay(300);
-            await api.RegisterAsync(name, email, password, _server.MailCode(email));
-        }
-
-        var auth = await api.LoginAsync(name, password, "tests");
-        api.SetAccessToken(auth.AccessToken);
-        return (api, auth.User);
-    }
+    public void Dispose() => _temp.Dispose();
 
     [Fact]
     public async Task UploadPermission_RejectionShowsTheCommentAndGrantsNothing_ApprovalOpensUploading()
     {
-        var admin = (await UserAsync(PlatformServerFixture.AdminName)).Api;
-        var refused = (await UserAsync("pa" + _tag)).Api;
+        var admin = (await _server.UserAsync(PlatformServerFixture.AdminName)).Api;
+        var refused = (await _server.UserAsync("pa" + _tag)).Api;
         var request = await refused.RequestUploadPermissionAsync("Pa" + _tag, "my own small game");
         Assert.Contains(await admin.AdminListPendingUploadPermissionsAsync(), item => item.Id == request.Id && item.Summary == "my own small game");
 
@@ -63,7 +36,7 @@ public sealed class AdminJobsTests : IDisposable
         Assert.False((await refused.GetMeAsync()).CanUpload);
         Assert.DoesNotContain(await admin.AdminListPendingUploadPermissionsAsync(), item => item.Id == request.Id);
 
-        var granted = (await UserAsync("pb" + _tag)).Api;
+        var granted = (await _server.UserAsync("pb" + _tag)).Api;
         await admin.AdminReviewUploadPermissionAsync((await granted.RequestUploadPermissionAsync("Pb" + _tag, "another small game")).Id, true, "welcome");
         Assert.Equal("approved", Assert.Single(await granted.ListMyUploadPermissionsAsync()).Status);
         Assert.True((await granted.GetMeAsync()).CanUpload);
@@ -120,9 +93,9 @@ public sealed class AdminJobsTests : IDisposable
     [Fact]
     public async Task Review_RejectionReachesTheDeveloperWithTheReason_AndPublishesNothing()
     {
-        var admin = (await UserAsync(PlatformServerFixture.AdminName)).Api;
-        var (developer, me) = await UserAsync("rv" + _tag);
-        await admin.AdminUpdateUserAsync(me.Id, new { can_upload = true });
+        var admin = (await _server.UserAsync(PlatformServerFixture.AdminName)).Api;
+        var (developer, me) = await _server.UserAsync("rv" + _tag);
+        await admin.AdminUpdateUserAsync(me.User.Id, new { can_upload = true });
         var title = "Rv" + _tag;
         _temp.WriteFile(new byte[] { 77, 90, 1, 2 }, "src", title, "bin", "game.exe");
         new SevenZipService().CreateArchive(_temp.Combine("rv.7z"), _temp.Combine("src"), new[] { title });
@@ -142,8 +115,8 @@ public sealed class AdminJobsTests : IDisposable
     [Fact]
     public async Task AdminCenter_UserRoleLimitsPasswordAndDeletion_CategoriesAndDashboardChangeOnTheServer()
     {
-        var admin = (await UserAsync(PlatformServerFixture.AdminName)).Api;
-        var (_, user) = await UserAsync("ac" + _tag);
+        var admin = (await _server.UserAsync(PlatformServerFixture.AdminName)).Api;
+        var user = (await _server.UserAsync("ac" + _tag)).Auth.User;
         // The payload keys are those UserEditDialog.BuildApiPayload sends.
         var edited = await admin.AdminUpdateUserAsync(user.Id, new { username = user.Username, canUpload = true, uploadLimitPerHour = 7, downloadLimitBytesPerHour = 1L << 31 });
         Assert.Equal((true, 7, 1L << 31), (edited.CanUpload, edited.UploadLimitPerHour, edited.DownloadLimitBytesPerHour));

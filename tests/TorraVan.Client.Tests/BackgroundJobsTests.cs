@@ -24,62 +24,18 @@ public sealed class BackgroundJobsTests : IDisposable
     private readonly PlatformServerFixture _server;
     private readonly TempDirectory _temp = new();
     private readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 8);
-    private ApiClient? _admin;
-    private ApiClient? _developer;
+    private readonly GamePublisher _publisher;
 
-    public BackgroundJobsTests(PlatformServerFixture server) => _server = server;
+    public BackgroundJobsTests(PlatformServerFixture server) => (_server, _publisher) = (server, new GamePublisher(server, "bgdev" + _tag));
 
-    public void Dispose()
-    {
-        _admin?.Dispose();
-        _developer?.Dispose();
-        _temp.Dispose();
-    }
-
-    private async Task<(ApiClient Api, AuthPayload Auth)> UserAsync(string name, bool register = true)
-    {
-        var api = new ApiClient(_server.BaseUrl);
-        var password = name == PlatformServerFixture.AdminName ? PlatformServerFixture.AdminPassword : "Passw0rd!";
-        if (register)
-        {
-            await api.SendRegisterEmailCodeAsync(name, name + "@example.com", password);
-            await api.RegisterAsync(name, name + "@example.com", password, _server.MailCode(name + "@example.com"));
-        }
-
-        var auth = await api.LoginAsync(name, password, "tests");
-        api.SetAccessToken(auth.AccessToken);
-        return (api, auth);
-    }
-
-    private async Task<int> DeveloperAsync()
-    {
-        _admin ??= (await UserAsync(PlatformServerFixture.AdminName, register: false)).Api;
-        if (_developer is null)
-        {
-            _developer = (await UserAsync("bgdev" + _tag)).Api;
-            await _admin.AdminReviewUploadPermissionAsync((await _developer.RequestUploadPermissionAsync("Bg" + _tag, "background job test game")).Id, true, null);
-        }
-
-        return (await _developer.GetMeAsync()).Id;
-    }
+    public void Dispose() => _temp.Dispose();
 
     /// <summary>Publishes folder "Bg{tag}" (game.exe, data\level.txt) as a new game or a new release of it.</summary>
-    private async Task<int> PublishAsync(string version, int? gameId = null)
+    private Task<int> PublishAsync(string version, int? gameId = null)
     {
-        await DeveloperAsync();
-        var source = "src" + version;
-        _temp.WriteFile(new byte[] { 0x4D, 0x5A, 2 }, source, "Bg" + _tag, "game.exe");
-        _temp.WriteFile(System.Text.Encoding.UTF8.GetBytes("level " + version), source, "Bg" + _tag, "data", "level.txt");
-        var archive = _temp.Combine(source + ".7z");
-        new SevenZipService().CreateArchive(archive, _temp.Combine(source), new[] { "Bg" + _tag });
-        var manifest = await new ChunkedContentUploadService().UploadPackageContentAsync(_developer!, archive);
-        _ = gameId is int id
-            ? await _developer!.CreateGameReleaseChunkedAsync(id, version, "game.exe", "saves", false, manifest, "v" + version)
-            : await _developer!.SubmitGameAsync("Bg" + _tag, version, "A background job test game.", "game.exe", "saves", false, manifest, null);
-        var submission = (await _admin!.AdminListPendingSubmissionsAsync()).Single(item => item.Title == "Bg" + _tag);
-        var categoryId = gameId is null ? (await _admin.AdminCreateCategoryAsync("Bg" + version + _tag)).Id : (int?)null;
-        await _admin.AdminReviewSubmissionAsync(submission.Id, true, categoryId, null);
-        return (await _developer.ListMySubmissionsAsync()).First(item => item.Id == submission.Id).GameId!.Value;
+        _temp.WriteFile(new byte[] { 0x4D, 0x5A, 2 }, "src" + version, "Bg" + _tag, "game.exe");
+        _temp.WriteFile(System.Text.Encoding.UTF8.GetBytes("level " + version), "src" + version, "Bg" + _tag, "data", "level.txt");
+        return _publisher.PublishAsync(_temp.Combine("src" + version), "Bg" + _tag, version, "game.exe", gameId: gameId);
     }
 
     [Fact]
@@ -112,10 +68,10 @@ public sealed class BackgroundJobsTests : IDisposable
     [Fact]
     public async Task RealtimeEvent_ReachesTheServiceOverTheWebSocket_AndIsGoneFromPendingOnceAcked()
     {
-        var (player, auth) = await UserAsync("bgp" + _tag);
+        var (player, auth) = await _server.UserAsync("bgp" + _tag);
         using (player)
         {
-            await player.FollowDeveloperAsync(await DeveloperAsync());
+            await player.FollowDeveloperAsync(await _publisher.DeveloperAsync());
             var received = new TaskCompletionSource<RealtimeEnvelope>();
             using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             var socketUrl = new UriBuilder(_server.BaseUrl + "/realtime/ws") { Scheme = "ws" }.Uri.ToString();
@@ -155,7 +111,7 @@ public sealed class BackgroundJobsTests : IDisposable
         // The coordinator reaches the server at RuntimeInfo.ApiBaseUrl, as the service does.
         Environment.SetEnvironmentVariable(RuntimeInfo.ApiBaseUrlEnvironmentVariable, _server.BaseUrl);
         var gameId = await PublishAsync("1.0.0.0");
-        var (player, auth) = await UserAsync("bgu" + _tag);
+        var (player, auth) = await _server.UserAsync("bgu" + _tag);
         var library = _temp.Combine("library");
         var settingsManager = new SettingsManager(_temp.Combine("settings.json"));
         settingsManager.Save(new ClientSettings { RefreshToken = auth.RefreshToken, GameLibraryPath = library, AutoUpdateMode = AutoUpdateMode.AutoDownloadAndInstall });

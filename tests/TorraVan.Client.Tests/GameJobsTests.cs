@@ -21,68 +21,22 @@ public sealed class GameJobsTests : IDisposable
     private readonly TempDirectory _temp = new();
     private readonly string _tag = Guid.NewGuid().ToString("N").Substring(0, 8);
     private readonly byte[] _world = Enumerable.Range(0, 3_000_000).Select(i => (byte)(i * 31 % 253)).ToArray();
-    private ApiClient? _admin;
-    private ApiClient? _developer;
-    private int _developerId;
+    private readonly GamePublisher _publisher;
 
-    public GameJobsTests(PlatformServerFixture server) => _server = server;
+    public GameJobsTests(PlatformServerFixture server) => (_server, _publisher) = (server, new GamePublisher(server, "dev" + _tag));
 
-    public void Dispose()
+    public void Dispose() => _temp.Dispose();
+
+    /// <summary>Publishes folder "title" (bin\game.exe, data\lv\one.txt, data\world.bin) as a new game or a release of gameId; returns the game id.</summary>
+    private Task<int> PublishAsync(string title, string version, string level, string? category = null, int? gameId = null)
     {
-        _admin?.Dispose();
-        _developer?.Dispose();
-        _temp.Dispose();
-    }
-
-    private async Task<ApiClient> UserAsync(string name)
-    {
-        var api = new ApiClient(_server.BaseUrl);
-        if (name != PlatformServerFixture.AdminName)
-        {
-            var email = name + "@example.com";
-            await api.SendRegisterEmailCodeAsync(name, email, "Passw0rd!");
-            await api.RegisterAsync(name, email, "Passw0rd!", _server.MailCode(email));
-        }
-
-        var auth = await api.LoginAsync(name, name == PlatformServerFixture.AdminName ? PlatformServerFixture.AdminPassword : "Passw0rd!", "tests");
-        api.SetAccessToken(auth.AccessToken);
-        _developerId = name.StartsWith("dev") ? auth.User.Id : _developerId;
-        return api;
-    }
-
-    /// <summary>Uploads folder "title" (bin\game.exe, data\lv\one.txt, data\world.bin) and approves it; returns the game id.</summary>
-    private async Task<int> PublishAsync(string title, string version, string level, string? category = null, int? gameId = null)
-    {
-        _admin ??= await UserAsync(PlatformServerFixture.AdminName);
-        if (_developer is null)
-        {
-            _developer = await UserAsync("dev" + _tag);
-            var permission = await _developer.RequestUploadPermissionAsync(title, "a small test game folder");
-            await _admin.AdminReviewUploadPermissionAsync(permission.Id, true, null);
-        }
-
         var source = _temp.Combine("src-" + title + version);
         _temp.WriteFile(_world, "src-" + title + version, title, "data", "world.bin");
         _temp.WriteFile(System.Text.Encoding.UTF8.GetBytes(level), "src-" + title + version, title, "data", "lv", "one.txt");
         Directory.CreateDirectory(Path.Combine(source, title, "bin"));
         File.WriteAllText(Path.Combine(source, "g.cs"), GameSource);
         Process.Start(new ProcessStartInfo("mcs", $"\"{Path.Combine(source, "g.cs")}\" -out:\"{Path.Combine(source, title, "bin", "game.exe")}\"") { UseShellExecute = false })!.WaitForExit();
-        var archive = Path.Combine(source, title + ".7z");
-        new SevenZipService().CreateArchive(archive, source, new[] { title });
-        var manifest = await new ChunkedContentUploadService().UploadPackageContentAsync(_developer, archive);
-        if (gameId is int id)
-        {
-            await _developer.CreateGameReleaseChunkedAsync(id, version, "bin\\game.exe", "saves", false, manifest, "v" + version);
-        }
-        else
-        {
-            await _developer.SubmitGameAsync(title, version, title + " is a small test game.", "bin\\game.exe", "saves", false, manifest, null);
-        }
-
-        var categoryId = gameId is null ? (await _admin.AdminCreateCategoryAsync(category ?? title)).Id : (int?)null;
-        var submission = (await _admin.AdminListPendingSubmissionsAsync()).Single(item => item.Title == title);
-        await _admin.AdminReviewSubmissionAsync(submission.Id, true, categoryId, null);
-        return (await _developer.ListMySubmissionsAsync()).First(item => item.Id == submission.Id).GameId!.Value;
+        return _publisher.PublishAsync(source, title, version, "bin\\game.exe", category, gameId);
     }
 
     [Fact]
@@ -90,7 +44,7 @@ public sealed class GameJobsTests : IDisposable
     {
         var alpha = await PublishAsync("Alpha" + _tag, "1.0.0.0", "a", "Cat" + _tag);
         var beta = await PublishAsync("Beta" + _tag, "1.0.0.0", "b");
-        using var player = await UserAsync("p" + _tag);
+        var player = (await _server.UserAsync("p" + _tag)).Api;
         var category = (await player.GetCategoriesAsync()).Single(item => item.Name == "Cat" + _tag);
 
         Assert.Equal(new[] { alpha }, (await player.ListGamesAsync(category.Id)).Select(game => game.Id));
@@ -104,14 +58,14 @@ public sealed class GameJobsTests : IDisposable
     {
         var gameId = await PublishAsync("Hist" + _tag, "1.0.0.0", "a");
         await PublishAsync("Hist" + _tag, "1.1.0.0", "b", gameId: gameId);
-        using var player = await UserAsync("p" + _tag);
+        var player = (await _server.UserAsync("p" + _tag)).Api;
 
         Assert.Equal("1.1.0.0", (await player.GetReleaseInfoAsync(gameId)).Version);
         Assert.Equal(new[] { "1.0.0.0", "1.1.0.0" }, (await player.GetGameReleaseHistoryAsync(gameId)).Select(item => item.Version).OrderBy(v => v));
-        Assert.Equal(new[] { gameId }, (await player.ListDeveloperGamesAsync(_developerId)).Select(game => game.Id));
-        await player.FollowDeveloperAsync(_developerId);
+        Assert.Equal(new[] { gameId }, (await player.ListDeveloperGamesAsync(_publisher.DeveloperId)).Select(game => game.Id));
+        await player.FollowDeveloperAsync(_publisher.DeveloperId);
         Assert.Equal("dev" + _tag, (await player.ListFollowedDevelopersAsync()).Single().DeveloperUsername);
-        await player.UnfollowDeveloperAsync(_developerId);
+        await player.UnfollowDeveloperAsync(_publisher.DeveloperId);
         Assert.Empty(await player.ListFollowedDevelopersAsync());
     }
 
@@ -147,7 +101,7 @@ public sealed class GameJobsTests : IDisposable
     public async Task Install_ThenUpdateReplacesOnlyChangedFiles_ThenRemoveDeletesGameAndIndexEntry()
     {
         var gameId = await PublishAsync("Inst" + _tag, "1.0.0.0", "one");
-        using var player = await UserAsync("p" + _tag);
+        var player = (await _server.UserAsync("p" + _tag)).Api;
         var library = _temp.Combine("library");
         var installer = new GameInstallationService();
         var game = await player.GetGameSummaryAsync(gameId);
@@ -173,7 +127,7 @@ public sealed class GameJobsTests : IDisposable
     public async Task Launch_StartsTheGameUnderMono_RecordsThePlaySession_AndQueuesTheChangedSave()
     {
         var gameId = await PublishAsync("Play" + _tag, "1.0.0.0", "forest");
-        using var player = await UserAsync("p" + _tag);
+        var player = (await _server.UserAsync("p" + _tag)).Api;
         var record = (await new GameInstallationService().InstallGameAsync(player, _temp.Combine("library"), await player.GetGameSummaryAsync(gameId), await player.GetReleaseInfoAsync(gameId), null)).Record;
         var queued = new TaskCompletionSource<CloudSaveUploadTaskRequest>();
         var tracker = new GamePlaySessionTracker(null, new CloudSaveService(), TimeSpan.FromSeconds(1), request => { queued.TrySetResult(request); return Task.CompletedTask; });

@@ -1,8 +1,8 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using TorraVan.Client.Core.Models;
+using TorraVan.Client.Services.Api;
 using Xunit;
 
 namespace TorraVan.Client.Tests;
@@ -16,8 +16,10 @@ public sealed class PlatformServerFixture : IDisposable
 {
     public const string AdminName = "admin";
     public const string AdminPassword = "Admin123!";
+    public const string Password = "Passw0rd!";
     private readonly Process _process;
     private readonly List<string> _output = new();
+    private readonly List<ApiClient> _clients = new();
 
     public PlatformServerFixture()
     {
@@ -28,10 +30,7 @@ public sealed class PlatformServerFixture : IDisposable
         }
 
         var serverDll = Directory.GetFiles(Path.Combine(root, "stubs", "PlatformServer", "bin"), "PlatformServer.dll", SearchOption.AllDirectories)[0];
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = LocalHttpServer.FreePort();
         DataDirectory = Path.Combine(Path.GetTempPath(), "tv-test-server-" + Guid.NewGuid().ToString("N"));
         BaseUrl = $"http://127.0.0.1:{port}/api/v1";
         _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" --urls http://127.0.0.1:{port} --data \"{DataDirectory}\" --admin {AdminName}:{AdminPassword}")
@@ -72,17 +71,18 @@ public sealed class PlatformServerFixture : IDisposable
 
     public string DataDirectory { get; }
 
-    /// <summary>The newest e-mail code the server printed for this address (its console is read in the background).</summary>
-    public string MailCode(string email)
+    /// <summary>The newest e-mail code the server printed for this address, waiting up to 5 s for one (other than "differentFrom").</summary>
+    public string MailCode(string email, string? differentFrom = null)
     {
         for (var attempt = 0; ; attempt++)
         {
             lock (_output)
             {
                 var line = _output.LastOrDefault(text => text.StartsWith("[mail] to " + email + ":", StringComparison.Ordinal));
-                if (line is not null || attempt == 50)
+                var code = line is null ? null : Regex.Match(line.Substring(line.IndexOf(':')), @"\d{4,8}").Value;
+                if ((code is not null && code != differentFrom) || attempt == 50)
                 {
-                    return Regex.Match(line!.Substring(line.IndexOf(':')), @"\d{4,8}").Value;
+                    return code!;
                 }
             }
 
@@ -90,8 +90,34 @@ public sealed class PlatformServerFixture : IDisposable
         }
     }
 
+    /// <summary>Signs "name" up (unless it is the admin) and logs in; the client carries the access token and is disposed with the fixture.</summary>
+    public async Task<(ApiClient Api, AuthPayload Auth)> UserAsync(string name, string password = Password)
+    {
+        var api = new ApiClient(BaseUrl);
+        lock (_clients)
+        {
+            _clients.Add(api);
+        }
+
+        if (name == AdminName)
+        {
+            password = AdminPassword;
+        }
+        else
+        {
+            var email = name + "@example.com";
+            await api.SendRegisterEmailCodeAsync(name, email, password);
+            await api.RegisterAsync(name, email, password, MailCode(email));
+        }
+
+        var auth = await api.LoginAsync(name, password, "tests");
+        api.SetAccessToken(auth.AccessToken);
+        return (api, auth);
+    }
+
     public void Dispose()
     {
+        _clients.ForEach(client => client.Dispose());
         try
         {
             _process.Kill();

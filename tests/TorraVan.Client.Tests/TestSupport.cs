@@ -6,6 +6,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TorraVan.Client.Services.Api;
+using TorraVan.Client.Services.GameLibrary;
 using Xunit;
 
 namespace TorraVan.Client.Tests;
@@ -21,10 +23,7 @@ internal sealed class LocalHttpServer : IDisposable
     public LocalHttpServer(Func<HttpListenerContext, Task> handler)
     {
         _handler = handler;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = LocalHttpServer.FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
         BaseUrl = $"http://127.0.0.1:{port}/api/v1";
@@ -32,6 +31,15 @@ internal sealed class LocalHttpServer : IDisposable
     }
 
     public string BaseUrl { get; }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     public ConcurrentQueue<string> Log { get; } = new();
 
@@ -198,5 +206,49 @@ internal sealed class TempDirectory : IDisposable
         catch (IOException)
         {
         }
+    }
+}
+
+/// <summary>
+/// A developer on the platform stand-in, given upload permission by the admin on first use, who publishes
+/// game folders that the admin approves.
+/// </summary>
+internal sealed class GamePublisher
+{
+    private readonly PlatformServerFixture _server;
+    private readonly string _developerName;
+    private ApiClient? _admin;
+    private ApiClient? _developer;
+
+    public GamePublisher(PlatformServerFixture server, string developerName) => (_server, _developerName) = (server, developerName);
+
+    public int DeveloperId { get; private set; }
+
+    public async Task<int> DeveloperAsync()
+    {
+        if (_developer is null)
+        {
+            _admin = (await _server.UserAsync(PlatformServerFixture.AdminName)).Api;
+            var (developer, auth) = await _server.UserAsync(_developerName);
+            await _admin.AdminReviewUploadPermissionAsync((await developer.RequestUploadPermissionAsync(_developerName, "a small test game folder")).Id, true, null);
+            (_developer, DeveloperId) = (developer, auth.User.Id);
+        }
+
+        return DeveloperId;
+    }
+
+    /// <summary>Packs folder "title" in "source", uploads it, submits it as a new game (in a new category) or a release of gameId, approves it; returns the game id.</summary>
+    public async Task<int> PublishAsync(string source, string title, string version, string entry, string? category = null, int? gameId = null)
+    {
+        await DeveloperAsync();
+        new SevenZipService().CreateArchive(source + ".7z", source, new[] { title });
+        var manifest = await new ChunkedContentUploadService().UploadPackageContentAsync(_developer!, source + ".7z");
+        _ = gameId is int id
+            ? await _developer!.CreateGameReleaseChunkedAsync(id, version, entry, "saves", false, manifest, "v" + version)
+            : await _developer!.SubmitGameAsync(title, version, title + " is a small test game.", entry, "saves", false, manifest, null);
+        var categoryId = gameId is null ? (await _admin!.AdminCreateCategoryAsync(category ?? title + version)).Id : (int?)null;
+        var submission = (await _admin!.AdminListPendingSubmissionsAsync()).Single(item => item.Title == title);
+        await _admin.AdminReviewSubmissionAsync(submission.Id, true, categoryId, null);
+        return (await _developer.ListMySubmissionsAsync()).First(item => item.Id == submission.Id).GameId!.Value;
     }
 }
