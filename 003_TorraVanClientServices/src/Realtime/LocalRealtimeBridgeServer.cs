@@ -210,7 +210,12 @@ public sealed class LocalRealtimeBridgeServer
         timeoutSource.CancelAfter(timeout);
         try
         {
-            await _clientConnectedSignal.WaitAsync(timeoutSource.Token).ConfigureAwait(false);
+            // A signal left by a client that has since gone is used up and the wait goes on.
+            while (!IsClientConnected)
+            {
+                await _clientConnectedSignal.WaitAsync(timeoutSource.Token).ConfigureAwait(false);
+            }
+
             return true;
         }
         catch (OperationCanceledException)
