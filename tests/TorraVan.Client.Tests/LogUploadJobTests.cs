@@ -2,6 +2,7 @@ using System.Windows.Forms;
 using TorraVan.Client.Core.Logging;
 using TorraVan.Client.Services.GameLibrary;
 using TorraVan.Client.Services.Logging;
+using TorraVan.Client.WinForms.Forms;
 using TorraVan.Client.WinForms.Tasks;
 using Xunit;
 
@@ -35,9 +36,7 @@ public sealed class LogUploadJobTests
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         try
         {
-            // AdminDashboardForm is internal, so it is made by name, with the arguments AdminForm passes.
-            var type = typeof(TaskProgressManager).Assembly.GetType("TorraVan.Client.WinForms.Forms.AdminDashboardForm", true);
-            using var form = (Form)Activator.CreateInstance(type, admin, auth.User, new UploadPackageInspector(), new PlatformClientPackageBuilder(), new TaskProgressManager(null!, action => action(), () => { }, _ => { }));
+            using var form = new AdminDashboardForm(admin, auth.User, new UploadPackageInspector(), new PlatformClientPackageBuilder(), new TaskProgressManager(null!, action => action(), () => { }, _ => { }));
             form.Show();
             var controls = All(form).ToList();
             PumpUntil(() => controls.OfType<Label>().Any(label => label.Text.Contains("客户端日志总数")));
