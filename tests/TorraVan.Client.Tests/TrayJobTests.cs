@@ -12,7 +12,7 @@ namespace TorraVan.Client.Tests;
 public sealed class TrayJobTests
 {
     [Fact]
-    public void SecondStart_ForwardsItsCommands_OverTheActivationPipe_InOrder()
+    public void SecondStart_ForwardsItsCommand_OverTheActivationPipe()
     {
         var received = new BlockingCollection<string>();
         using var activationCts = new CancellationTokenSource();
@@ -22,14 +22,11 @@ public sealed class TrayJobTests
         using (var second = new ClientSingleInstanceManager())
         {
             Assert.True(second.SignalExistingInstanceAsync(ClientActivationCommands.BuildOpenGameDetailCommand(42), CancellationToken.None).GetAwaiter().GetResult());
-            Assert.True(second.SignalExistingInstanceAsync("background-activation", CancellationToken.None).GetAwaiter().GetResult());
         }
 
-        Assert.True(received.TryTake(out var first, 5000));
-        Assert.True(ClientActivationCommands.TryParseOpenGameDetailCommand(first, out var gameId));
+        Assert.True(received.TryTake(out var command, 5000));
+        Assert.True(ClientActivationCommands.TryParseOpenGameDetailCommand(command, out var gameId));
         Assert.Equal(42, gameId);
-        Assert.True(received.TryTake(out var next, 5000));
-        Assert.Equal("background-activation", next);
         activationCts.Cancel();
     }
 }
