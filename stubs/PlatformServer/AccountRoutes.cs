@@ -61,18 +61,18 @@ static class AccountRoutes
                 throw new ApiError(401, "登录状态已失效，请重新登录。");
             }
 
-            return Api.Ok(Api.AuthPayload(user, Api.Text(b, "client_name")));
+            return Api.Ok(Api.AuthPayload(user, Api.Text(b, "client_name"), record.Login));
         });
 
         api.On("POST", "/auth/logout", (c, b) =>
         {
             var token = Api.Text(b, "refresh_token");
-            var removed = token.Length > 0 && St.S.Tokens.Remove(St.TokenKey(token));
-            if (Api.BearerToken(c) is { } access)
-                removed |= St.S.Tokens.Remove(St.TokenKey(access));
-
-            if (removed)
+            // Logging out ends the whole login, the tokens refreshed from it (the service's too) included.
+            if (token.Length > 0 && St.S.Tokens.TryGetValue(St.TokenKey(token), out var record))
+            {
+                St.EndLogin(record.Login);
                 St.Save();
+            }
 
             return Api.Msg("已退出登录。");
         });

@@ -262,7 +262,8 @@ static class ContentRoutes
         api.On("GET", "/games/submissions/mine", (c, b) =>
         {
             var user = Api.Need(c);
-            return Api.Ok(St.S.Submissions.Where(s => s.OwnerUserId == user.Id).OrderByDescending(s => s.Id).Select(Api.SubmissionView).ToList());
+            // In the order they were made: a new submission comes last, so rows a client already lists keep their index.
+            return Api.Ok(St.S.Submissions.Where(s => s.OwnerUserId == user.Id).OrderBy(s => s.Id).Select(Api.SubmissionView).ToList());
         });
 
         api.On("GET", "/games/submissions/{submissionId:int}/download", (c, b) =>

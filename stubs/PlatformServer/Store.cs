@@ -25,7 +25,7 @@ sealed class User
     public bool IsAdmin => Role is "admin" or "super_admin";
 }
 
-sealed class Token { public int UserId; public string Kind = ""; public string ClientName = ""; public DateTimeOffset ExpiresAt; }
+sealed class Token { public int UserId; public string Kind = ""; public string ClientName = ""; public string Login = ""; public DateTimeOffset ExpiresAt; }
 sealed class Category { public int Id; public string Name = ""; public DateTimeOffset CreatedAt; }
 
 sealed class Game
@@ -127,9 +127,10 @@ static class St
     static readonly JsonSerializerOptions FileOpts = new() { IncludeFields = true, WriteIndented = true };
     static readonly ConcurrentDictionary<int, ConcurrentDictionary<Guid, Socket>> Sockets = new();
 
-    public sealed class Socket(WebSocket ws)
+    public sealed class Socket(WebSocket ws, string login)
     {
         public WebSocket Ws { get; } = ws;
+        public string Login { get; } = login;
         public SemaphoreSlim SendLock { get; } = new(1, 1);
     }
 
@@ -221,6 +222,16 @@ static class St
             S.Tokens.Remove(key);
     }
 
+    /// <summary>Ends a login: every token issued from it stops working and its realtime connections are closed. Gate held.</summary>
+    public static void EndLogin(string login)
+    {
+        foreach (var key in S.Tokens.Where(t => t.Value.Login == login).Select(t => t.Key).ToList())
+            S.Tokens.Remove(key);
+
+        foreach (var socket in Sockets.Values.SelectMany(sockets => sockets.Values).Where(socket => socket.Login == login))
+            _ = SendAsync(socket, ws => ws.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "logged out", CancellationToken.None));
+    }
+
     /// <summary>Stores an event for the user (kept until acked) and pushes it to the user's open sockets. Gate held.</summary>
     public static void Publish(int userId, string type, JsonObject payload)
     {
@@ -231,7 +242,7 @@ static class St
 
         var frame = Encoding.UTF8.GetBytes(Api.Serialize(Api.EventView(evt)));
         foreach (var socket in sockets.Values)
-            _ = SendAsync(socket, frame);
+            _ = SendAsync(socket, ws => ws.SendAsync(new ArraySegment<byte>(frame), WebSocketMessageType.Text, true, CancellationToken.None));
     }
 
     public static void PublishMany(IEnumerable<int> userIds, string type, Func<JsonObject> payload)
@@ -240,13 +251,13 @@ static class St
             Publish(id, type, payload());
     }
 
-    static async Task SendAsync(Socket socket, byte[] frame)
+    static async Task SendAsync(Socket socket, Func<WebSocket, Task> send)
     {
         await socket.SendLock.WaitAsync().ConfigureAwait(false);
         try
         {
             if (socket.Ws.State == WebSocketState.Open)
-                await socket.Ws.SendAsync(frame, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
+                await send(socket.Ws).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or OperationCanceledException)
         {
@@ -257,10 +268,10 @@ static class St
         }
     }
 
-    public static Guid Attach(int userId, WebSocket ws)
+    public static Guid Attach(int userId, WebSocket ws, string login)
     {
         var id = Guid.NewGuid();
-        Sockets.GetOrAdd(userId, _ => new ConcurrentDictionary<Guid, Socket>())[id] = new Socket(ws);
+        Sockets.GetOrAdd(userId, _ => new ConcurrentDictionary<Guid, Socket>())[id] = new Socket(ws, login);
         return id;
     }
 

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.WebSockets;
 using System.Windows.Forms;
 using TorraVan.Client.Core.Configuration;
 using TorraVan.Client.Core.Models;
@@ -72,9 +73,18 @@ public sealed class AccountJobsTests : IDisposable
         var payload = await api.LoginAsync(name, "Secret123", ClientName);
         var settings = new ClientSettings { LastUsername = name, RefreshToken = payload.RefreshToken };
         _settingsManager.Save(settings);
+        // The service refreshed from the same login and listens with it: logging out ends both.
+        using var service = new ApiClient(_server.BaseUrl);
+        await service.RefreshAsync(payload.RefreshToken, "windows-background-service");
+        using var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("Authorization", "Bearer " + service.AccessToken);
+        await socket.ConnectAsync(new Uri(_server.BaseUrl.Replace("http:", "ws:") + "/realtime/ws"), CancellationToken.None);
 
         await api.LogoutAsync(payload.RefreshToken);
         _auth.ClearSession(settings);
+
+        Assert.Equal(WebSocketMessageType.Close, (await socket.ReceiveAsync(new ArraySegment<byte>(new byte[1024]), new CancellationTokenSource(10000).Token)).MessageType);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<ApiException>(() => service.GetMeAsync())).StatusCode);
 
         Assert.Equal((string.Empty, name), (_settingsManager.Load().RefreshToken, _settingsManager.Load().LastUsername));
         using var other = new ApiClient(_server.BaseUrl);

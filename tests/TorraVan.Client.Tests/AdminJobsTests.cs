@@ -110,6 +110,10 @@ public sealed class AdminJobsTests : IDisposable
         Assert.False(SubmissionUpdater.CanCreateUpdate(record));
         Assert.Empty(await developer.ListGamesAsync(searchText: title));
         Assert.DoesNotContain(await admin.AdminListPendingSubmissionsAsync(), item => item.Id == pending.Id);
+
+        // A later submission comes after it, so the rows 我的投稿 already shows stay on their records.
+        await developer.SubmitGameAsync(title + "b", "1.0.0.0", "A second game.", "bin\\game.exe", "", false, manifest, null);
+        Assert.Equal(new[] { title, title + "b" }, (await developer.ListMySubmissionsAsync()).Select(item => item.Title));
     }
 
     [Fact]

@@ -117,7 +117,7 @@ public sealed class BackgroundJobsTests : IDisposable
         settingsManager.Save(new ClientSettings { RefreshToken = auth.RefreshToken, GameLibraryPath = library, AutoUpdateMode = AutoUpdateMode.AutoDownloadAndInstall });
         var notices = new List<string>();
         var coordinator = new AutoUpdateCoordinator(settingsManager, new ClientAuthSessionService(settingsManager), new LibraryIndexService(), new GameInstallationService(), new GamePlaySessionTracker(),
-            (type, _, _) => { lock (notices) { notices.Add(type); } return Task.CompletedTask; });
+            (type, message, _) => { lock (notices) { notices.Add(type + " " + message); } return Task.CompletedTask; });
         using var stop = new CancellationTokenSource();
         var loop = coordinator.RunLoopAsync(stop.Token);
         async Task<string?> CheckAsync()
@@ -155,7 +155,10 @@ public sealed class BackgroundJobsTests : IDisposable
         await CheckAsync();
 
         Assert.Equal("level 1.1.0.0", File.ReadAllText(level));
-        Assert.Equal(new[] { "game_update_installed", "game_update_available" }, notices);
+        // Both notices go out as the one type whose message the client and the service show as it is.
+        Assert.Collection(notices,
+            notice => Assert.Matches("^integrity_repair_succeeded 《.+》已自动更新到 1.1.0.0。$", notice),
+            notice => Assert.Matches("^integrity_repair_succeeded 《.+》有新版本 1.2.0.0 可以更新", notice));
         stop.Cancel();
         await loop;
     }

@@ -202,7 +202,7 @@ public sealed class AutoUpdateCoordinator
             {
                 if (notifiedReleaseId != check.LatestReleaseId)
                 {
-                    await NotifyAsync(settings, "game_update_available", $"《{record.Title}》有新版本 {check.LatestVersion} 可以更新，请打开青柠游戏平台进行更新。").ConfigureAwait(false);
+                    await NotifyAsync(settings, $"《{record.Title}》有新版本 {check.LatestVersion} 可以更新，请打开青柠游戏平台进行更新。").ConfigureAwait(false);
                     Mutate(state => FindGame(state, record.GameId)!.NotifiedReleaseId = check.LatestReleaseId);
                 }
 
@@ -265,7 +265,7 @@ public sealed class AutoUpdateCoordinator
                 executionController.CancellationToken).ConfigureAwait(false);
             UpdateGame(result.Record, check, "updated", $"已更新到 {result.Record.Version}。");
             await SyncLibraryIndexAsync(api, settings.GameLibraryPath, cancellationToken).ConfigureAwait(false);
-            await NotifyAsync(settings, "game_update_installed", $"《{result.Record.Title}》已自动更新到 {result.Record.Version}。").ConfigureAwait(false);
+            await NotifyAsync(settings, $"《{result.Record.Title}》已自动更新到 {result.Record.Version}。").ConfigureAwait(false);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
         {
@@ -301,10 +301,14 @@ public sealed class AutoUpdateCoordinator
         await api.ReplaceMyLibraryIndexAsync(entries, cancellationToken).ConfigureAwait(false);
     }
 
-    private Task NotifyAsync(ClientSettings settings, string eventType, string message)
+    /// <summary>
+    /// Sent as integrity_repair_succeeded, the one notice type whose message both the client and
+    /// the service (with the client closed) show as it is.
+    /// </summary>
+    private Task NotifyAsync(ClientSettings settings, string message)
         => settings.GameUpdateNotificationMode == NotificationMode.HiddenNotification
             ? Task.CompletedTask
-            : _notificationDispatcher(eventType, message, settings.GameUpdateNotificationMode.ToString());
+            : _notificationDispatcher("integrity_repair_succeeded", message, settings.GameUpdateNotificationMode.ToString());
 
     private bool IsGameRunning(InstalledGameRecord record)
     {
