@@ -231,19 +231,6 @@ static class AdminRoutes
             return Api.Ok(St.S.LogBatches.OrderByDescending(x => x.Id).Skip(offset).Take(limit).Select(BatchView).ToList());
         });
 
-        api.On("GET", "/admin/client-log-batches/{batchId:int}", (c, b) =>
-        {
-            var batchId = Api.Id(c, "batchId");
-            Api.Admin(c);
-            var batch = St.S.LogBatches.FirstOrDefault(x => x.Id == batchId) ?? throw new ApiError(404, "日志批次不存在。");
-            var file = St.Blob("logs", $"{batch.Id}.json");
-            var logs = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)) as JsonArray ?? new JsonArray() : new JsonArray();
-            var node = System.Text.Json.JsonSerializer.SerializeToNode(BatchView(batch), Api.Out)!.AsObject();
-            node["logs"] = logs;
-            node["entries"] = logs.DeepClone();
-            return Api.Ok(node);
-        });
-
         api.On("DELETE", "/admin/client-logs/older-than-30-days", (c, b) =>
         {
             Api.Admin(c);

@@ -264,27 +264,6 @@ internal sealed class AdminDashboardForm : Form
         }
 
         _detailBox.Text = BuildLogDetail(_logs[_listBox.SelectedIndex]);
-        _ = ShowLogEntriesAsync(_logs[_listBox.SelectedIndex]);
-    }
-
-    /// <summary>
-    /// The batch's entries come from its own request; they replace the detail only while the same
-    /// batch is still the one selected.
-    /// </summary>
-    private async Task ShowLogEntriesAsync(ClientLogBatchRecord log)
-    {
-        try
-        {
-            var detail = await _apiClient.AdminGetClientLogBatchAsync(log.Id);
-            if (_mode == DashboardMode.ClientLogs && _listBox.SelectedIndex >= 0 && _listBox.SelectedIndex < _logs.Count && _logs[_listBox.SelectedIndex].Id == log.Id)
-            {
-                _detailBox.Text = BuildLogDetail(detail);
-            }
-        }
-        catch (Exception error)
-        {
-            AdminListFormBase<object>.ShowApiError(error);
-        }
     }
 
     private async Task DeleteOldLogsAsync()
@@ -441,19 +420,6 @@ internal sealed class AdminDashboardForm : Form
         builder.AppendLine($"条目数：{log.EntryCount}");
         builder.AppendLine($"警告数：{log.WarningCount}");
         builder.AppendLine($"错误数：{log.ErrorCount}");
-        if (log is ClientLogBatchDetailRecord detail)
-        {
-            builder.AppendLine();
-            foreach (var entry in detail.Logs)
-            {
-                builder.AppendLine($"{entry["timestamp"]} [{entry["level"]}] {entry["event_type"]}：{entry["message"]}");
-                if (entry["details"] is { } details)
-                {
-                    builder.AppendLine(details.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-                }
-            }
-        }
-
         return builder.ToString().TrimEnd();
     }
 

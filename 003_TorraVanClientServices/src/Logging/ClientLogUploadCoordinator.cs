@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using TorraVan.Client.Core.Logging;
 using TorraVan.Client.Core.Platform;
 using TorraVan.Client.Core.Utilities;
@@ -8,14 +7,10 @@ using TorraVan.Client.Services.Api;
 namespace TorraVan.Client.Services.Logging;
 
 /// <summary>
-/// Uploads the current run's log entries (POST /client-logs). Each upload sends only the entries
-/// logged since the last successful upload of the same log service, whichever coordinator made
-/// it, so the crash handler and the personal center never send an entry twice.
+/// Uploads the current run's log entries (POST /client-logs).
 /// </summary>
 public sealed class ClientLogUploadCoordinator
 {
-    private static readonly SemaphoreSlim UploadLock = new(1, 1);
-    private static readonly ConditionalWeakTable<ClientLogService, ClientLogEntry> LastUploaded = new();
     private readonly string _clientVersion;
 
     public ClientLogUploadCoordinator(string? clientVersion = null)
@@ -24,37 +19,18 @@ public sealed class ClientLogUploadCoordinator
     }
 
     /// <summary>
-    /// Returns the number of entries sent (0 when there was nothing new).
+    /// Returns the number of entries sent (0 when the run has none).
     /// </summary>
     public async Task<int> UploadCurrentSessionAsync(ApiClient apiClient, ClientLogService logService, CancellationToken cancellationToken = default)
     {
-        await UploadLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
+        var package = logService.CreateUploadPackage(_clientVersion);
+        if (package.Logs.Count == 0)
         {
-            var package = logService.CreateUploadPackage(_clientVersion);
-            if (LastUploaded.TryGetValue(logService, out var lastEntry))
-            {
-                var lastIndex = package.Logs.IndexOf(lastEntry);
-                if (lastIndex >= 0)
-                {
-                    package.Logs.RemoveRange(0, lastIndex + 1);
-                }
-            }
-
-            if (package.Logs.Count == 0)
-            {
-                return 0;
-            }
-
-            await apiClient.UploadLogsAsync(package, cancellationToken).ConfigureAwait(false);
-            LastUploaded.Remove(logService);
-            LastUploaded.Add(logService, package.Logs[package.Logs.Count - 1]);
-            return package.Logs.Count;
+            return 0;
         }
-        finally
-        {
-            UploadLock.Release();
-        }
+
+        await apiClient.UploadLogsAsync(package, cancellationToken).ConfigureAwait(false);
+        return package.Logs.Count;
     }
 
     private static string ResolveClientVersion()

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
 namespace TorraVan.Client.Core.Models;
@@ -56,8 +55,7 @@ public class ClientLogBatchRecord
     public string CreatedAt { get; set; } = string.Empty;
 }
 
-/// <summary>A log batch with its entries, each as sent to POST /client-logs.</summary>
+/// <summary>A single log batch (GET /admin/client-log-batches/{id}).</summary>
 public sealed class ClientLogBatchDetailRecord : ClientLogBatchRecord
 {
-    public List<JsonObject> Logs { get; set; } = new();
 }
