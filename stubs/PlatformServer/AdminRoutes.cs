@@ -39,11 +39,11 @@ static class AdminRoutes
                 user.Username = username;
             }
 
-            user.CanUpload = Api.Bool(b, "can_upload") ?? user.CanUpload;
-            if (Api.Int(b, "upload_limit_per_hour") is { } uploads)
+            user.CanUpload = Api.Bool(b, "canUpload") ?? user.CanUpload;
+            if (Api.Int(b, "uploadLimitPerHour") is { } uploads)
                 user.UploadLimitPerHour = uploads is >= 1 and <= 9999 ? uploads : throw new ApiError(422, "每小时上传次数需在 1 到 9999 之间。");
 
-            if (Api.Long(b, "download_limit_bytes_per_hour") is { } bytes)
+            if (Api.Long(b, "downloadLimitBytesPerHour") is { } bytes)
                 user.DownloadLimitBytesPerHour = bytes >= 1 ? bytes : throw new ApiError(422, "每小时下载流量至少为 1 字节。");
 
             user.UpdatedAt = DateTimeOffset.UtcNow;
@@ -98,9 +98,6 @@ static class AdminRoutes
             var gameId = Api.Id(c, "gameId");
             Api.Admin(c);
             var game = St.GameOr404(gameId);
-            foreach (var release in St.S.Releases.Where(r => r.GameId == game.Id && r.PackageFile is not null))
-                File.Delete(St.Blob("packages", release.PackageFile!));
-
             St.S.Releases.RemoveAll(r => r.GameId == game.Id);
             St.S.Library.RemoveAll(e => e.GameId == game.Id);
             St.S.Submissions.Where(s => s.GameId == game.Id && s.Status == "pending").ToList().ForEach(s => (s.Status, s.ReviewComment) = ("rejected", "游戏已被删除。"));
@@ -296,15 +293,8 @@ static class AdminRoutes
         {
             Id = St.Next("release"), GameId = game.Id, Version = submission.Version, EntryExecutable = submission.EntryExecutable,
             SavePath = submission.SavePath, AllowFileModifications = submission.AllowFileModifications, ManifestSha256 = submission.ManifestSha256,
-            PackageSha256 = submission.PackageSha256, PackageSizeBytes = submission.PackageSizeBytes, Changelog = submission.Changelog ?? submission.Notes,
-            SubmissionId = submission.Id, CreatedAt = now
+            Changelog = submission.Changelog ?? submission.Notes, SubmissionId = submission.Id, CreatedAt = now
         };
-        if (submission.PackageFile is not null)
-        {
-            release.PackageFile = $"release-{release.Id}.bin";
-            File.Copy(St.Blob("packages", submission.PackageFile), St.Blob("packages", release.PackageFile), true);
-        }
-
         St.S.Releases.Add(release);
         (game.CurrentReleaseId, game.UpdatedAt) = (release.Id, now);
         (submission.Status, submission.GameId, submission.ReleaseId, submission.CategoryId) = ("approved", game.Id, release.Id, game.CategoryId);

@@ -1,5 +1,5 @@
-// Stand-in of the TorraVan platform server: catalogue (categories, games, releases, manifests,
-// whole-package downloads), developer profiles and follows, and the per-user library index.
+// Stand-in of the TorraVan platform server: catalogue (categories, games, releases, manifests),
+// developer profiles and follows, and the per-user library index.
 using System.Text.Json.Nodes;
 
 namespace PlatformServer;
@@ -13,16 +13,7 @@ static class CatalogRoutes
         api.On("GET", "/games", (c, b) =>
         {
             var q = c.Request.Query;
-            var user = Api.OptionalUser(c);
-            IEnumerable<Game> games = VisibleGames(user);
-            if (q["view"].ToString() is "library" or "installed" or "mine")
-            {
-                var self = user ?? throw new ApiError(401, "未登录或登录已过期，请重新登录。");
-                games = q["view"] == "mine"
-                    ? games.Where(g => g.OwnerUserId == self.Id)
-                    : games.Where(g => St.S.Library.Any(e => e.UserId == self.Id && e.GameId == g.Id));
-            }
-
+            var games = VisibleGames(Api.OptionalUser(c));
             if (int.TryParse(q["category_id"], out var categoryId))
                 games = games.Where(g => g.CategoryId == categoryId);
 
@@ -38,7 +29,7 @@ static class CatalogRoutes
             var developer = St.FindUser(developerId) ?? throw new ApiError(404, "开发者不存在。");
             return Api.Ok(new
             {
-                id = developer.Id, user_id = developer.Id, username = developer.Username, signature = developer.Signature,
+                id = developer.Id, username = developer.Username, signature = developer.Signature,
                 gender = developer.Gender, role = developer.Role, created_at = Api.T(developer.CreatedAt),
                 published_game_count = St.S.Games.Count(g => g.OwnerUserId == developer.Id && g.IsVisible && g.CurrentReleaseId is not null),
                 follower_count = St.S.Follows.Count(f => f.DeveloperUserId == developer.Id),
@@ -61,7 +52,7 @@ static class CatalogRoutes
             return Api.Ok(St.S.Follows.Where(f => f.UserId == user.Id).OrderByDescending(f => f.CreatedAt)
                 .Select(f => new
                 {
-                    user_id = f.DeveloperUserId, developer_user_id = f.DeveloperUserId,
+                    user_id = f.DeveloperUserId,
                     developer_username = St.FindUser(f.DeveloperUserId)?.Username ?? $"#{f.DeveloperUserId}",
                     published_game_count = St.S.Games.Count(g => g.OwnerUserId == f.DeveloperUserId && g.IsVisible),
                     followed_at = Api.T(f.CreatedAt)
@@ -116,7 +107,7 @@ static class CatalogRoutes
             var entries = new Dictionary<int, JsonObject>();
             foreach (var item in items)
             {
-                var entry = item is JsonObject o ? Api.SnakeKeys(o) : throw new ApiError(422, "entries 的每一项必须是对象。");
+                var entry = item as JsonObject ?? throw new ApiError(422, "entries 的每一项必须是对象。");
                 var gameId = Api.Int(entry, "game_id") ?? throw new ApiError(422, "game_id 必须是整数。");
                 entry["installed_release_id"] = Api.Int(entry, "installed_release_id") ?? 0;
                 entries[gameId] = entry;
@@ -173,19 +164,11 @@ static class CatalogRoutes
                 results.Add(new
                 {
                     game_id = game.Id, title = game.Title, installed_release_id = installed, installed_version = installedVersion,
-                    current_release_id = current.Id, latest_release_id = current.Id, current_version = current.Version,
-                    latest_version = current.Version, update_available = current.Id > installed, has_update = current.Id > installed
+                    latest_release_id = current.Id, latest_version = current.Version, update_available = current.Id > installed
                 });
             }
 
             return Api.Ok(results);
-        });
-
-        api.On("GET", "/games/{gameId:int}/release-manifest", (c, b) =>
-        {
-            var gameId = Api.Id(c, "gameId");
-            var release = St.CurrentRelease(VisibleGame(c, gameId)) ?? throw new ApiError(404, "该游戏还没有发布版本。");
-            return ManifestResult(release);
         });
 
         api.On("GET", "/games/{gameId:int}/releases/{releaseId:int}/manifest", (c, b) =>
@@ -207,22 +190,6 @@ static class CatalogRoutes
                 allow_file_modifications = release.AllowFileModifications, package_manifest_sha256 = release.ManifestSha256,
                 save_path = release.SavePath
             });
-        });
-
-        api.On("GET", "/games/{gameId:int}/download", (c, b) =>
-        {
-            var user = Api.Need(c);
-            var game = VisibleGame(c, Api.Id(c, "gameId"));
-            var release = St.CurrentRelease(game) ?? throw new ApiError(404, "该游戏还没有发布版本。");
-            var file = St.Blob("packages", release.PackageFile ?? throw new ApiError(404, "该版本为块化内容，没有整包。"));
-            Api.BookDownload(user, Api.DownloadBytes(c, file));
-            if (Api.RangeStart(c) is null)
-            {
-                game.DownloadCount++;
-                St.Save();
-            }
-
-            return Api.FileResult(c, file, $"{game.Title}-{release.Version}.7z");
         });
     }
 

@@ -1,5 +1,5 @@
 // Stand-in of the TorraVan platform server: chunked content (chunks + manifests), game submissions
-// and new versions, generic upload sessions with their background tasks, and upload-task listing.
+// and new versions, upload sessions for platform-client releases, and upload-task listing.
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
@@ -172,24 +172,18 @@ static class ContentRoutes
         api.On("POST", "/games/upload-sessions", (c, b) =>
         {
             var taskType = Api.Required(b, "task_type", "task_type");
-            var user = taskType switch
-            {
-                "platform_client_release" => Api.Need(c) is { Role: "super_admin" } super ? super : throw new ApiError(403, "只有超级管理员可以发布平台客户端。"),
-                "game_submission" or "game_release" => Api.Uploader(c),
-                _ => throw new ApiError(422, $"未知的上传任务类型：{taskType}")
-            };
             if (taskType != "platform_client_release")
-                Api.CheckUploadLimit(user);
+                throw new ApiError(422, $"未知的上传任务类型：{taskType}");
 
+            var user = Api.Need(c) is { Role: "super_admin" } super ? super : throw new ApiError(403, "只有超级管理员可以发布平台客户端。");
             var size = Api.Long(b, "package_size_bytes") ?? -1;
             var chunkSize = Api.Int(b, "chunk_size_bytes") ?? DefaultChunkSize;
             var total = Api.Int(b, "total_chunks") ?? -1;
             if (size < 0 || chunkSize is < 1024 or > 64 * 1024 * 1024 || total != (int)((size + chunkSize - 1) / chunkSize))
                 throw new ApiError(422, "文件大小、分块大小与分块数量不一致。");
 
-            var payload = Api.Get(b, "request_payload") is JsonObject p ? Api.SnakeKeys(p) : new JsonObject();
-            if (taskType == "platform_client_release"
-                && (!FourPartVersion.IsMatch(Api.Text(payload, "version")) || Api.Text(payload, "package_kind") is not ("update" or "installer")))
+            var payload = Api.Get(b, "request_payload") as JsonObject ?? new JsonObject();
+            if (!FourPartVersion.IsMatch(Api.Text(payload, "version")) || Api.Text(payload, "package_kind") is not ("update" or "installer"))
             {
                 throw new ApiError(422, "平台客户端上传需要四段式版本号和 package_kind（update 或 installer）。");
             }
@@ -257,7 +251,6 @@ static class ContentRoutes
         });
 
         api.MapPost("/games/upload-sessions/complete-file", (Delegate)CompleteSession);
-        api.MapPost("/games/upload-sessions/complete", (Delegate)CompleteSession);
 
         api.On("GET", "/games/submissions/mine", (c, b) =>
         {
@@ -266,31 +259,14 @@ static class ContentRoutes
             return Api.Ok(St.S.Submissions.Where(s => s.OwnerUserId == user.Id).OrderBy(s => s.Id).Select(Api.SubmissionView).ToList());
         });
 
-        api.On("GET", "/games/submissions/{submissionId:int}/download", (c, b) =>
-        {
-            var user = Api.Need(c);
-            var submission = St.S.Submissions.FirstOrDefault(s => s.Id == Api.Id(c, "submissionId") && (user.IsAdmin || s.OwnerUserId == user.Id))
-                ?? throw new ApiError(404, "投稿不存在。");
-            var file = St.Blob("packages", submission.PackageFile ?? throw new ApiError(404, "该投稿为块化内容，没有整包可下载。"));
-            return Api.FileResult(c, file, submission.PackageOriginalName ?? $"submission-{submission.Id}.7z");
-        });
-
         api.On("GET", "/upload-tasks", (c, b) =>
         {
             var user = Api.Need(c);
             return Api.Ok(St.S.Tasks.Where(t => user.IsAdmin || t.OwnerUserId == user.Id).OrderByDescending(t => t.Id).Select(Api.TaskView).ToList());
         });
-
-        api.On("GET", "/upload-tasks/{taskId:int}", (c, b) =>
-        {
-            var taskId = Api.Id(c, "taskId");
-            var user = Api.Need(c);
-            return Api.Ok(Api.TaskView(St.S.Tasks.FirstOrDefault(t => t.Id == taskId && (user.IsAdmin || t.OwnerUserId == user.Id))
-                ?? throw new ApiError(404, "上传任务不存在。")));
-        });
     }
 
-    /// <summary>Checks every part, assembles the file, hashes it; game packages then get a processing task.</summary>
+    /// <summary>Checks every part, assembles the file and hashes it.</summary>
     static async Task<IResult> CompleteSession(HttpContext c)
     {
         var b = await Api.Body(c);
@@ -338,14 +314,6 @@ static class ContentRoutes
         {
             session.Status = "completed";
             session.PackageSha256 = sha;
-            if (session.TaskType is "game_submission" or "game_release")
-            {
-                var task = NewTask(session.OwnerUserId, session.TaskType, session.OriginalName, session.SizeBytes, [session.Id]);
-                session.TaskId = task.Id;
-                session.Consumed = true;
-                _ = Task.Run(() => ProcessGamePackage(task, session));
-            }
-
             St.Save();
             return SessionDone(session);
         }
@@ -356,7 +324,7 @@ static class ContentRoutes
         session_id = s.Id, status = s.Status, package_sha256 = s.PackageSha256, package_size_bytes = s.SizeBytes, task_id = s.TaskId
     });
 
-    public static UploadTask NewTask(int ownerId, string type, string name, long size, List<string> sessions)
+    static UploadTask NewTask(int ownerId, string type, string name, long size, List<string> sessions)
     {
         var now = DateTimeOffset.UtcNow;
         var task = new UploadTask
@@ -367,51 +335,6 @@ static class ContentRoutes
         St.S.Tasks.Add(task);
         Api.UpdateTask(task, "pending", task.StatusDetail);
         return task;
-    }
-
-    /// <summary>Turns an uploaded whole game package into a pending submission (new game or new version).</summary>
-    static void ProcessGamePackage(UploadTask task, UploadSession session)
-    {
-        lock (St.Gate)
-        {
-            Api.UpdateTask(task, "running", "正在校验上传的游戏包。");
-            try
-            {
-                var user = St.FindUser(session.OwnerUserId) ?? throw new ApiError(404, "上传者已不存在。");
-                var p = session.Payload;
-                var kind = session.TaskType == "game_submission" ? "new_game" : "release";
-                var submission = NewSubmission(user, p, kind);
-                if (kind == "new_game")
-                {
-                    submission.Title = Api.Required(p, "title", "游戏名称");
-                    submission.Description = Api.Required(p, "description", "游戏简介");
-                    submission.Notes = Api.Text(p, "notes");
-                }
-                else
-                {
-                    var game = OwnedGame(user, Api.Int(p, "game_id") ?? throw new ApiError(422, "缺少 game_id。"));
-                    CheckNewVersion(game, submission.Version);
-                    (submission.GameId, submission.Title, submission.Description, submission.CategoryId) = (game.Id, game.Title, game.Description, game.CategoryId);
-                    submission.Changelog = Api.Str(p, "changelog");
-                    submission.Notes = submission.Changelog ?? string.Empty;
-                }
-
-                submission.Id = St.Next("submission");
-                submission.PackageFile = $"submission-{submission.Id}.bin";
-                submission.PackageOriginalName = session.OriginalName;
-                submission.PackageSizeBytes = session.SizeBytes;
-                submission.PackageSha256 = session.PackageSha256;
-                File.Move(St.Blob(Path.Combine("sessions", session.Id), "package"), St.Blob("packages", submission.PackageFile), true);
-                DeleteSessionFolder(session);
-                St.S.Submissions.Add(submission);
-                Api.UpdateTask(task, "succeeded", $"投稿“{submission.Title}” {submission.Version} 已提交，等待审核。", null,
-                    new JsonObject { ["submission_id"] = submission.Id, ["title"] = submission.Title, ["version"] = submission.Version });
-            }
-            catch (ApiError error)
-            {
-                Api.UpdateTask(task, "failed", "处理失败。", error.Message);
-            }
-        }
     }
 
     /// <summary>Publishes a platform-client release from two completed upload sessions (update package + installer).</summary>
@@ -509,7 +432,7 @@ static class ContentRoutes
         return missing == 0 ? sha : throw new ApiError(400, $"还有 {missing} 个内容分块未上传。");
     }
 
-    /// <summary>Raw chunk digests a manifest references (keys in snake_case or PascalCase).</summary>
+    /// <summary>Raw chunk digests a manifest references.</summary>
     static HashSet<string> ReadManifestChunks(string manifestJson)
     {
         JsonObject manifest;

@@ -1,7 +1,7 @@
 // Stand-in of the TorraVan platform server (the real backend is not available).
 // State: every record lives in memory and is saved to <data>/state.json on each change; blobs
-// (content chunks, manifests, upload-session parts, packages, cloud saves, client logs) are files
-// in folders under <data>.
+// (content chunks, manifests, upload-session parts, platform-client packages, cloud saves,
+// client logs) are files in folders under <data>.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -38,8 +38,8 @@ sealed class Game
 sealed class Release
 {
     public int Id; public int GameId; public string Version = ""; public string EntryExecutable = ""; public string SavePath = "";
-    public bool AllowFileModifications; public string? ManifestSha256; public string? PackageFile; public string? PackageSha256;
-    public long? PackageSizeBytes; public string? Changelog; public int? SubmissionId; public DateTimeOffset CreatedAt;
+    public bool AllowFileModifications; public string? ManifestSha256; public string? Changelog; public int? SubmissionId;
+    public DateTimeOffset CreatedAt;
 }
 
 sealed class Follow { public int UserId; public int DeveloperUserId; public DateTimeOffset CreatedAt; }
@@ -56,8 +56,7 @@ sealed class Submission
 {
     public int Id; public int OwnerUserId; public int? GameId; public string Kind = "new_game"; public string Title = "";
     public string Version = ""; public string Description = ""; public string EntryExecutable = ""; public string SavePath = "";
-    public bool AllowFileModifications; public string? ManifestSha256; public string? PackageFile; public string? PackageOriginalName;
-    public long? PackageSizeBytes; public string? PackageSha256; public string Notes = ""; public string? Changelog;
+    public bool AllowFileModifications; public string? ManifestSha256; public string Notes = ""; public string? Changelog;
     public string Status = "pending"; public string? ReviewComment; public int? CategoryId; public int? ReleaseId;
     public DateTimeOffset CreatedAt; public DateTimeOffset UpdatedAt; public DateTimeOffset? ReviewedAt;
 }

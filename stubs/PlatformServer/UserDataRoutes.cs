@@ -8,12 +8,6 @@ static class UserDataRoutes
 {
     public static void Map(RouteGroupBuilder api)
     {
-        api.On("GET", "/cloud-saves/mine", (c, b) =>
-        {
-            var user = Api.Need(c);
-            return Api.Ok(St.S.CloudSaves.Where(s => s.UserId == user.Id).OrderByDescending(s => s.UpdatedAt).Select(SaveView).ToList());
-        });
-
         api.On("GET", "/cloud-saves/games/{gameId:int}", (c, b) => Api.Ok(SaveView(FindSave(Api.Need(c), Api.Id(c, "gameId")))));
 
         api.MapPut("/cloud-saves/games/{gameId:int}", async (HttpContext c, int gameId) =>
@@ -68,16 +62,6 @@ static class UserDataRoutes
             return Api.FileResult(c, St.Blob("saves", save.File), $"cloud-save.{save.ArchiveFormat}");
         });
 
-        api.On("DELETE", "/cloud-saves/games/{gameId:int}", (c, b) =>
-        {
-            var gameId = Api.Id(c, "gameId");
-            var save = FindSave(Api.Need(c), gameId);
-            File.Delete(St.Blob("saves", save.File));
-            St.S.CloudSaves.Remove(save);
-            St.Save();
-            return Api.Msg("云存档已删除。");
-        });
-
         api.On("POST", "/play-sessions/games/{gameId:int}/start", (c, b) =>
         {
             var gameId = Api.Id(c, "gameId");
@@ -123,10 +107,9 @@ static class UserDataRoutes
             var gameId = Api.Id(c, "gameId");
             var user = Api.Need(c);
             var sessions = St.S.PlaySessions.Where(p => p.UserId == user.Id && p.GameId == gameId).ToList();
-            var total = sessions.Sum(p => p.DurationSeconds);
             return Api.Ok(new
             {
-                game_id = gameId, user_id = user.Id, session_count = sessions.Count, total_play_seconds = total, total_duration_seconds = total,
+                game_id = gameId, user_id = user.Id, session_count = sessions.Count, total_play_seconds = sessions.Sum(p => p.DurationSeconds),
                 last_played_at = Api.T(sessions.Select(p => (DateTimeOffset?)(p.EndedAt ?? p.LastHeartbeatAt ?? p.StartedAt)).Max()),
                 last_session_ended_at = Api.T(sessions.Max(p => p.EndedAt))
             });
@@ -162,7 +145,7 @@ static class UserDataRoutes
             {
                 id = r.Id, version = r.Version, package_size_bytes = r.PackageSizeBytes, package_sha256 = r.PackageSha256,
                 installer_size_bytes = r.InstallerSizeBytes, installer_sha256 = r.InstallerSha256,
-                created_at = Api.T(r.CreatedAt), published_at = Api.T(r.CreatedAt)
+                created_at = Api.T(r.CreatedAt)
             });
         });
 

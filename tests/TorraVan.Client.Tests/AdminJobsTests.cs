@@ -95,7 +95,7 @@ public sealed class AdminJobsTests : IDisposable
     {
         var admin = (await _server.UserAsync(PlatformServerFixture.AdminName)).Api;
         var (developer, me) = await _server.UserAsync("rv" + _tag);
-        await admin.AdminUpdateUserAsync(me.User.Id, new { can_upload = true });
+        await admin.AdminUpdateUserAsync(me.User.Id, new { canUpload = true });
         var title = "Rv" + _tag;
         _temp.WriteFile(new byte[] { 77, 90, 1, 2 }, "src", title, "bin", "game.exe");
         new SevenZipService().CreateArchive(_temp.Combine("rv.7z"), _temp.Combine("src"), new[] { title });
