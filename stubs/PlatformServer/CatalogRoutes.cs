@@ -171,6 +171,13 @@ static class CatalogRoutes
             return Api.Ok(results);
         });
 
+        api.On("GET", "/games/{gameId:int}/release-manifest", (c, b) =>
+        {
+            var gameId = Api.Id(c, "gameId");
+            var release = St.CurrentRelease(VisibleGame(c, gameId)) ?? throw new ApiError(404, "该游戏还没有发布版本。");
+            return ManifestResult(release);
+        });
+
         api.On("GET", "/games/{gameId:int}/releases/{releaseId:int}/manifest", (c, b) =>
         {
             var gameId = Api.Id(c, "gameId");

@@ -264,6 +264,14 @@ static class ContentRoutes
             var user = Api.Need(c);
             return Api.Ok(St.S.Tasks.Where(t => user.IsAdmin || t.OwnerUserId == user.Id).OrderByDescending(t => t.Id).Select(Api.TaskView).ToList());
         });
+
+        api.On("GET", "/upload-tasks/{taskId:int}", (c, b) =>
+        {
+            var taskId = Api.Id(c, "taskId");
+            var user = Api.Need(c);
+            return Api.Ok(Api.TaskView(St.S.Tasks.FirstOrDefault(t => t.Id == taskId && (user.IsAdmin || t.OwnerUserId == user.Id))
+                ?? throw new ApiError(404, "上传任务不存在。")));
+        });
     }
 
     /// <summary>Checks every part, assembles the file and hashes it.</summary>

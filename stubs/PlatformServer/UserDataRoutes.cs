@@ -8,6 +8,12 @@ static class UserDataRoutes
 {
     public static void Map(RouteGroupBuilder api)
     {
+        api.On("GET", "/cloud-saves/mine", (c, b) =>
+        {
+            var user = Api.Need(c);
+            return Api.Ok(St.S.CloudSaves.Where(s => s.UserId == user.Id).OrderByDescending(s => s.UpdatedAt).Select(SaveView).ToList());
+        });
+
         api.On("GET", "/cloud-saves/games/{gameId:int}", (c, b) => Api.Ok(SaveView(FindSave(Api.Need(c), Api.Id(c, "gameId")))));
 
         api.MapPut("/cloud-saves/games/{gameId:int}", async (HttpContext c, int gameId) =>
@@ -60,6 +66,16 @@ static class UserDataRoutes
             var save = FindSave(Api.Need(c), Api.Id(c, "gameId"));
             c.Request.Headers.Remove("Range");
             return Api.FileResult(c, St.Blob("saves", save.File), $"cloud-save.{save.ArchiveFormat}");
+        });
+
+        api.On("DELETE", "/cloud-saves/games/{gameId:int}", (c, b) =>
+        {
+            var gameId = Api.Id(c, "gameId");
+            var save = FindSave(Api.Need(c), gameId);
+            File.Delete(St.Blob("saves", save.File));
+            St.S.CloudSaves.Remove(save);
+            St.Save();
+            return Api.Msg("云存档已删除。");
         });
 
         api.On("POST", "/play-sessions/games/{gameId:int}/start", (c, b) =>
