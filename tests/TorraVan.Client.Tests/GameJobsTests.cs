@@ -127,7 +127,7 @@ public sealed class GameJobsTests : IDisposable
     public async Task Launch_StartsTheGameUnderMono_RecordsThePlaySession_AndQueuesTheChangedSave()
     {
         var gameId = await PublishAsync("Play" + _tag, "1.0.0.0", "forest");
-        var player = (await _server.UserAsync("p" + _tag)).Api;
+        var (player, auth) = await _server.UserAsync("p" + _tag);
         var record = (await new GameInstallationService().InstallGameAsync(player, _temp.Combine("library"), await player.GetGameSummaryAsync(gameId), await player.GetReleaseInfoAsync(gameId), null)).Record;
         var queued = new TaskCompletionSource<CloudSaveUploadTaskRequest>();
         var tracker = new GamePlaySessionTracker(null, new CloudSaveService(), TimeSpan.FromSeconds(1), request => { queued.TrySetResult(request); return Task.CompletedTask; });
@@ -141,8 +141,10 @@ public sealed class GameJobsTests : IDisposable
         Assert.Same(queued.Task, await Task.WhenAny(queued.Task, Task.Delay(30_000)));
         Assert.Equal(session!.SessionId, queued.Task.Result.PlaySessionId);
         Assert.Equal("forest", File.ReadAllText(Path.Combine(record.InstallDir, "saves", "slot.txt")));
-        var stats = await player.GetMyGamePlayStatsAsync(gameId);
-        Assert.Equal(1, stats.SessionCount);
-        Assert.InRange(stats.TotalPlaySeconds, 2, 20);
+        using var http = new System.Net.Http.HttpClient();
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
+        var stats = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{_server.BaseUrl}/play-sessions/games/{gameId}/stats/me"))!;
+        Assert.Equal(1, (int)stats["session_count"]!);
+        Assert.InRange((long)stats["total_play_seconds"]!, 2, 20);
     }
 }

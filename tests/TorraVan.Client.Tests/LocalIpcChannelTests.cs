@@ -40,7 +40,6 @@ public sealed class LocalIpcChannelTests
         (server, clientTask, pipe) = await ConnectAsync(temp.Combine("foreign.key"));
         using (pipe)
         {
-            Assert.False(server.IsAuthenticated);
             Assert.Null(await server.ReceiveFromClientAsync<ClientBridgeMessage>(default));
             await Assert.ThrowsAnyAsync<Exception>(() => clientTask);
         }

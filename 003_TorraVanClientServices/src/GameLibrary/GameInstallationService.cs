@@ -12,8 +12,8 @@ public sealed class GameInstallResult
 }
 
 /// <summary>
-/// 按版本文件清单安装、更新、修复与移除游戏：内容块经 ApiClient 下载、解压并逐块与逐文件校验，
-/// 先写入游戏库内的暂存目录，全部通过后再替换到安装目录，并写入本地游戏库索引。
+/// Installs, updates, repairs and removes games from a release manifest: chunks are downloaded,
+/// unpacked and verified into a staging folder, then moved into place and indexed.
 /// </summary>
 public sealed class GameInstallationService
 {
@@ -47,7 +47,7 @@ public sealed class GameInstallationService
         => InstallReleaseAsync(api, libraryPath, game, release, installedRecord, progress, lockedFileHandler, executionController, cancellationToken);
 
     /// <summary>
-    /// 只重新获取给定的受管文件（相对安装目录、反斜杠分隔），替换后由调用方复核。
+    /// Refetches only the given managed files (relative, backslashes); the caller re-verifies.
     /// </summary>
     public async Task RepairManagedFilesAsync(
         ApiClient api,
@@ -70,12 +70,12 @@ public sealed class GameInstallationService
         }
         finally
         {
-            TryDeleteDirectory(stagingRoot);
+            TryDeletePath(stagingRoot);
         }
     }
 
     /// <summary>
-    /// 删除安装目录并移出本地索引；保留存档时，安装目录内的存档文件或目录原样留下。
+    /// Deletes the install folder and index entry; with keepSaves the save paths stay.
     /// </summary>
     public void RemoveInstalledGame(string libraryPath, InstalledGameRecord record, bool keepSaves)
     {
@@ -158,7 +158,7 @@ public sealed class GameInstallationService
         await DownloadEntriesAsync(api, manifest, pending, stagingRoot, progress, executionController, cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
         ReplaceEntries(pending, stagingRoot, installDir, progress, lockedFileHandler);
-        TryDeleteDirectory(stagingRoot);
+        TryDeletePath(stagingRoot);
 
         foreach (var directory in manifest.Directories ?? new List<string>())
         {
@@ -292,7 +292,7 @@ public sealed class GameInstallationService
     }
 
     /// <summary>
-    /// 把暂存文件移到安装目录；文件被占用时交给 lockedFileHandler，返回 true 重试，否则失败。
+    /// Moves staged files into place; a locked file goes to lockedFileHandler (true = retry).
     /// </summary>
     private static void ReplaceEntries(
         IReadOnlyList<ManagedEntry> entries,
@@ -466,8 +466,6 @@ public sealed class GameInstallationService
             // A file that cannot be removed is left behind; it is no longer managed.
         }
     }
-
-    private static void TryDeleteDirectory(string path) => TryDeletePath(path);
 
     private sealed record ManagedEntry(PackageManifestEntry Entry, string RelativePath);
 }

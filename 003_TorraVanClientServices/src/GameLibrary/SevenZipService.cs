@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace TorraVan.Client.Services.GameLibrary;
 
 /// <summary>
-/// 调用 7-Zip 命令行（程序目录或 PATH 中的 7z / 7z.exe / 7za）完成解压、打包与列目录，阻塞直到进程结束。
+/// Runs the 7-Zip CLI (7z / 7z.exe / 7za from the app folder or PATH) to extract, pack and list; blocks.
 /// </summary>
 public sealed class SevenZipService
 {
@@ -25,7 +25,7 @@ public sealed class SevenZipService
     }
 
     /// <summary>
-    /// 把 workingDirectory 下的若干相对路径（文件或目录）打包成 archivePath，格式由扩展名决定（.7z 或 .zip）。
+    /// Packs relative paths under workingDirectory into archivePath; the extension picks .7z or .zip.
     /// </summary>
     public void CreateArchive(string archivePath, string workingDirectory, IEnumerable<string> relativeItems, Action<int, string>? progress = null)
     {
@@ -42,7 +42,7 @@ public sealed class SevenZipService
     }
 
     /// <summary>
-    /// 列出压缩包条目，路径统一为反斜杠分隔。
+    /// Lists archive entries, paths backslash-separated.
     /// </summary>
     public List<SevenZipEntry> ListArchive(string archivePath)
     {
@@ -74,10 +74,6 @@ public sealed class SevenZipService
             else if (current is not null && name == "Attributes")
             {
                 current.IsDirectory |= value.StartsWith("D", StringComparison.Ordinal);
-            }
-            else if (current is not null && name == "Size" && long.TryParse(value.Trim(), out var size))
-            {
-                current.Size = size;
             }
         }
 
@@ -195,6 +191,4 @@ public sealed class SevenZipEntry
     public string Path { get; set; } = string.Empty;
 
     public bool IsDirectory { get; set; }
-
-    public long Size { get; set; }
 }

@@ -8,20 +8,17 @@ using TorraVan.Client.Services.CloudSaves;
 namespace TorraVan.Client.Services.PlaySessions;
 
 /// <summary>
-/// 一次已启动并正在跟踪的游玩。SessionId 为空表示服务端会话没能建立，但游戏已经启动。
+/// A started, tracked play. A null SessionId: no server session, but the game runs.
 /// </summary>
 public sealed class TrackedGamePlaySession
 {
-    public int GameId { get; set; }
-    public string Title { get; set; } = string.Empty;
-    public int ProcessId { get; set; }
     public int? SessionId { get; set; }
     public DateTimeOffset StartedAt { get; set; }
 }
 
 /// <summary>
-/// 启动游戏并在服务端记录游玩会话：开始、定时心跳、退出时结束；游戏退出后若本地存档有变化，
-/// 把云存档上传任务交给宿主排队（由客户端用自己的登录状态上传）。
+/// Launches a game and records its play session on the server (start, heartbeats, finish); if the
+/// save changed on exit, hands a cloud-save upload task to the host (the client uploads it).
 /// </summary>
 public sealed class GamePlaySessionTracker
 {
@@ -47,8 +44,8 @@ public sealed class GamePlaySessionTracker
     public bool IsGameRunning(int gameId) => _activeSessions.ContainsKey(gameId);
 
     /// <summary>
-    /// 启动游戏并立即返回；跟踪在后台继续到游戏退出。api 归跟踪器所有，跟踪结束（或启动失败）后释放。
-    /// 返回 null 表示游戏没有启动。
+    /// Launches and returns; tracking runs until exit. Owns api and disposes it when done.
+    /// Null means the game did not start.
     /// </summary>
     public async Task<TrackedGamePlaySession?> LaunchAndTrackAsync(ApiClient api, InstalledGameRecord record, ClientLogService? logService, CancellationToken cancellationToken)
     {
@@ -102,9 +99,6 @@ public sealed class GamePlaySessionTracker
 
         var session = new TrackedGamePlaySession
         {
-            GameId = record.GameId,
-            Title = record.Title,
-            ProcessId = process.Id,
             StartedAt = DateTimeOffset.Now,
         };
         try
@@ -185,7 +179,7 @@ public sealed class GamePlaySessionTracker
             }
             catch (OperationCanceledException)
             {
-                // 服务退出：游戏继续运行，会话由服务端按心跳超时处理。
+                // Service stopping: the game runs on; the server times the session out.
             }
             catch (Exception exception)
             {

@@ -3,23 +3,16 @@ using System.Runtime.InteropServices;
 namespace TorraVan.Client.Services.Processes;
 
 /// <summary>
-/// 占用文件的进程（来自 Restart Manager）。
+/// A process locking a file (from Restart Manager).
 /// </summary>
 public sealed record LockingProcessInfo(int Pid, string AppName, string ServiceShortName);
 
 internal enum RmAppType
 {
-    Unknown = 0,
-    MainWindow = 1,
-    OtherWindow = 2,
-    Service = 3,
-    Explorer = 4,
-    Console = 5,
-    Critical = 1000,
 }
 
 /// <summary>
-/// Win32 RM_PROCESS_INFO，布局必须与原生结构一致，RmGetList 会直接填充它。
+/// Win32 RM_PROCESS_INFO; layout must match the native struct, RmGetList fills it.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 internal struct RmProcessInfo

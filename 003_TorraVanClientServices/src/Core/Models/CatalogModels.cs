@@ -178,33 +178,8 @@ public sealed class TrackGamePlaySessionRequest
 public sealed class GamePlaySessionRecord
 {
     public int Id { get; set; }
-
-    [JsonPropertyName("game_id")]
-    public int GameId { get; set; }
-
-    [JsonPropertyName("release_id")]
-    public int? ReleaseId { get; set; }
-
-    [JsonPropertyName("tracking_mode")]
-    public string TrackingMode { get; set; } = string.Empty;
-
-    public string Status { get; set; } = string.Empty;
-
-    [JsonPropertyName("duration_seconds")]
-    public long DurationSeconds { get; set; }
 }
 
 public sealed class GamePlayStatsRecord
 {
-    [JsonPropertyName("game_id")]
-    public int GameId { get; set; }
-
-    [JsonPropertyName("session_count")]
-    public int SessionCount { get; set; }
-
-    [JsonPropertyName("total_play_seconds")]
-    public long TotalPlaySeconds { get; set; }
-
-    [JsonPropertyName("last_played_at")]
-    public string? LastPlayedAt { get; set; }
 }

@@ -4,12 +4,6 @@ namespace TorraVan.Client.Core.Models;
 
 public sealed class CloudSaveRecord
 {
-    [JsonPropertyName("game_id")]
-    public int GameId { get; set; }
-
-    [JsonPropertyName("installed_release_id")]
-    public int? InstalledReleaseId { get; set; }
-
     [JsonPropertyName("save_content_hash")]
     public string? SaveContentHash { get; set; }
 

@@ -25,7 +25,6 @@ public sealed class RealtimePendingResponse
 
 public sealed class RealtimeAckResponse
 {
-    public int Acknowledged { get; set; }
 }
 
 /// <summary>

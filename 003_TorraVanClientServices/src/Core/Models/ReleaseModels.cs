@@ -21,27 +21,15 @@ public sealed class ReleaseInfo
     [JsonPropertyName("save_path")]
     public string? SavePath { get; set; }
 
-    [JsonPropertyName("allow_file_modifications")]
-    public bool AllowFileModifications { get; set; }
-
     [JsonPropertyName("package_manifest_sha256")]
     public string? PackageManifestSha256 { get; set; }
 
     [JsonPropertyName("package_sha256")]
     public string? PackageSha256 { get; set; }
-
-    [JsonPropertyName("package_size_bytes")]
-    public long? PackageSizeBytes { get; set; }
 }
 
 public sealed class ReleaseIntegrityInfo
 {
-    [JsonPropertyName("game_id")]
-    public int GameId { get; set; }
-
-    [JsonPropertyName("release_id")]
-    public int ReleaseId { get; set; }
-
     public string Version { get; set; } = string.Empty;
 
     [JsonPropertyName("allow_file_modifications")]
@@ -53,9 +41,6 @@ public sealed class ReleaseIntegrityInfo
 
 public sealed class GameReleaseHistoryItem
 {
-    [JsonPropertyName("release_id")]
-    public int ReleaseId { get; set; }
-
     public string Version { get; set; } = string.Empty;
 
     public string? Changelog { get; set; }
@@ -81,11 +66,6 @@ public sealed class GameReleaseCheckResult
     [JsonPropertyName("game_id")]
     public int GameId { get; set; }
 
-    public string Title { get; set; } = string.Empty;
-
-    [JsonPropertyName("installed_release_id")]
-    public int InstalledReleaseId { get; set; }
-
     [JsonPropertyName("latest_release_id")]
     public int? LatestReleaseId { get; set; }
 
@@ -98,8 +78,6 @@ public sealed class GameReleaseCheckResult
 
 public sealed class PlatformClientReleaseInfo
 {
-    public int Id { get; set; }
-
     public string Version { get; set; } = string.Empty;
 
     [JsonPropertyName("package_size_bytes")]

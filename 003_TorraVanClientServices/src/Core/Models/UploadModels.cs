@@ -33,14 +33,10 @@ public sealed class ChunkContentPrepareResponse
 
 public sealed class ChunkContentUploadResponse
 {
-    [JsonPropertyName("raw_sha256")]
-    public string RawSha256 { get; set; } = string.Empty;
 }
 
 public sealed class ChunkManifestUploadResponse
 {
-    [JsonPropertyName("manifest_sha256")]
-    public string ManifestSha256 { get; set; } = string.Empty;
 }
 
 public sealed class UploadSessionCreateResponse
@@ -54,9 +50,6 @@ public sealed class UploadSessionCreateResponse
 
 public sealed class UploadSessionStatusResponse
 {
-    [JsonPropertyName("session_id")]
-    public string SessionId { get; set; } = string.Empty;
-
     [JsonPropertyName("received_chunks")]
     public List<int> ReceivedChunks { get; set; } = new();
 
@@ -66,8 +59,6 @@ public sealed class UploadSessionStatusResponse
 
 public sealed class UploadSessionChunkResponse
 {
-    [JsonPropertyName("chunk_index")]
-    public int ChunkIndex { get; set; }
 }
 
 public sealed class UploadSessionFinalizeResponse
