@@ -5,8 +5,8 @@ using TorraVan.Client.Services.Api;
 namespace TorraVan.Client.Services.Authentication;
 
 /// <summary>
-/// 用本地保存的刷新令牌恢复登录会话。客户端与后台服务共用同一份令牌，所以每次刷新前都重新读取设置文件，
-/// 刷新得到的新令牌立即写回。
+/// Restores the login session from the saved refresh token. The client and the background service
+/// share one token, so settings are reread before each refresh and a new token is saved at once.
 /// </summary>
 public sealed class ClientAuthSessionService
 {
@@ -18,8 +18,8 @@ public sealed class ClientAuthSessionService
     }
 
     /// <summary>
-    /// 没有令牌返回 Missing；服务端拒绝令牌（401/403）时清除它并返回 Invalidated；
-    /// 网络或服务端暂时故障时保留令牌，返回未成功但未失效的结果。成功时 api 已带上新的访问令牌。
+    /// Missing without a token; a token the server rejects (401/403) is cleared: Invalidated.
+    /// A transient failure keeps the token and returns Missing. On success api has the new token.
     /// </summary>
     public async Task<ClientSessionRefreshResult> RefreshSessionAsync(ApiClient api, string clientName, CancellationToken cancellationToken = default)
     {
@@ -53,7 +53,7 @@ public sealed class ClientAuthSessionService
     }
 
     /// <summary>
-    /// 清除已保存的刷新令牌（退出登录），返回保存后的设置。
+    /// Clears the saved refresh token (logout) and returns the saved settings.
     /// </summary>
     public ClientSettings ClearSession(ClientSettings settings)
     {

@@ -4,7 +4,7 @@ using TorraVan.Client.Core.Models;
 namespace TorraVan.Client.Services.Authentication;
 
 /// <summary>
-/// 一次会话刷新的结果；Settings 总是刷新后（或清理后）的最新设置。
+/// Result of one session refresh; Settings are always the latest, after the refresh or clearing.
 /// </summary>
 public sealed class ClientSessionRefreshResult
 {

@@ -4,7 +4,7 @@ using TorraVan.Client.Services.GameLibrary;
 namespace TorraVan.Client.Services.CloudSaves;
 
 /// <summary>
-/// 云存档压缩包：包内只有一项，即以存档文件或存档目录本身的名字保存的存档。
+/// A cloud-save archive holds one item: the save file or folder under its own name.
 /// </summary>
 public sealed class CloudSaveArchiveService
 {
@@ -16,7 +16,7 @@ public sealed class CloudSaveArchiveService
     }
 
     /// <summary>
-    /// 在一个新建的独立临时目录里生成 cloud-save.7z 并返回其路径；调用方用完后删除整个目录。
+    /// Creates cloud-save.7z in a new temp directory of its own; the caller deletes that directory.
     /// </summary>
     public string CreateArchive(InstalledGameRecord record, string saveTarget)
     {
@@ -34,7 +34,7 @@ public sealed class CloudSaveArchiveService
     }
 
     /// <summary>
-    /// 解压到 extractRoot，返回解压出的存档项本身（文件或目录）。
+    /// Extracts into extractRoot and returns the extracted save item (file or folder).
     /// </summary>
     public string ExtractArchive(string archivePath, InstalledGameRecord record, string extractRoot, Action<int, string>? progress)
     {

@@ -4,8 +4,8 @@ using System.Text;
 namespace TorraVan.Client.Services.CloudSaves;
 
 /// <summary>
-/// 存档内容哈希：文件为其内容的 SHA-256；目录为按序排列的（相对路径 + 内容哈希）清单的 SHA-256，
-/// 与目录本身的名字、位置和时间戳无关。存档不存在时返回 null。
+/// Save hash: a file's SHA-256; for a folder, the SHA-256 of its sorted (relative path, hash) list,
+/// independent of the folder's name, location and timestamps. Null when the save does not exist.
 /// </summary>
 public sealed class SaveContentHashService
 {

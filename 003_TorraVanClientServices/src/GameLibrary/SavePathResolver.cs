@@ -3,7 +3,7 @@ using TorraVan.Client.Core.Models;
 namespace TorraVan.Client.Services.GameLibrary;
 
 /// <summary>
-/// 把安装记录中的存档路径（相对安装目录，或绝对 / 含环境变量的路径）解析为本地存档文件或目录。
+/// Resolves a record's save path (relative to the install folder, absolute or with variables).
 /// </summary>
 public static class SavePathResolver
 {
@@ -30,7 +30,7 @@ public static class SavePathResolver
     }
 
     /// <summary>
-    /// 返回相对安装目录、反斜杠分隔的存档路径；空白、绝对路径、以反斜杠开头或含 . / .. 段时返回空串。
+    /// Install-relative path with backslashes; empty if blank, rooted, \-led or with . or .. parts.
     /// </summary>
     public static string NormalizeRelativePath(string? savePath)
     {

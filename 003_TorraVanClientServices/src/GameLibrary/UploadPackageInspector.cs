@@ -1,7 +1,7 @@
 namespace TorraVan.Client.Services.GameLibrary;
 
 /// <summary>
-/// 压缩包检查结果。Executables 为相对根目录的路径（反斜杠分隔）。
+/// Archive check result. Executables are backslash-separated paths relative to the root.
 /// </summary>
 public sealed class PackageInspectionReport
 {
@@ -15,7 +15,7 @@ public sealed class PackageInspectionReport
 }
 
 /// <summary>
-/// 不解压，只读取 7z 目录结构来检查上传包。
+/// Checks upload packages from the 7z listing alone, without extracting.
 /// </summary>
 public sealed class UploadPackageInspector
 {
@@ -27,7 +27,7 @@ public sealed class UploadPackageInspector
     }
 
     /// <summary>
-    /// 游戏包必须只有一个顶层文件夹，且其中至少有一个 exe。
+    /// A game package has exactly one top-level folder holding at least one exe.
     /// </summary>
     public PackageInspectionReport InspectUploadPackage(string archivePath)
     {
@@ -53,7 +53,7 @@ public sealed class UploadPackageInspector
     }
 
     /// <summary>
-    /// 平台更新包可以直接放文件，也可以放在单个顶层文件夹中，但必须包含 zenrobex.exe。
+    /// A platform package has its files at the root or in one top-level folder, with zenrobex.exe.
     /// </summary>
     public PackageInspectionReport InspectPlatformClientPackage(string archivePath)
     {

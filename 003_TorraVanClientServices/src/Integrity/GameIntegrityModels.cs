@@ -3,7 +3,7 @@ using TorraVan.Client.Core.Models;
 namespace TorraVan.Client.Services.Integrity;
 
 /// <summary>
-/// 校验器发现异常时写 Corrupted，修复服务等待 IssuesFound：两者是同一个值。
+/// The verifier reports Corrupted and the repair service waits for IssuesFound: one value.
 /// </summary>
 public enum GameIntegrityVerificationStatus
 {
@@ -16,7 +16,7 @@ public enum GameIntegrityVerificationStatus
 }
 
 /// <summary>
-/// 一个已安装版本的完整性信息与文件清单（没有清单时 Manifest 为 null）。
+/// Integrity info and file manifest of one installed release (Manifest is null without one).
 /// </summary>
 public sealed class ReleaseIntegrityContext
 {
@@ -29,7 +29,7 @@ public sealed class GameIntegrityIssue
 {
     public string RelativePath { get; set; } = string.Empty;
 
-    /// <summary>invalid_manifest_entry, missing, size_mismatch 或 hash_mismatch。</summary>
+    /// <summary>invalid_manifest_entry, missing, size_mismatch or hash_mismatch.</summary>
     public string Kind { get; set; } = string.Empty;
 
     public long ExpectedSize { get; set; }

@@ -3,7 +3,7 @@ using TorraVan.Client.Core.Models;
 namespace TorraVan.Client.Core.Configuration;
 
 /// <summary>
-/// 客户端与后台服务共用的本地设置（同一个 settings.json）。
+/// Local settings shared by the client and the background service (one settings.json).
 /// </summary>
 public sealed class ClientSettings
 {
@@ -25,7 +25,7 @@ public sealed class ClientSettings
     public bool AutoLogin { get; set; } = true;
 
     /// <summary>
-    /// 已登录会话的刷新令牌；为空表示没有可恢复的会话。
+    /// Refresh token of the logged-in session; empty means no session to restore.
     /// </summary>
     public string RefreshToken { get; set; } = string.Empty;
 

@@ -3,26 +3,26 @@ using TorraVan.Client.Core.Storage;
 namespace TorraVan.Client.Core.Configuration;
 
 /// <summary>
-/// 保存设置时如何处理刷新令牌。
+/// How a settings save treats the refresh token.
 /// </summary>
 public enum RefreshTokenSaveMode
 {
-    /// <summary>写入 settings.RefreshToken 的当前值（为空即清除已保存的会话）。</summary>
+    /// <summary>Writes settings.RefreshToken as is (empty clears the saved session).</summary>
     Replace,
 
-    /// <summary>保留文件中已保存的刷新令牌，只更新其它设置。</summary>
+    /// <summary>Keeps the token saved in the file and updates only the rest.</summary>
     PreserveExisting,
 }
 
 /// <summary>
-/// 读写共享设置文件。两个进程都会改写它，所以每次读取都直接读文件，写入在文件锁内整体替换。
+/// Shared settings file. Both processes write it: reads go to disk, writes replace it under a lock.
 /// </summary>
 public sealed class SettingsManager
 {
     private readonly string _settingsFilePath;
 
     /// <summary>
-    /// 不传路径时使用当前用户的共享设置文件 AppPaths.SettingsFilePath。
+    /// Without a path, the current user's shared file AppPaths.SettingsFilePath is used.
     /// </summary>
     public SettingsManager(string? settingsFilePath = null)
     {
@@ -48,8 +48,8 @@ public sealed class SettingsManager
     }
 
     /// <summary>
-    /// 只改写已保存的刷新令牌，不动其它设置（另一个进程可能刚改过它们）；返回更新后的设置。
-    /// 传入 replacing 时，仅当文件中仍是该令牌才改写，避免覆盖另一进程刚保存的新令牌。
+    /// Writes only the saved refresh token, since the other process may have just changed the rest.
+    /// With replacing, only if the file still holds that token, so a newer one is not overwritten.
     /// </summary>
     public ClientSettings SaveRefreshToken(string? refreshToken, string? replacing = null)
         => StateFileStore.Update<ClientSettings>(_settingsFilePath, existing =>

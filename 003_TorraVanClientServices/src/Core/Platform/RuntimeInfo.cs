@@ -3,7 +3,7 @@ using System.Reflection;
 namespace TorraVan.Client.Core.Platform;
 
 /// <summary>
-/// 运行时位置与服务地址。客户端与后台服务发布在同一目录，彼此通过 BundledPath 找到对方。
+/// Runtime paths and API address. Both programs ship in one folder; BundledPath finds the other.
 /// </summary>
 public static class RuntimeInfo
 {
@@ -11,7 +11,7 @@ public static class RuntimeInfo
     public const string DefaultApiBaseUrl = "https://games-platform.example/api/v1";
 
     /// <summary>
-    /// 平台 API 根地址：优先读取环境变量 TORRAVAN_API_BASE_URL，未设置时使用默认地址。
+    /// Platform API base URL: TORRAVAN_API_BASE_URL when set, otherwise the default.
     /// </summary>
     public static string ApiBaseUrl
     {
@@ -23,12 +23,12 @@ public static class RuntimeInfo
     }
 
     /// <summary>
-    /// 程序所在目录（两个程序共享的安装目录）。
+    /// The program folder (the install folder both programs share).
     /// </summary>
     public static string ApplicationRoot { get; } = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
     /// <summary>
-    /// 当前进程入口程序的完整路径（在 Mono 下同样指向 exe 而不是 mono 宿主）。
+    /// Full path of the entry program (the exe, not the mono host, under Mono too).
     /// </summary>
     public static string ExecutablePath { get; } = ResolveExecutablePath();
 

@@ -1,8 +1,8 @@
 namespace TorraVan.Client.Core.Storage;
 
 /// <summary>
-/// 当前用户的本地数据目录（LocalApplicationData/TorraVan），客户端与后台服务共用。
-/// 每个目录在读取时创建，保证调用方可以直接写入。
+/// The current user's data folders (LocalApplicationData/TorraVan), shared by both programs.
+/// Each folder is created when read, so callers can write to it directly.
 /// </summary>
 public static class AppPaths
 {
@@ -23,7 +23,7 @@ public static class AppPaths
     public static string AutoUpdateStateFilePath => Path.Combine(StateRoot, "auto-update-state.json");
 
     /// <summary>
-    /// 由 StateFileGuardian 备份与修复的共享状态文件。
+    /// Shared state files that StateFileGuardian backs up and repairs.
     /// </summary>
     public static IReadOnlyList<string> GuardedStateFiles =>
     [
