@@ -51,15 +51,13 @@ internal sealed class BackgroundServiceHost
             _cloudSaveService,
             null,
             EnqueueCloudSaveUploadTaskAsync);
-        _coordinator = new AutoUpdateCoordinator(_settingsManager, _authSessionService, new LibraryIndexService(), new GameInstallationService(), _gamePlaySessionTracker, DispatchClientNotificationAsync);
+        _coordinator = new AutoUpdateCoordinator(_settingsManager, _authSessionService, new LibraryIndexService(), new GameInstallationService(), _gamePlaySessionTracker, DispatchClientNotificationAsync, logService.Error);
         _integrityCoordinator = new GameIntegrityCoordinator(
             _settingsManager,
             _authSessionService,
             new LibraryIndexService(),
             new GameIntegrityService(),
             new GameIntegrityRepairService(),
-            new LockingProcessService(),
-            _gamePlaySessionTracker,
             _coordinator,
             DispatchIntegrityRepairSucceededAsync,
             logService.Info,

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using TorraVan.Client.Core.Configuration;
 using TorraVan.Client.Core.Models;
 using TorraVan.Client.Core.Platform;
+using TorraVan.Client.Core.Storage;
 using TorraVan.Client.Services.Api;
 using TorraVan.Client.Services.Authentication;
 using TorraVan.Client.Services.AutoUpdate;
@@ -116,43 +117,39 @@ public sealed class BackgroundJobsTests : IDisposable
         var settingsManager = new SettingsManager(_temp.Combine("settings.json"));
         settingsManager.Save(new ClientSettings { RefreshToken = auth.RefreshToken, GameLibraryPath = library, AutoUpdateMode = AutoUpdateMode.AutoDownloadAndInstall });
         var notices = new List<string>();
+        // The state file is per user: one from an earlier run could hold a notice already sent for this game id.
+        File.Delete(AppPaths.AutoUpdateStateFilePath);
         var coordinator = new AutoUpdateCoordinator(settingsManager, new ClientAuthSessionService(settingsManager), new LibraryIndexService(), new GameInstallationService(), new GamePlaySessionTracker(),
-            (type, message, _) => { lock (notices) { notices.Add(type + " " + message); } return Task.CompletedTask; });
+            (type, message, _) => { lock (notices) { notices.Add(type + " " + message); } return Task.CompletedTask; }, (_, _, _, _) => { });
         using var stop = new CancellationTokenSource();
         var loop = coordinator.RunLoopAsync(stop.Token);
-        async Task<string?> CheckAsync()
+        async Task CheckAsync(Func<bool> done, int seconds = 30)
         {
-            var before = coordinator.LoadState().LastCheckCompletedAt;
             coordinator.RequestRefresh();
-            for (var i = 0; i < 300 && coordinator.LoadState().LastCheckCompletedAt == before; i++)
+            for (var i = 0; i < seconds * 10 && !done(); i++)
             {
                 await Task.Delay(100);
             }
-
-            return coordinator.LoadState().Games.SingleOrDefault(game => game.GameId == gameId)?.Status;
         }
 
-        // An empty library clears what an earlier run (the state file is per user) knew.
-        Assert.Null(await CheckAsync());
         var record = (await new GameInstallationService().InstallGameAsync(player, library, await player.GetGameSummaryAsync(gameId), await player.GetReleaseInfoAsync(gameId), null)).Record;
         player.Dispose();
         await PublishAsync("1.1.0.0", gameId);
+        var level = Path.Combine(record.InstallDir, "data", "level.txt");
         using (File.OpenRead(record.ExecutablePath))
         {
-            Assert.Equal("waiting_for_game_exit", await CheckAsync());
+            await CheckAsync(() => notices.Count > 0, 5);
+            Assert.Equal("level 1.0.0.0", File.ReadAllText(level));
         }
 
-        Assert.Equal("updated", await CheckAsync());
-        var level = Path.Combine(record.InstallDir, "data", "level.txt");
+        await CheckAsync(() => notices.Count == 1);
         Assert.Equal("level 1.1.0.0", File.ReadAllText(level));
         Assert.Equal("1.1.0.0", new LibraryIndexService().LoadLibraryIndex(library)[gameId].Version);
 
         settingsManager.Save(new ClientSettings { RefreshToken = settingsManager.Load().RefreshToken, GameLibraryPath = library, AutoUpdateMode = AutoUpdateMode.AutoCheckOnly });
         await PublishAsync("1.2.0.0", gameId);
-        Assert.Equal("update_available", await CheckAsync());
-        Assert.Equal("update_available", await CheckAsync());
-        settingsManager.Save(new ClientSettings { RefreshToken = settingsManager.Load().RefreshToken, GameLibraryPath = library, AutoUpdateMode = AutoUpdateMode.Disabled });
-        await CheckAsync();
+        await CheckAsync(() => notices.Count == 2);
+        await CheckAsync(() => notices.Count > 2, 5);
 
         Assert.Equal("level 1.1.0.0", File.ReadAllText(level));
         // Both notices go out as the one type whose message the client and the service show as it is.

@@ -44,12 +44,11 @@ public sealed class BackgroundServiceTests : IDisposable
         var client = new AutoUpdateBackgroundServiceClient(pipeName);
 
         var ping = await client.PingAsync();
-        var state = await client.GetStateAsync();
         var track = await client.TrackGamePlaySessionAsync(new TrackGamePlaySessionRequest { Record = new InstalledGameRecord { GameId = 3, Title = "游戏" } });
         var shutdown = await client.RequestShutdownAsync();
 
         Assert.Equal((true, "ok:ping"), (ping.Success, ping.Message));
-        Assert.True(((JsonElement)state.State!).GetProperty("IsRunning").GetBoolean());
+        Assert.True(((JsonElement)ping.State!).GetProperty("IsRunning").GetBoolean());
         Assert.True(shutdown.Success);
         var trackPayload = commands.Single(item => item.StartsWith("track_game_play_session|")).Split(new[] { '|' }, 2)[1];
         Assert.Equal(3, JsonSerializer.Deserialize<TrackGamePlaySessionRequest>(trackPayload)!.Record!.GameId);

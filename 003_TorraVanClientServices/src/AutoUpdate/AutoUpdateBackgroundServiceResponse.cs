@@ -1,7 +1,7 @@
 namespace TorraVan.Client.Services.AutoUpdate;
 
 /// <summary>
-/// 后台服务控制通道的应答；State 为后台更新服务当前状态（客户端收到的是 JsonElement）。
+/// A control-pipe reply; State is the update service's current state (a JsonElement on the client).
 /// </summary>
 public sealed class AutoUpdateBackgroundServiceResponse
 {
@@ -11,7 +11,7 @@ public sealed class AutoUpdateBackgroundServiceResponse
 }
 
 /// <summary>
-/// 控制通道上的一条请求：命令加可选的 JSON 负载字符串。
+/// A control-pipe request: a command plus an optional JSON payload string.
 /// </summary>
 public sealed class AutoUpdateBackgroundServiceRequest
 {
@@ -20,13 +20,12 @@ public sealed class AutoUpdateBackgroundServiceRequest
 }
 
 /// <summary>
-/// 控制通道约定：每个连接一问一答，各占一行 UTF-8 JSON。
+/// Control-pipe protocol: one request and one reply per connection, each one line of UTF-8 JSON.
 /// </summary>
 public static class AutoUpdateBackgroundServiceProtocol
 {
     public const string PipeName = "TorraVanGamePlatform.BackgroundService.Control";
     public const string Ping = "ping";
-    public const string State = "state";
     public const string Refresh = "refresh";
     public const string Shutdown = "shutdown";
     public const string TrackGamePlaySession = "track_game_play_session";

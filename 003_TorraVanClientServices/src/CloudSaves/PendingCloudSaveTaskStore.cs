@@ -5,7 +5,7 @@ using TorraVan.Client.Core.Storage;
 namespace TorraVan.Client.Services.CloudSaves;
 
 /// <summary>
-/// 一次游玩结束后待上传的云存档任务：由后台服务创建，由客户端用自己的登录状态执行。
+/// A cloud-save upload due after a play session: made by the service, run by the client with its own login.
 /// </summary>
 public sealed class CloudSaveUploadTaskRequest
 {
@@ -26,37 +26,19 @@ public sealed class CloudSaveUploadTaskRequest
 }
 
 /// <summary>
-/// 待上传云存档任务的共享队列文件，按 TaskId 去重。
+/// The shared queue file of pending cloud-save uploads, deduplicated by TaskId.
 /// </summary>
-public sealed class PendingCloudSaveTaskStore
+public sealed class PendingCloudSaveTaskStore : PendingItemStore<CloudSaveUploadTaskRequest>
 {
-    private readonly string _filePath;
-
     public PendingCloudSaveTaskStore(string? filePath = null)
+        : base(filePath, AppPaths.PendingCloudSaveTasksFilePath, item => item.TaskId)
     {
-        _filePath = string.IsNullOrWhiteSpace(filePath) ? AppPaths.PendingCloudSaveTasksFilePath : filePath!;
     }
 
-    public List<CloudSaveUploadTaskRequest> Load()
-        => StateFileStore.Read<List<CloudSaveUploadTaskRequest>>(_filePath) ?? new List<CloudSaveUploadTaskRequest>();
-
     public void Enqueue(CloudSaveUploadTaskRequest request)
-        => StateFileStore.Update<List<CloudSaveUploadTaskRequest>>(_filePath, existing =>
+        => Update(tasks =>
         {
-            var tasks = existing ?? new List<CloudSaveUploadTaskRequest>();
-            tasks.RemoveAll(item => string.Equals(item.TaskId, request.TaskId, StringComparison.Ordinal));
+            tasks.RemoveAll(item => HasId(item, request.TaskId));
             tasks.Add(request);
-            return tasks;
-        });
-
-    /// <summary>
-    /// 移除指定任务；不存在时什么也不做，可以重复调用。
-    /// </summary>
-    public void Remove(string taskId)
-        => StateFileStore.Update<List<CloudSaveUploadTaskRequest>>(_filePath, existing =>
-        {
-            var tasks = existing ?? new List<CloudSaveUploadTaskRequest>();
-            tasks.RemoveAll(item => string.Equals(item.TaskId, taskId, StringComparison.Ordinal));
-            return tasks;
         });
 }

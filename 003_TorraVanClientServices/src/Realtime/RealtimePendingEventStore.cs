@@ -1,11 +1,10 @@
-using System.Text.Json;
 using TorraVan.Client.Core.Models;
 using TorraVan.Client.Core.Storage;
 
 namespace TorraVan.Client.Services.Realtime;
 
 /// <summary>
-/// 本地实时转发端尚未送达前台客户端的事件队列，整体覆盖写入磁盘，后台服务重启后按原顺序恢复。
+/// The bridge's queue of events not yet delivered to the client, saved whole so a restart resumes it in order.
 /// </summary>
 public sealed class RealtimePendingEventStore
 {
@@ -18,48 +17,28 @@ public sealed class RealtimePendingEventStore
     }
 
     /// <summary>
-    /// 文件缺失或损坏时返回空列表，从不抛出。
+    /// An empty list when the file is missing or unreadable; never throws.
     /// </summary>
     public List<RealtimeEnvelope> Load()
     {
-        lock (_sync)
+        try
         {
-            try
-            {
-                if (!File.Exists(_filePath))
-                {
-                    return new List<RealtimeEnvelope>();
-                }
-
-                return (JsonSerializer.Deserialize<List<RealtimeEnvelope>>(File.ReadAllText(_filePath)) ?? new List<RealtimeEnvelope>())
-                    .Where(item => item is not null)
-                    .ToList();
-            }
-            catch
-            {
-                return new List<RealtimeEnvelope>();
-            }
+            return StateFileStore.Read<List<RealtimeEnvelope>>(_filePath) ?? new List<RealtimeEnvelope>();
+        }
+        catch
+        {
+            return new List<RealtimeEnvelope>();
         }
     }
 
     /// <summary>
-    /// 用给定快照整体替换存储：先写临时文件再替换，避免中途崩溃留下半个文件。
+    /// Replaces the stored queue with the given snapshot.
     /// </summary>
     public void Save(IReadOnlyCollection<RealtimeEnvelope> envelopes)
     {
         lock (_sync)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-            var tempPath = _filePath + ".tmp";
-            File.WriteAllText(tempPath, JsonSerializer.Serialize(envelopes));
-            if (File.Exists(_filePath))
-            {
-                File.Replace(tempPath, _filePath, null);
-            }
-            else
-            {
-                File.Move(tempPath, _filePath);
-            }
+            StateFileStore.Write(_filePath, envelopes);
         }
     }
 }
