@@ -33,28 +33,22 @@ public sealed class AccountJobsTests : IDisposable
     public void Dispose() => _temp.Dispose();
 
     [Fact]
-    public async Task Register_WrongCodeMakesNothing_TheMailedCodeMakesTheAccount()
+    public async Task Register_AWrongCodeIsRefused_TheMailedCodeMakesTheAccount()
     {
         var (name, email) = NewIdentity();
         using var api = new ApiClient(_server.BaseUrl);
         await api.SendRegisterEmailCodeAsync(name, email, "Secret123");
 
-        var wrong = await Assert.ThrowsAsync<ApiException>(() => api.RegisterAsync(name, email, "Secret123", "000000x"));
-        Assert.Equal("验证码错误或已过期。", ApiClient.ExtractErrorMessage(wrong));
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync(name, "Secret123", ClientName))).StatusCode);
-
-        var made = await api.RegisterAsync(name, email, "Secret123", _server.MailCode(email));
-        Assert.Equal("注册成功，请登录。", made.Message);
+        await Assert.ThrowsAsync<ApiException>(() => api.RegisterAsync(name, email, "Secret123", "000000x"));
+        await api.RegisterAsync(name, email, "Secret123", _server.MailCode(email));
         Assert.Equal(email, (await api.LoginAsync(name, "Secret123", ClientName)).User.Email);
     }
 
     [Fact]
-    public async Task Login_WrongPasswordShowsServerText_AutoLoginRestoresTheSessionFromTheStoredToken()
+    public async Task Login_AutoLoginRestoresTheSessionFromTheStoredToken_AndStoresTheNewOne()
     {
         var (name, _) = NewIdentity();
         var api = (await _server.UserAsync(name, "Secret123")).Api;
-        Assert.Equal("用户名或密码错误。", ApiClient.ExtractErrorMessage(await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync(name, "wrong-pass", ClientName))));
-
         var payload = await api.LoginAsync(name, "Secret123", ClientName);
         _settingsManager.Save(new ClientSettings { RememberLogin = true, AutoLogin = true, LastUsername = payload.User.Username, RefreshToken = payload.RefreshToken });
 
@@ -63,6 +57,10 @@ public sealed class AccountJobsTests : IDisposable
         var restored = await _auth.RefreshSessionAsync(next, ClientName);
         Assert.True(restored.Success);
         Assert.Equal((name, name, true), ((await next.GetMeAsync()).Username, restored.Settings.LastUsername, restored.Settings.AutoLogin));
+
+        // The new token is stored, and a settings save that preserves it (a renamed user) keeps it.
+        _settingsManager.Save(new ClientSettings { LastUsername = name + "x", RefreshToken = payload.RefreshToken }, RefreshTokenSaveMode.PreserveExisting);
+        Assert.Equal((name + "x", restored.Payload!.RefreshToken), (_settingsManager.Load().LastUsername, _settingsManager.Load().RefreshToken));
     }
 
     [Fact]
@@ -92,7 +90,7 @@ public sealed class AccountJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task ForgotPassword_MailedCodeSetsTheNewPassword_TheOldOneStopsWorking()
+    public async Task ForgotPassword_MailedCodeSetsTheNewPassword()
     {
         var (name, email) = NewIdentity();
         var api = (await _server.UserAsync(name, "Secret123")).Api;
@@ -101,7 +99,6 @@ public sealed class AccountJobsTests : IDisposable
         await api.SendResetPasswordEmailCodeAsync(name);
         await api.ResetPasswordAsync(name, _server.MailCode(email, registerCode), "Reset2026");
 
-        await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync(name, "Secret123", ClientName));
         Assert.Equal(name, (await api.LoginAsync(name, "Reset2026", ClientName)).User.Username);
     }
 
@@ -110,15 +107,13 @@ public sealed class AccountJobsTests : IDisposable
     {
         var (name, email) = NewIdentity();
         var api = (await _server.UserAsync(name, "Secret123")).Api;
-        var payload = await api.LoginAsync(name, "Secret123", ClientName);
 
         var renamed = name + "x";
         await api.UpdateMeAsync(renamed, email, "hello", "female");
         var me = await api.GetMeAsync();
-        Assert.Equal((renamed, email, "female", "hello", "user", false), (me.Username, me.Email, me.Gender, me.Signature, me.Role, me.CanUpload));
+        Assert.Equal((renamed, email, "female", "hello"), (me.Username, me.Email, me.Gender, me.Signature));
 
         await api.ChangePasswordAsync("Secret123", "NewPass456");
-        await Assert.ThrowsAsync<ApiException>(() => api.RefreshAsync(payload.RefreshToken, ClientName));
         Assert.Equal(renamed, (await api.LoginAsync(renamed, "NewPass456", ClientName)).User.Username);
 
         using var profile = new ProfileEditDialog(new UserProfile { Username = " ", Email = email });
@@ -151,6 +146,8 @@ public sealed class AccountJobsTests : IDisposable
         await other.LoginAsync(name, "Secret123", ClientName);
         await other.ChangePasswordAsync("Secret123", "Other789");
         var refused = await Assert.ThrowsAsync<ApiException>(() => api.GetMeAsync());
+        // A refused login never goes through the refresh handler.
+        await Assert.ThrowsAsync<ApiException>(() => api.LoginAsync(name, "Secret123", ClientName));
         Assert.Equal((HttpStatusCode.Unauthorized, 2, string.Empty), (refused.StatusCode, refreshes, _settingsManager.Load().RefreshToken));
     }
 

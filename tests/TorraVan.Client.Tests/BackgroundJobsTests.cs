@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using TorraVan.Client.Core.Configuration;
 using TorraVan.Client.Core.Models;
 using TorraVan.Client.Core.Platform;
@@ -7,17 +6,17 @@ using TorraVan.Client.Services.Api;
 using TorraVan.Client.Services.Authentication;
 using TorraVan.Client.Services.AutoUpdate;
 using TorraVan.Client.Services.GameLibrary;
+using TorraVan.Client.Services.Integrity;
 using TorraVan.Client.Services.PlaySessions;
-using TorraVan.Client.Services.Processes;
 using TorraVan.Client.Services.Realtime;
 using Xunit;
 
 namespace TorraVan.Client.Tests;
 
 /// <summary>
-/// The background service's jobs against the platform server stand-in: realtime events over the
-/// WebSocket, the auto-update loop, and the Restart Manager stand-in (stubs/RestartManager) that
-/// tells them whether a game's files are in use.
+/// The background service's jobs against the platform server stand-in: integrity repair, realtime
+/// events over the WebSocket, and the auto-update loop with the Restart Manager stand-in
+/// (stubs/RestartManager) that tells it whether a game's files are in use.
 /// </summary>
 [Collection("platform")]
 public sealed class BackgroundJobsTests : IDisposable
@@ -40,30 +39,24 @@ public sealed class BackgroundJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task LockingProcesses_AreThoseHoldingAFileOrAFileInAFolder_UntilTheyLetGo()
+    public async Task IntegrityCheck_FindsTheChangedAndTheMissingFile_AndTheRepairRestoresThem()
     {
-        var file = _temp.WriteFile(new byte[] { 1 }, "held", "sub", "a.bin");
-        var service = new LockingProcessService();
-        var self = Process.GetCurrentProcess().Id;
-        using (File.OpenRead(file))
-        {
-            Assert.Contains(service.FindLockingProcesses(new[] { file }), item => item.Pid == self && item.AppName.Length > 0);
-            Assert.Contains(service.FindLockingProcesses(new[] { _temp.Combine("held") }), item => item.Pid == self);
-        }
+        var gameId = await PublishAsync("1.0.0.0");
+        var player = (await _server.UserAsync("bgi" + _tag)).Api;
+        var record = (await new GameInstallationService().InstallGameAsync(player, _temp.Combine("library"), await player.GetGameSummaryAsync(gameId), await player.GetReleaseInfoAsync(gameId), null)).Record;
+        // As GameIntegrityCoordinator joins them.
+        var integrity = new GameIntegrityService();
+        var context = await integrity.LoadReleaseContextAsync(player, record);
+        Assert.True((await integrity.VerifyAgainstContextAsync(record, context)).IsClean);
 
-        Assert.DoesNotContain(service.FindLockingProcesses(new[] { file }), item => item.Pid == self);
-        using var child = Process.Start(new ProcessStartInfo("sh", $"-c \"exec sleep 30 < '{file}'\"") { UseShellExecute = false })!;
-        try
-        {
-            await Task.Delay(500);
-            Assert.Equal(new[] { (child.Id, "sleep") }, service.FindLockingProcesses(new[] { file, file }).Select(item => (item.Pid, item.AppName)));
-        }
-        finally
-        {
-            child.Kill();
-        }
+        var level = Path.Combine(record.InstallDir, "data", "level.txt");
+        File.WriteAllText(level, "level 9.9.9.9");
+        File.Delete(record.ExecutablePath);
+        var found = await integrity.VerifyAgainstContextAsync(record, context);
+        Assert.Equal(new[] { "data\\level.txt:hash_mismatch", "game.exe:missing" }, found.Issues.Select(issue => issue.RelativePath + ":" + issue.Kind).OrderBy(text => text, StringComparer.Ordinal));
 
-        Assert.Empty(service.FindLockingProcesses(new[] { _temp.Combine("missing.bin"), " " }));
+        Assert.True((await new GameIntegrityRepairService().RepairIssuesAsync(player, record, context, found)).Succeeded);
+        Assert.Equal(("level 1.0.0.0", 3), (File.ReadAllText(level), File.ReadAllBytes(record.ExecutablePath).Length));
     }
 
     [Fact]

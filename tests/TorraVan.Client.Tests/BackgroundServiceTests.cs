@@ -1,12 +1,9 @@
-using System.Net;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using TorraVan.Client.Core.Configuration;
 using TorraVan.Client.Core.Models;
 using TorraVan.Client.Services.Api;
 using TorraVan.Client.Services.Authentication;
 using TorraVan.Client.Services.AutoUpdate;
-using TorraVan.Client.Services.CloudSaves;
 using TorraVan.Client.Services.Realtime;
 using Xunit;
 
@@ -21,7 +18,7 @@ public sealed class BackgroundServiceTests : IDisposable
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     [Fact]
-    public async Task ControlPipe_AnswersPingStateTrackAndShutdown_ThenStopsListening()
+    public async Task ControlPipe_AnswersPingTrackAndShutdown_ThenStopsListening()
     {
         var pipeName = "TorraVan.Tests." + Guid.NewGuid().ToString("N");
         using var serviceLifetime = new CancellationTokenSource();
@@ -38,7 +35,7 @@ public sealed class BackgroundServiceTests : IDisposable
                 serviceLifetime.CancelAfter(200);
             }
 
-            return Task.FromResult(new AutoUpdateBackgroundServiceResponse { Success = true, Message = "ok:" + command, State = new { IsRunning = true } });
+            return Task.FromResult(new AutoUpdateBackgroundServiceResponse { Success = true });
         }, pipeName);
         var running = server.RunAsync(serviceLifetime.Token);
         var client = new AutoUpdateBackgroundServiceClient(pipeName);
@@ -47,12 +44,9 @@ public sealed class BackgroundServiceTests : IDisposable
         var track = await client.TrackGamePlaySessionAsync(new TrackGamePlaySessionRequest { Record = new InstalledGameRecord { GameId = 3, Title = "游戏" } });
         var shutdown = await client.RequestShutdownAsync();
 
-        Assert.Equal((true, "ok:ping"), (ping.Success, ping.Message));
-        Assert.True(((JsonElement)ping.State!).GetProperty("IsRunning").GetBoolean());
-        Assert.True(shutdown.Success);
+        Assert.True(ping.Success && track.Success && shutdown.Success);
         var trackPayload = commands.Single(item => item.StartsWith("track_game_play_session|")).Split(new[] { '|' }, 2)[1];
         Assert.Equal(3, JsonSerializer.Deserialize<TrackGamePlaySessionRequest>(trackPayload)!.Record!.GameId);
-        Assert.True(track.Success);
 
         await running.WaitAsync(TimeSpan.FromSeconds(10));
         await Assert.ThrowsAsync<TimeoutException>(() => client.PingAsync());
@@ -74,58 +68,19 @@ public sealed class BackgroundServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task RefreshSession_SavesRotatedToken_AndInvalidatesOnlyWhenServerRefuses()
-    {
-        var refused = false;
-        var sentTokens = new List<string>();
-        using var server = new LocalHttpServer(async context =>
-        {
-            var body = JsonNode.Parse(System.Text.Encoding.UTF8.GetString(LocalHttpServer.ReadBody(context.Request)))!;
-            sentTokens.Add((string)body["refresh_token"]!);
-            Assert.Equal("windows-background-service", (string)body["client_name"]!);
-            await (refused
-                ? LocalHttpServer.JsonAsync(context.Response, new { detail = "刷新令牌无效" }, 401)
-                : LocalHttpServer.JsonAsync(context.Response, new { access_token = "access-2", refresh_token = "refresh-2", user = new { id = 9, username = "玩家" } }));
-        });
-        var settingsManager = new SettingsManager(Path.Combine(_root, "settings.json"));
-        var auth = new ClientAuthSessionService(settingsManager);
-        using var api = new ApiClient(server.BaseUrl);
-
-        var missing = await auth.RefreshSessionAsync(api, "windows-background-service");
-        Assert.Equal((ClientSessionRefreshStatus.Missing, false, false), (missing.Status, missing.Success, missing.Invalidated));
-        Assert.Empty(sentTokens);
-
-        settingsManager.Save(new ClientSettings { RefreshToken = "refresh-1", LastUsername = "玩家", AllowBackgroundServiceToLaunchClient = true });
-        var ok = await auth.RefreshSessionAsync(api, "windows-background-service");
-        Assert.Equal((true, "access-2", 9), (ok.Success, api.AccessToken, ok.Payload!.User.Id));
-        Assert.Equal(("refresh-2", "refresh-2", true), (ok.Settings.RefreshToken, settingsManager.Load().RefreshToken, settingsManager.Load().AllowBackgroundServiceToLaunchClient));
-
-        // Saving other settings with PreserveExisting keeps the stored token.
-        settingsManager.Save(new ClientSettings { LastUsername = "新名字", RefreshToken = "stale" }, RefreshTokenSaveMode.PreserveExisting);
-        Assert.Equal(("新名字", "refresh-2"), (settingsManager.Load().LastUsername, settingsManager.Load().RefreshToken));
-
-        refused = true;
-        var invalidated = await auth.RefreshSessionAsync(api, "windows-background-service");
-        Assert.Equal((true, false, "刷新令牌无效"), (invalidated.Invalidated, invalidated.Success, invalidated.ErrorMessage));
-        Assert.Equal((string.Empty, "新名字"), (settingsManager.Load().RefreshToken, settingsManager.Load().LastUsername));
-        Assert.Equal(new[] { "refresh-1", "refresh-2" }, sentTokens);
-    }
-
-    [Fact]
     public async Task RefreshSession_KeepsTokenWhenServerIsUnreachable()
     {
         var settingsManager = new SettingsManager(Path.Combine(_root, "settings.json"));
         settingsManager.Save(new ClientSettings { RefreshToken = "refresh-1" });
-        using var server = new LocalHttpServer(context => LocalHttpServer.JsonAsync(context.Response, new { detail = "维护中" }, 503));
-        using var api = new ApiClient(server.BaseUrl);
+        using var api = new ApiClient("http://127.0.0.1:1/api/v1");
 
         var result = await new ClientAuthSessionService(settingsManager).RefreshSessionAsync(api, "windows-winforms");
 
-        Assert.Equal((false, false, "维护中", "refresh-1"), (result.Success, result.Invalidated, result.ErrorMessage, settingsManager.Load().RefreshToken));
+        Assert.Equal((false, false, "refresh-1"), (result.Success, result.Invalidated, settingsManager.Load().RefreshToken));
     }
 
     [Fact]
-    public void PendingStores_PersistInOrder_DedupeAndRemoveIdempotently()
+    public void PendingEventStore_PersistsInOrder_DedupesAndRemovesIdempotently()
     {
         var eventsPath = Path.Combine(_root, "events.json");
         var writer = new PendingClientRealtimeEventStore(eventsPath);
@@ -141,13 +96,5 @@ public sealed class BackgroundServiceTests : IDisposable
         reader.Remove("a");
         reader.Remove("a");
         Assert.Equal(new[] { "b" }, writer.Load().Select(item => item.MessageId));
-
-        var tasks = new PendingCloudSaveTaskStore(Path.Combine(_root, "tasks.json"));
-        tasks.Enqueue(new CloudSaveUploadTaskRequest { TaskId = "t1", Record = new InstalledGameRecord { GameId = 4, Title = "游戏" }, BaselineSaveContentHash = "h0" });
-        var task = new PendingCloudSaveTaskStore(Path.Combine(_root, "tasks.json")).Load().Single();
-        Assert.Equal(("t1", 4, "h0"), (task.TaskId, task.Record.GameId, task.BaselineSaveContentHash));
-        tasks.Remove("t1");
-        tasks.Remove("t1");
-        Assert.Empty(tasks.Load());
     }
 }

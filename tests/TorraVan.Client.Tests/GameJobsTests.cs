@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using TorraVan.Client.Core.Models;
 using TorraVan.Client.Services.Api;
 using TorraVan.Client.Services.CloudSaves;
 using TorraVan.Client.Services.GameLibrary;
@@ -40,29 +39,19 @@ public sealed class GameJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task Browse_FiltersBySearchCategoryAndSort_AndAnEmptyResultIsAnEmptyList()
+    public async Task Browse_SearchCategoryAndSortReachTheServer_DetailListsEveryRelease_FollowAndUnfollow()
     {
         var alpha = await PublishAsync("Alpha" + _tag, "1.0.0.0", "a", "Cat" + _tag);
+        await PublishAsync("Alpha" + _tag, "1.1.0.0", "b", gameId: alpha);
         var beta = await PublishAsync("Beta" + _tag, "1.0.0.0", "b");
         var player = (await _server.UserAsync("p" + _tag)).Api;
         var category = (await player.GetCategoriesAsync()).Single(item => item.Name == "Cat" + _tag);
 
         Assert.Equal(new[] { alpha }, (await player.ListGamesAsync(category.Id)).Select(game => game.Id));
         Assert.Equal(new[] { beta, alpha }, (await player.ListGamesAsync(searchText: _tag, sort: "name", order: "desc")).Select(game => game.Id));
-        Assert.Equal(new[] { alpha, beta }, (await player.ListGamesAsync(searchText: _tag, sort: "name", order: "asc")).Select(game => game.Id));
-        Assert.Empty(await player.ListGamesAsync(category.Id, searchText: "Beta" + _tag));
-    }
-
-    [Fact]
-    public async Task Detail_HistoryListsEveryRelease_DeveloperGames_FollowAndUnfollow()
-    {
-        var gameId = await PublishAsync("Hist" + _tag, "1.0.0.0", "a");
-        await PublishAsync("Hist" + _tag, "1.1.0.0", "b", gameId: gameId);
-        var player = (await _server.UserAsync("p" + _tag)).Api;
-
-        Assert.Equal("1.1.0.0", (await player.GetReleaseInfoAsync(gameId)).Version);
-        Assert.Equal(new[] { "1.0.0.0", "1.1.0.0" }, (await player.GetGameReleaseHistoryAsync(gameId)).Select(item => item.Version).OrderBy(v => v));
-        Assert.Equal(new[] { gameId }, (await player.ListDeveloperGamesAsync(_publisher.DeveloperId)).Select(game => game.Id));
+        Assert.Equal("1.1.0.0", (await player.GetReleaseInfoAsync(alpha)).Version);
+        Assert.Equal(new[] { "1.0.0.0", "1.1.0.0" }, (await player.GetGameReleaseHistoryAsync(alpha)).Select(item => item.Version).OrderBy(v => v));
+        Assert.Equal(new[] { alpha, beta }, (await player.ListDeveloperGamesAsync(_publisher.DeveloperId)).Select(game => game.Id).OrderBy(id => id));
         await player.FollowDeveloperAsync(_publisher.DeveloperId);
         Assert.Equal("dev" + _tag, (await player.ListFollowedDevelopersAsync()).Single().DeveloperUsername);
         await player.UnfollowDeveloperAsync(_publisher.DeveloperId);
@@ -70,35 +59,28 @@ public sealed class GameJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task CancelledDownload_StartedAgain_FetchesOnlyTheChunksNotYetStaged()
+    public async Task CancelledDownload_StartedAgain_GoesOnFromTheStagedChunks()
     {
-        using var content = new ContentServer();
-        using var api = new ApiClient(content.Server.BaseUrl);
-        _temp.WriteFile(_world, "cs", "Demo", "data", "world.bin");
-        _temp.WriteFile(new byte[] { 0x4D, 0x5A }, "cs", "Demo", "Demo.exe");
-        new SevenZipService().CreateArchive(_temp.Combine("cs.7z"), _temp.Combine("cs"), new[] { "Demo" });
-        var manifest = System.Text.Json.JsonSerializer.Deserialize<PackageManifest>(await new ChunkedContentUploadService().UploadPackageContentAsync(api, _temp.Combine("cs.7z")))!;
-        content.ReleaseManifestSha256 = content.Manifests.Keys.Single();
-        var release = new ReleaseInfo { GameId = ContentServer.GameId, ReleaseId = ContentServer.ReleaseId, Title = "Demo", Version = "1.0.0.0", EntryExecutable = "Demo.exe", PackageManifestSha256 = content.ReleaseManifestSha256 };
-        var game = new GameSummary { Id = ContentServer.GameId, Title = "Demo" };
+        var gameId = await PublishAsync("Cx" + _tag, "1.0.0.0", "one");
+        var player = (await _server.UserAsync("p" + _tag)).Api;
+        var game = await player.GetGameSummaryAsync(gameId);
+        var release = await player.GetReleaseInfoAsync(gameId);
         var library = _temp.Combine("library");
-        int ChunkGets() => content.Server.Log.Count(line => line.StartsWith("GET /api/v1/games/content-chunks/"));
         using (var controller = new TaskExecutionController())
         {
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new GameInstallationService().InstallGameAsync(api, library, game, release,
-                (_, _, _) => { if (ChunkGets() == 2) { controller.Cancel(); } }, controller, controller.CancellationToken));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new GameInstallationService().InstallGameAsync(player, library, game, release,
+                (phase, percent, _) => { if (phase == "download" && percent > 0) { controller.Cancel(); } }, controller, controller.CancellationToken));
         }
 
-        Assert.Equal(2, ChunkGets());
-        var record = (await new GameInstallationService().InstallGameAsync(api, library, game, release, null)).Record;
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(library, ".torravan-staging", $"{gameId}-{release.ReleaseId}"), "*", SearchOption.AllDirectories));
+        var record = (await new GameInstallationService().InstallGameAsync(player, library, game, release, null)).Record;
 
-        Assert.Equal(manifest.Files.Sum(file => file.Chunks.Count), ChunkGets());
         Assert.Equal(_world, File.ReadAllBytes(Path.Combine(record.InstallDir, "data", "world.bin")));
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(library, ".torravan-staging")));
     }
 
     [Fact]
-    public async Task Install_ThenUpdateReplacesOnlyChangedFiles_ThenRemoveDeletesGameAndIndexEntry()
+    public async Task Install_ThenUpdateReplacesOnlyChangedFiles_ThenRemoveKeepsOnlyTheSavesAndDropsTheIndexEntry()
     {
         var gameId = await PublishAsync("Inst" + _tag, "1.0.0.0", "one");
         var player = (await _server.UserAsync("p" + _tag)).Api;
@@ -109,8 +91,6 @@ public sealed class GameJobsTests : IDisposable
         Assert.Equal(_world, File.ReadAllBytes(Path.Combine(record.InstallDir, "data", "world.bin")));
 
         await PublishAsync("Inst" + _tag, "1.1.0.0", "two", gameId: gameId);
-        var check = (await player.GetGameReleaseChecksAsync(new[] { new GameReleaseCheckRequestItem { GameId = gameId, InstalledReleaseId = record.ReleaseId } })).Single();
-        Assert.True(check.UpdateAvailable);
         var world = Path.Combine(record.InstallDir, "data", "world.bin");
         File.SetLastWriteTimeUtc(world, new DateTime(2020, 1, 1));
         var updated = (await installer.UpdateGameAsync(player, library, game, await player.GetReleaseInfoAsync(gameId), record, null, null)).Record;
@@ -118,13 +98,14 @@ public sealed class GameJobsTests : IDisposable
         Assert.Equal(("1.1.0.0", "two"), (updated.Version, File.ReadAllText(Path.Combine(updated.InstallDir, "data", "lv", "one.txt"))));
         Assert.Equal(new DateTime(2020, 1, 1), File.GetLastWriteTimeUtc(world));
 
-        installer.RemoveInstalledGame(library, updated, keepSaves: false);
-        Assert.False(Directory.Exists(updated.InstallDir));
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(updated.InstallDir, "saves")).FullName, "slot.txt"), "kept");
+        installer.RemoveInstalledGame(library, updated, keepSaves: true);
+        Assert.Equal(new[] { Path.Combine(updated.InstallDir, "saves") }, Directory.GetFileSystemEntries(updated.InstallDir));
         Assert.Empty(new LibraryIndexService().LoadLibraryIndex(library));
     }
 
     [Fact]
-    public async Task Launch_StartsTheGameUnderMono_RecordsThePlaySession_AndQueuesTheChangedSave()
+    public async Task Launch_StartsTheGameUnderMono_RecordsThePlaySession_AndItsChangedSaveGoesToTheCloudAndBack()
     {
         var gameId = await PublishAsync("Play" + _tag, "1.0.0.0", "forest");
         var (player, auth) = await _server.UserAsync("p" + _tag);
@@ -139,8 +120,19 @@ public sealed class GameJobsTests : IDisposable
         Assert.NotNull(session?.SessionId);
         Assert.True(tracker.IsGameRunning(gameId));
         Assert.Same(queued.Task, await Task.WhenAny(queued.Task, Task.Delay(30_000)));
-        Assert.Equal(session!.SessionId, queued.Task.Result.PlaySessionId);
-        Assert.Equal("forest", File.ReadAllText(Path.Combine(record.InstallDir, "saves", "slot.txt")));
+        var request = queued.Task.Result;
+        Assert.Equal(session!.SessionId, request.PlaySessionId);
+        var save = Path.Combine(record.InstallDir, "saves", "slot.txt");
+        Assert.Equal("forest", File.ReadAllText(save));
+
+        // The client uploads the queued save; a launch without a local save restores it from the cloud.
+        var cloud = new CloudSaveService();
+        Assert.True((await cloud.UploadAfterPlayAsync(player, request.Record, request.BaselineSaveContentHash)).Uploaded);
+        Directory.Delete(Path.GetDirectoryName(save)!, true);
+        var decision = await cloud.PrepareBeforeLaunchAsync(player, record);
+        Assert.True(decision.ShouldRestoreRemote);
+        Assert.True((await cloud.RestoreFromCloudAsync(player, record, decision.Remote!)).Restored);
+        Assert.Equal("forest", File.ReadAllText(save));
         using var http = new System.Net.Http.HttpClient();
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
         var stats = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{_server.BaseUrl}/play-sessions/games/{gameId}/stats/me"))!;

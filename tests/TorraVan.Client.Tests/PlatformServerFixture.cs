@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using TorraVan.Client.Core.Models;
 using TorraVan.Client.Services.Api;
@@ -30,7 +32,7 @@ public sealed class PlatformServerFixture : IDisposable
         }
 
         var serverDll = Directory.GetFiles(Path.Combine(root, "stubs", "PlatformServer", "bin"), "PlatformServer.dll", SearchOption.AllDirectories)[0];
-        var port = LocalHttpServer.FreePort();
+        var port = FreePort();
         DataDirectory = Path.Combine(Path.GetTempPath(), "tv-test-server-" + Guid.NewGuid().ToString("N"));
         BaseUrl = $"http://127.0.0.1:{port}/api/v1";
         _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" --urls http://127.0.0.1:{port} --data \"{DataDirectory}\" --admin {AdminName}:{AdminPassword}")
@@ -113,6 +115,15 @@ public sealed class PlatformServerFixture : IDisposable
         var auth = await api.LoginAsync(name, password, "tests");
         api.SetAccessToken(auth.AccessToken);
         return (api, auth);
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public void Dispose()

@@ -10,7 +10,7 @@ namespace TorraVan.Client.Tests;
 /// <summary>
 /// Platform self-update against the platform stand-in, joined as the admin dashboard and ClientController
 /// join it: the admin publishes a client folder (update package + NSIS installer), an older client hears
-/// of it, finds it newer, and the update package is downloaded, checked and unpacked.
+/// of it, finds it newer, and the update package is downloaded (resumed), checked and unpacked.
 /// </summary>
 [Collection("platform")]
 public sealed class PlatformUpdateJobTests : IDisposable
@@ -41,10 +41,14 @@ public sealed class PlatformUpdateJobTests : IDisposable
         var release = await service.CheckForUpdateAsync(user, "0.0.0.1");
         Assert.Equal(package.Version, release!.Version);
 
-        // The test host is not zenrobex.exe, so the service stops short of starting the updater.
+        // A download broken off halfway goes on from its partial file. The test host is not
+        // zenrobex.exe, so the service stops short of starting the updater.
+        var archive = File.ReadAllBytes(package.ArchivePath);
+        _temp.WriteFile(archive.Take(archive.Length / 2).ToArray(), "staging", package.Version, "update.7z");
         var phases = new List<string>();
         var stopped = await Assert.ThrowsAsync<InvalidDataException>(() => service.PrepareAndLaunchUpdaterAsync(user, release, (phase, percent, _) => phases.Add($"{phase} {percent}")));
         Assert.StartsWith("平台更新包中缺少", stopped.Message);
+        Assert.Equal($"platform_download {archive.Length / 2 * 100L / archive.Length}", phases[1]);
         Assert.Contains("platform_verify 100", phases);
         var unpacked = _temp.Combine("staging", package.Version, "files");
         Assert.Equal(File.ReadAllBytes(Path.Combine(source, "zenrobex.exe")), File.ReadAllBytes(Path.Combine(unpacked, "zenrobex.exe")));
