@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace TorraVan.Client.Services.AutoUpdate;
 
 /// <summary>
-/// 后台服务控制通道的服务端：每个连接读取一条请求，交给宿主的处理函数，写回一条应答。
-/// 连接并发处理，一个慢命令不会挡住其它命令；处理函数抛出的异常变成失败应答。
+/// Server side of the service's control pipe: each connection reads one request, hands it to the host's
+/// handler and writes one response. Connections run side by side; a handler exception becomes a failure.
 /// </summary>
 public sealed class AutoUpdateBackgroundServiceServer
 {
@@ -15,7 +15,7 @@ public sealed class AutoUpdateBackgroundServiceServer
     private readonly string _pipeName;
 
     /// <summary>
-    /// handler 收到命令、负载 JSON（无负载时为空字符串）以及服务生命周期的取消令牌。
+    /// The handler gets the command, the payload JSON (empty when none) and the service's cancellation token.
     /// </summary>
     public AutoUpdateBackgroundServiceServer(
         Func<string, string, CancellationToken, Task<AutoUpdateBackgroundServiceResponse>> handler,
@@ -34,7 +34,7 @@ public sealed class AutoUpdateBackgroundServiceServer
             try
             {
                 pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                // WaitAsync：Mono 的 WaitForConnectionAsync 不响应取消，由它在取消时返回，finally 再释放管道。
+                // WaitAsync returns on cancel, which Mono's WaitForConnectionAsync ignores; finally frees the pipe.
                 await pipe.WaitForConnectionAsync(cancellationToken).WaitAsync(cancellationToken).ConfigureAwait(false);
                 var connected = pipe;
                 pipe = null;
@@ -47,7 +47,7 @@ public sealed class AutoUpdateBackgroundServiceServer
             }
             catch (Exception)
             {
-                // 管道创建或等待失败（例如实例暂时用尽）时稍后重试。
+                // Creating or waiting on the pipe failed (e.g. no instance free): retry shortly.
                 await DelayQuietlyAsync(TimeSpan.FromSeconds(1), cancellationToken).ConfigureAwait(false);
             }
             finally
@@ -100,7 +100,7 @@ public sealed class AutoUpdateBackgroundServiceServer
             }
             catch (Exception)
             {
-                // 客户端提前断开或请求超时：放弃这个连接即可。
+                // The client left early or the request timed out: drop this connection.
             }
         }
     }

@@ -6,8 +6,8 @@ using System.Text.Json.Serialization;
 namespace TorraVan.Client.Core.Storage;
 
 /// <summary>
-/// 客户端与后台服务共享的 JSON 状态文件：按文件加命名互斥锁，写入先落临时文件再整体替换，
-/// 读取方永远不会看到写了一半的文件。
+/// JSON state files shared by the client and the service: a named mutex per file, and writes go to a
+/// temp file that then replaces the file, so a reader never sees half a file.
 /// </summary>
 public static class StateFileStore
 {
@@ -18,7 +18,7 @@ public static class StateFileStore
     };
 
     /// <summary>
-    /// 文件不存在或内容损坏时返回 null（损坏的文件由 StateFileGuardian 从备份恢复）。
+    /// Null when the file is missing or damaged (StateFileGuardian restores a damaged one from its backup).
     /// </summary>
     public static T? Read<T>(string path) where T : class
     {
@@ -63,7 +63,7 @@ public static class StateFileStore
     }
 
     /// <summary>
-    /// 在文件锁内读取、修改并写回，返回写回的值。
+    /// Reads, changes and writes back under the file lock; returns the value written.
     /// </summary>
     public static T Update<T>(string path, Func<T?, T> update) where T : class
         => WithLock(path, () =>
@@ -84,7 +84,7 @@ public static class StateFileStore
             }
             catch (AbandonedMutexException)
             {
-                // 持有者进程已退出，锁已转交给当前线程。
+                // The holder exited; the lock now belongs to this thread.
             }
 
             return action();
