@@ -226,8 +226,21 @@ internal sealed class BackgroundServiceHost
                 ["type"] = envelope.Type,
             });
             // After a successful publish, any copy queued earlier under the same id is cleared so
-            // that a later flush cannot deliver it a second time.
-            await _bridgeServer.PublishAsync(envelope, cancellationToken).ConfigureAwait(false);
+            // that a later flush cannot deliver it a second time. A failed publish forgets the id,
+            // so the server's redelivery of the unacknowledged event is handled again.
+            try
+            {
+                await _bridgeServer.PublishAsync(envelope, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                lock (_realtimeSync)
+                {
+                    _recentRealtimeMessageIds.Remove(envelope.MessageId);
+                }
+
+                throw;
+            }
             RemovePendingClientEvent(envelope.MessageId, "background.realtime.forwarded_cleared");
             return;
         }
@@ -745,8 +758,14 @@ internal sealed class BackgroundServiceNotifier
             // Errors while hiding or disposing are swallowed, because this runs unobserved.
             try
             {
+                var icon = notifyIcon.Icon;
                 notifyIcon.Visible = false;
                 notifyIcon.Dispose();
+                // The icon extracted for this notice is its own; the shared stock icon is kept.
+                if (!ReferenceEquals(icon, SystemIcons.Application))
+                {
+                    icon?.Dispose();
+                }
             }
             catch
             {

@@ -21,8 +21,9 @@ internal static class ClientLauncher
             return;
         }
 
-        // Falls back to the application root when the path yields no directory.
-        Process.Start(new ProcessStartInfo
+        // Falls back to the application root when the path yields no directory. The process is
+        // not watched, so its handle is released at once.
+        using var process = Process.Start(new ProcessStartInfo
         {
             FileName = executablePath,
             Arguments = "--background-activation",

@@ -54,7 +54,18 @@ internal static class Program
             eventArgs.Cancel = true;
             cancellationSource.Cancel();
         };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => cancellationSource.Cancel();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            // After Main has returned the source is already disposed, and there is nothing left to
+            // cancel.
+            try
+            {
+                cancellationSource.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        };
 
         var host = new BackgroundServiceHost(logService, () => cancellationSource.Cancel());
         try

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using TorraVan.Client.Core.Models;
 using TorraVan.Client.Services.Api;
 using TorraVan.Client.Services.GameLibrary;
 using TorraVan.Client.WinForms.Dialogs;
@@ -105,6 +106,13 @@ public sealed class AdminJobsTests : IDisposable
         // A later submission comes after it, so the rows 我的投稿 already shows stay on their records.
         await developer.SubmitGameAsync(title + "b", "1.0.0.0", "A second game.", "bin\\game.exe", "", false, manifest, null);
         Assert.Equal(new[] { title, title + "b" }, (await developer.ListMySubmissionsAsync()).Select(item => item.Title));
+    }
+
+    [Fact]
+    public void UserEdit_AStoredUploadLimitAboveTheSpinnersRangeOpens_ShownAtItsTop()
+    {
+        using var dialog = new UserEditDialog(new UserProfile { Username = "big", UploadLimitPerHour = 20000, DownloadLimitBytesPerHour = 1L << 31 });
+        Assert.Contains("uploadLimitPerHour = 9999", dialog.BuildApiPayload().ToString());
     }
 
     [Fact]

@@ -44,7 +44,8 @@ public sealed class BackgroundJobsTests : IDisposable
         var gameId = await PublishAsync("1.0.0.0");
         var player = (await _server.UserAsync("bgi" + _tag)).Api;
         var record = (await new GameInstallationService().InstallGameAsync(player, _temp.Combine("library"), await player.GetGameSummaryAsync(gameId), await player.GetReleaseInfoAsync(gameId), null)).Record;
-        // As GameIntegrityCoordinator joins them.
+        // Stored with a trailing separator, as a folder can be; as GameIntegrityCoordinator joins them.
+        record.InstallDir += Path.DirectorySeparatorChar;
         var integrity = new GameIntegrityService();
         var context = await integrity.LoadReleaseContextAsync(player, record);
         Assert.True((await integrity.VerifyAgainstContextAsync(record, context)).IsClean);

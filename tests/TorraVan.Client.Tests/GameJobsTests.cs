@@ -133,6 +133,13 @@ public sealed class GameJobsTests : IDisposable
         Assert.True(decision.ShouldRestoreRemote);
         Assert.True((await cloud.RestoreFromCloudAsync(player, record, decision.Remote!)).Restored);
         Assert.Equal("forest", File.ReadAllText(save));
+        // A save the game still holds open cannot be backed up: the restore fails and leaves it be.
+        using (var held = new FileStream(save, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.False((await cloud.RestoreFromCloudAsync(player, record, decision.Remote!)).Restored);
+        }
+
+        Assert.Equal("forest", File.ReadAllText(save));
         using var http = new System.Net.Http.HttpClient();
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
         var stats = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{_server.BaseUrl}/play-sessions/games/{gameId}/stats/me"))!;

@@ -1,3 +1,4 @@
+using TorraVan.Client.Core.Models;
 using TorraVan.Client.Services.Realtime;
 using Xunit;
 
@@ -36,10 +37,25 @@ public sealed class SettingsJobTests
         }
 
         Assert.False(await bridge.WaitForClientConnectionAsync(TimeSpan.FromSeconds(1), default));
+        var tag = Guid.NewGuid().ToString("N");
+        await bridge.PublishAsync(new RealtimeEnvelope { MessageId = tag + "-queued", Type = "submission_reviewed" }, default);
         using var launched = new CancellationTokenSource();
         var waiting = bridge.WaitForClientConnectionAsync(TimeSpan.FromSeconds(15), default);
-        var client = new LocalRealtimeBridgeClient().RunAsync(_ => Task.CompletedTask, launched.Token);
+        var received = new List<string>();
+        var launchedClient = new LocalRealtimeBridgeClient();
+        await launchedClient.SendStatusAsync("ready");
+        var client = launchedClient.RunAsync(envelope => { lock (received) { received.Add(envelope.MessageId); } return Task.CompletedTask; }, launched.Token);
         Assert.True(await waiting);
+
+        // An event published as the client turns ready goes after the one queued before it.
+        for (var i = 0; i < 5000 && bridge.ClientState != "ready"; i++)
+        {
+            await Task.Delay(1);
+        }
+
+        await bridge.PublishAsync(new RealtimeEnvelope { MessageId = tag + "-new", Type = "submission_reviewed" }, default);
+        await UntilAsync(() => { lock (received) { return received.Contains(tag + "-new") && received.Contains(tag + "-queued"); } });
+        Assert.Equal(new[] { tag + "-queued", tag + "-new" }, received.Where(id => id.StartsWith(tag)));
         launched.Cancel();
         await client;
         service.Cancel();

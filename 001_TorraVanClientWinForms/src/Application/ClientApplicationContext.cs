@@ -26,8 +26,9 @@ public sealed class ClientApplicationContext : ApplicationContext
     {
         _launchOptions = launchOptions ?? new ClientLaunchOptions();
         // Captured on the constructing thread so that RunOnUiThread can post pipe commands back to
-        // it. It is null when no UI context was installed yet.
-        _uiContext = SynchronizationContext.Current;
+        // it. WinForms installs its context only with the first control, so one is made here when
+        // none is installed yet.
+        _uiContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         _openMainFormItem = new ToolStripMenuItem("显示主界面");
         _exitItem = new ToolStripMenuItem("退出");
         var contextMenu = new ContextMenuStrip();

@@ -185,6 +185,14 @@ public sealed class SettingsDialog : Form
         // Focus is set once the form is shown, because calling Focus in the constructor has no
         // effect before the window handle exists.
         Shown += (_, _) => _categoryListBox.Focus();
+        // Pages out of the host are no children of the form, so they are disposed with it here.
+        Disposed += (_, _) =>
+        {
+            foreach (var page in _pages.Values)
+            {
+                page.Dispose();
+            }
+        };
     }
 
     /// <summary>

@@ -28,12 +28,13 @@ internal sealed class UserEditDialog : Form
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         _usernameBox = new TextBox { Text = user.Username, Dock = DockStyle.Fill };
         _canUploadBox = new CheckBox { Text = "允许上传", Checked = user.CanUpload };
-        // The spinner only accepts 1 to 9999, so a stored limit of 0 or less is shown as 1.
+        // The spinner only accepts 1 to 9999, so a stored limit of 0 or less is shown as 1 and one
+        // above 9999 as 9999.
         _uploadLimitBox = new NumericUpDown
         {
             Minimum = 1,
             Maximum = 9999,
-            Value = Math.Max(1, user.UploadLimitPerHour),
+            Value = Math.Min(9999, Math.Max(1, user.UploadLimitPerHour)),
             Dock = DockStyle.Fill
         };
         _downloadLimitBox = new TextBox

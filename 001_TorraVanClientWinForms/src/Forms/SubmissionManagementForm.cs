@@ -102,10 +102,12 @@ internal sealed class SubmissionManagementForm : AdminListFormBase<SubmissionRec
                 MessageBox.Show("确定取消当前下载任务吗？", "zenrobex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes,
         });
 
+        // The id is taken now, so a selection changed while the download runs cannot redirect it.
+        var submissionId = SelectedRecord.Id;
         try
         {
             await _downloadService.DownloadToFileAsync(
-                (startOffset, cancellationToken) => _apiClient.StreamSubmissionDownloadAsync(SelectedRecord.Id, startOffset, cancellationToken),
+                (startOffset, cancellationToken) => _apiClient.StreamSubmissionDownloadAsync(submissionId, startOffset, cancellationToken),
                 dialog.FileName,
                 SelectedRecord.PackageSizeBytes.Value,
                 progressInfo =>

@@ -406,7 +406,7 @@ public sealed partial class ClientController
                     _logService.Info("cloud_save.pending.removed", "客户端已移除已完成的云存档任务。", new Dictionary<string, object?>
                     {
                         ["task_id"] = task.TaskId,
-                        ["game_id"] = task.Record.GameId
+                        ["game_id"] = task.Record?.GameId
                     });
                 }
             }
@@ -432,7 +432,7 @@ public sealed partial class ClientController
             _logService.Info("cloud_save.pending.skipped_disabled", "云存档已关闭，客户端跳过待上传云存档任务。", new Dictionary<string, object?>
             {
                 ["task_id"] = task.TaskId,
-                ["game_id"] = task.Record.GameId
+                ["game_id"] = task.Record?.GameId
             });
             return true;
         }

@@ -126,7 +126,13 @@ public sealed partial class ClientController
                     case "change_password":
                         await ChangePasswordAsync().ConfigureAwait(true);
                         // A password change ends in logout, so the dialog is closed instead of
-                        // refreshed. The early return skips the refresh below.
+                        // refreshed. The early return skips the refresh below. A cancelled or
+                        // refused change leaves the user signed in, and the items refresh.
+                        if (_currentUser is not null)
+                        {
+                            break;
+                        }
+
                         if (dialog is not null && !dialog.IsDisposed)
                         {
                             dialog.Close();

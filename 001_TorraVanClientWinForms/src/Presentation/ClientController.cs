@@ -367,8 +367,8 @@ public sealed partial class ClientController
         }
 
         // Started through the shell with its own folder as the working directory. The process
-        // handle is not kept or awaited.
-        Process.Start(new ProcessStartInfo
+        // handle is not kept or awaited, so it is released at once.
+        using var process = Process.Start(new ProcessStartInfo
         {
             FileName = startPath,
             Arguments = "--autorun",

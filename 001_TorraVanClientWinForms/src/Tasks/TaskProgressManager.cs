@@ -101,9 +101,9 @@ public sealed class TaskProgressManager
             options.ExecutionController is not null,
             () => TogglePause(taskId),
             () => Cancel(taskId));
-        // New dialogs always start in the running state, even if the controller passed in is
-        // already paused.
-        dialog.SetPauseState(false);
+        // New dialogs start in the controller's state, so one passed in already paused shows
+        // paused.
+        dialog.SetPauseState(options.ExecutionController?.IsPaused ?? false);
 
         InvokeOnUi(() =>
         {
@@ -144,9 +144,14 @@ public sealed class TaskProgressManager
 
         InvokeOnUi(() =>
         {
-            // This lookup runs on the UI thread without _sync; the task may already be removed,
-            // and then the dialog is left untouched.
-            if (_tasks.TryGetValue(taskId, out var currentTask) && !currentTask.Dialog.IsDisposed)
+            // The task may already be removed, and then the dialog is left untouched.
+            TaskState? currentTask;
+            lock (_sync)
+            {
+                _tasks.TryGetValue(taskId, out currentTask);
+            }
+
+            if (currentTask is not null && !currentTask.Dialog.IsDisposed)
             {
                 currentTask.Dialog.SetPauseState(executionController.IsPaused);
             }

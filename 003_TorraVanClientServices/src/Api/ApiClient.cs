@@ -514,7 +514,7 @@ public sealed class ApiClient : IDisposable
             cancellationToken).ConfigureAwait(false);
         if (progress is not null)
         {
-            await progress(100, "服务器已接收全部分块，正在创建后台任务。").ConfigureAwait(false);
+            await progress(55, "服务器已接收全部分块，正在创建后台任务。").ConfigureAwait(false);
         }
         var installerRequestPayload = new { version, package_kind = "installer" };
         var installerSession = await _chunkedUploadService.UploadAsync(
@@ -874,13 +874,12 @@ public sealed class ApiClient : IDisposable
     }
 
     /// <summary>
-    /// The server is told a fixed chunk size of 1048576 bytes (1 MiB). The declared package size is
-    /// an int, so it cannot exceed int.MaxValue bytes.
+    /// The server is told a fixed chunk size of 1048576 bytes (1 MiB).
     /// </summary>
     private Task<UploadSessionCreateResponse> CreateUploadSessionAsync(
         string taskType,
         string packageOriginalName,
-        int packageSizeBytes,
+        long packageSizeBytes,
         int totalChunks,
         object requestPayload,
         CancellationToken cancellationToken)

@@ -102,12 +102,12 @@ internal sealed class ProgressableStreamContent : HttpContent
     }
 
     /// <summary>
-    /// Always reports a length, so a zero or negative length is sent as Content-Length 0 rather
-    /// than chunked.
+    /// Reports a length only when one is known; a zero or negative length is sent chunked, since
+    /// Content-Length 0 would not let the data through.
     /// </summary>
     protected override bool TryComputeLength(out long length)
     {
         length = _length;
-        return true;
+        return _length > 0;
     }
 }

@@ -296,7 +296,8 @@ public sealed class CloudSaveService
 
     /// <summary>
     /// Moves the current save aside, then moves the extracted content into place. If any step
-    /// throws, it removes whatever was put at the destination, moves the backup back and rethrows.
+    /// after the backup throws, it removes whatever was put at the destination, moves the backup
+    /// back and rethrows.
     /// </summary>
     private static void ReplaceWithBackup(string destinationPath, string extractedPath, string backupRoot)
     {
@@ -305,6 +306,8 @@ public sealed class CloudSaveService
         // The backup keeps the destination's own name inside backupRoot, so the rollback can move
         // it straight back.
         var backupPath = Path.Combine(backupRoot, Path.GetFileName(destinationPath));
+        // Until the backup is whole the original is untouched, and a failure leaves it in place.
+        var backupComplete = !destinationIsFile && !destinationIsDirectory;
 
         try
         {
@@ -312,11 +315,13 @@ public sealed class CloudSaveService
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(backupPath)!);
                 File.Copy(destinationPath, backupPath, overwrite: true);
+                backupComplete = true;
                 File.Delete(destinationPath);
             }
             else if (destinationIsDirectory)
             {
                 CopyDirectory(destinationPath, backupPath);
+                backupComplete = true;
                 // The original is deleted only after the full copy succeeds, because
                 // Directory.Move below needs the destination path to be absent.
                 Directory.Delete(destinationPath, recursive: true);
@@ -340,6 +345,11 @@ public sealed class CloudSaveService
         }
         catch
         {
+            if (!backupComplete)
+            {
+                throw;
+            }
+
             TryDeleteFile(destinationPath);
             TryDeleteDirectory(destinationPath);
             // Restores only whichever kind of backup was made. If the destination was absent,

@@ -355,9 +355,9 @@ public sealed class GameIntegrityService
     private static bool IsPathUnderRoot(string fullPath, string installRoot)
     {
         // The root plus a separator is the prefix, so "C:\Games\Foo" does not admit
-        // "C:\Games\FooBar". The comparison ignores case, to match the Windows-style backslash
-        // paths used here.
-        return fullPath.StartsWith(installRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+        // "C:\Games\FooBar"; a root that already ends with a separator keeps just the one. The
+        // comparison ignores case, to match the Windows-style backslash paths used here.
+        return fullPath.StartsWith(installRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                string.Equals(fullPath, installRoot, StringComparison.OrdinalIgnoreCase);
     }
 

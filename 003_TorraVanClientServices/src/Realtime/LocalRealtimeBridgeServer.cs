@@ -145,9 +145,9 @@ public sealed class LocalRealtimeBridgeServer
     /// </summary>
     public async Task PublishAsync(RealtimeEnvelope envelope, CancellationToken cancellationToken)
     {
-        // Until the client reports "ready", publishing only queues, so messages are delivered in
-        // order by the flush loop once the client is initialised.
-        if (!CanDeliverImmediately())
+        // Until the client reports "ready", and while older messages wait in the queue, publishing
+        // only queues, so messages are delivered in order by the flush loop.
+        if (!CanDeliverImmediately() || !_pendingMessages.IsEmpty)
         {
             EnqueuePending(envelope);
             return;

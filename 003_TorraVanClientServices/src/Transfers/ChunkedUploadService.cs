@@ -14,7 +14,7 @@ public sealed class ChunkedUploadService
     private const int MaxChunkRetries = 3;
 
     public async Task<T> UploadAsync<T>(
-        Func<int, int, CancellationToken, Task<UploadSessionCreateResponse>> createSessionAsync,
+        Func<long, int, CancellationToken, Task<UploadSessionCreateResponse>> createSessionAsync,
         Func<string, CancellationToken, Task<UploadSessionStatusResponse>> getSessionStatusAsync,
         Func<string, int, byte[], string, CancellationToken, Task<UploadSessionChunkResponse>> uploadChunkAsync,
         Func<string, CancellationToken, Task<T>> completeSessionAsync,
@@ -27,7 +27,13 @@ public sealed class ChunkedUploadService
         // Chunk count is based on the default size, e.g. a 2.5 MiB file gives 3 chunks; an empty
         // file gives 0.
         var totalChunks = (int)Math.Ceiling(fileInfo.Length / (double)DefaultChunkSize);
-        var session = await createSessionAsync((int)fileInfo.Length, totalChunks, cancellationToken).ConfigureAwait(false);
+        var session = await createSessionAsync(fileInfo.Length, totalChunks, cancellationToken).ConfigureAwait(false);
+        // The file is cut at the size the server returns, so the count follows that size.
+        if (session.ChunkSizeBytes > 0)
+        {
+            totalChunks = (int)Math.Ceiling(fileInfo.Length / (double)session.ChunkSizeBytes);
+        }
+
         var status = await getSessionStatusAsync(session.SessionId, cancellationToken).ConfigureAwait(false);
         // Indices the server already holds are skipped below, so an interrupted upload resumes
         // without resending them.
@@ -158,12 +164,13 @@ public sealed class ChunkedUploadService
                 var chunk = buffer.AsSpan(0, read).ToArray();
                 var chunkSha256 = ComputeSha256(chunk);
                 await UploadChunkWithRetryAsync(uploadChunkAsync, sessionId, index, chunk, chunkSha256, cancellationToken).ConfigureAwait(false);
+                uploaded.Add(index);
 
                 if (progress is not null)
                 {
-                    // Percent adds one for the chunk just sent to the count fetched at the start
-                    // of the pass.
-                    var percent = Math.Clamp((int)Math.Round((uploaded.Count + 1) * 100d / Math.Max(1, totalChunks)), 0, 100);
+                    // Percent counts the chunks fetched at the start of the pass plus those sent
+                    // since.
+                    var percent = Math.Clamp((int)Math.Round(uploaded.Count * 100d / Math.Max(1, totalChunks)), 0, 100);
                     await progress(percent, $"正在补传缺失分块 {index + 1}/{totalChunks}").ConfigureAwait(false);
                 }
             }

@@ -144,7 +144,8 @@ public sealed class ResumableDownloadService
     {
         if (duration.TotalHours >= 1)
         {
-            return duration.ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture);
+            // Whole hours are counted past a day, so 26 hours reads 26:00:00.
+            return ((int)duration.TotalHours).ToString(CultureInfo.InvariantCulture) + duration.ToString(@"\:mm\:ss", CultureInfo.InvariantCulture);
         }
 
         return duration.ToString(@"m\:ss", CultureInfo.InvariantCulture);
