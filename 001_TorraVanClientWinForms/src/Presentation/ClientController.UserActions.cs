@@ -40,11 +40,12 @@ public sealed partial class ClientController
         // GetFullPath resolves the combined path before the containment check, so the check runs
         // on the final location rather than on the raw text.
         var candidate = Path.GetFullPath(Path.Combine(installRoot, relativePath));
-        var installRootWithSlash = installRoot + Path.DirectorySeparatorChar;
+        var installRootWithSlash = installRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // The trailing separator stops a sibling folder from passing the prefix test. With root
         // C:\Games\Foo, the path C:\Games\FooBar\save starts with "C:\Games\Foo" but not with
-        // "C:\Games\Foo\", so it is rejected. The second test still accepts the root itself. The
-        // comparison ignores case, as Windows paths do.
+        // "C:\Games\Foo\", so it is rejected. A root stored with its separator keeps just the one.
+        // The second test still accepts the root itself. The comparison ignores case, as Windows
+        // paths do.
         if (!candidate.StartsWith(installRootWithSlash, StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(candidate, installRoot, StringComparison.OrdinalIgnoreCase))
         {
