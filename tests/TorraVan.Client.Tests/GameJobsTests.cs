@@ -134,7 +134,7 @@ public sealed class GameJobsTests : IDisposable
         Assert.True((await cloud.RestoreFromCloudAsync(player, record, decision.Remote!)).Restored);
         Assert.Equal("forest", File.ReadAllText(save));
         // A save the game still holds open cannot be backed up: the restore fails and leaves it be.
-        using (var held = new FileStream(save, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        using (new FileStream(save, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
             Assert.False((await cloud.RestoreFromCloudAsync(player, record, decision.Remote!)).Restored);
         }

@@ -47,7 +47,8 @@ public sealed class SettingsJobTests
         var client = launchedClient.RunAsync(envelope => { lock (received) { received.Add(envelope.MessageId); } return Task.CompletedTask; }, launched.Token);
         Assert.True(await waiting);
 
-        // An event published as the client turns ready goes after the one queued before it.
+        // An event published as the client turns ready, before the flush loop's next 500 ms poll,
+        // goes after the one queued before it.
         for (var i = 0; i < 5000 && bridge.ClientState != "ready"; i++)
         {
             await Task.Delay(1);
