@@ -126,7 +126,7 @@ public sealed class FollowedDevelopersDialog : Form
         layout.Controls.Add(actionsLayout, 0, 1);
         root.Controls.Add(layout);
         Controls.Add(root);
-        // The selection at 92 was set before `SelectedIndexChanged` was subscribed, so the button
+        // The selection above was set before `SelectedIndexChanged` was subscribed, so the button
         // and hint are synced here once.
         UpdateActionState();
         Shown += (_, _) => _listBox.Focus();
@@ -178,7 +178,7 @@ public sealed class FollowedDevelopersDialog : Form
     /// </summary>
     private static Button CreateActionButton(string text, string accessibleName, bool isPrimary = false)
     {
-        var button = new Button
+        return new Button
         {
             Text = text,
             AutoSize = true,
@@ -190,7 +190,5 @@ public sealed class FollowedDevelopersDialog : Form
             AccessibleName = accessibleName,
             FlatStyle = FlatStyle.System,
         };
-
-        return button;
     }
 }

@@ -156,16 +156,13 @@ internal sealed class AdminDashboardForm : Form
     {
         try
         {
-            var summary = await _apiClient.AdminStatsSummaryAsync();
-            _summary = summary;
+            _summary = await _apiClient.AdminStatsSummaryAsync();
 
-            var tasks = await _apiClient.ListUploadTasksAsync();
-            _tasks = tasks;
+            _tasks = await _apiClient.ListUploadTasksAsync();
 
             // At most 200 log batches are requested. Older batches are not listed even though the
             // summary total counts them.
-            var logs = await _apiClient.AdminListClientLogBatchesAsync(200);
-            _logs = logs;
+            _logs = await _apiClient.AdminListClientLogBatchesAsync(200);
 
             _summaryLabel.Text = JoinFields(
                 ("用户总数", _summary.TotalUsers.ToString()),

@@ -132,7 +132,7 @@ public sealed class AdminForm : Form
     /// <summary>
     /// Has no body and does no refresh; callers get back immediately.
     /// </summary>
-    public void RefreshAllAsync()
+    public void RefreshAll()
     {
     }
 

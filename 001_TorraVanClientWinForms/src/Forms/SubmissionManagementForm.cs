@@ -124,7 +124,7 @@ internal sealed class SubmissionManagementForm : AdminListFormBase<SubmissionRec
         }
         catch (OperationCanceledException)
         {
-            // Cancellation is reported as completion with no status text and no error dialog.
+            // Cancellation is reported as completion with a cancelled status, no notice and no error dialog.
             progressSession.Complete("下载已取消。", null);
         }
         catch (Exception ex)

@@ -15,8 +15,6 @@ using TorraVan.Client.WinForms.Application;
 using TorraVan.Client.WinForms.Dialogs;
 using TorraVan.Client.WinForms.Forms;
 using TorraVan.Client.WinForms.Tasks;
-using DrawingRectangle = System.Drawing.Rectangle;
-using FileStream = System.IO.FileStream;
 using TorraVan.Client.Core.Platform;
 using TorraVan.Client.Core.Logging;
 using TorraVan.Client.Core.Utilities;

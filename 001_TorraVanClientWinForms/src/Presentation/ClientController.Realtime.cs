@@ -400,7 +400,7 @@ public sealed partial class ClientController
             _logService.Info("cloud_save.pending.consume_begin", "客户端开始处理待上传云存档任务。", new Dictionary<string, object?> { ["count"] = pendingTasks.Count });
             foreach (CloudSaveUploadTaskRequest task in pendingTasks)
             {
-                if ((await ExecutePendingCloudSaveTaskAsync(task).ConfigureAwait(true)))
+                if (await ExecutePendingCloudSaveTaskAsync(task).ConfigureAwait(true))
                 {
                     _pendingCloudSaveTaskStore.Remove(task.TaskId);
                     _logService.Info("cloud_save.pending.removed", "客户端已移除已完成的云存档任务。", new Dictionary<string, object?>

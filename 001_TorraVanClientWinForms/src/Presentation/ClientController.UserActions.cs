@@ -8,12 +8,10 @@ using TorraVan.Client.WinForms.Dialogs;
 using TorraVan.Client.WinForms.Forms;
 using TorraVan.Client.WinForms.Helpers;
 using TorraVan.Client.WinForms.Tasks;
-using Control = System.Windows.Forms.Control;
 using DialogResult = System.Windows.Forms.DialogResult;
 using MessageBox = System.Windows.Forms.MessageBox;
 using MessageBoxButtons = System.Windows.Forms.MessageBoxButtons;
 using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 
 namespace TorraVan.Client.WinForms.Presentation;
 
@@ -552,8 +550,7 @@ public sealed partial class ClientController
         try
         {
             var records = await _apiClient.ListFollowedDevelopersAsync().ConfigureAwait(true);
-            FollowedDevelopersDialog? dialog = null;
-            dialog = new FollowedDevelopersDialog(
+            var dialog = new FollowedDevelopersDialog(
                 records,
                 async follow =>
                 {

@@ -180,7 +180,6 @@ public sealed partial class ClientController
             // Runs on success, on error and on a cancel from inside the removal, but not on the
             // early returns above.
             returnFocus();
-            await Task.CompletedTask;
         }
     }
 }

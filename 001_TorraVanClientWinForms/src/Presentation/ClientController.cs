@@ -751,9 +751,7 @@ public sealed partial class ClientController
             await LoadGamesAsync().ConfigureAwait(true);
         });
         _adminForm.Show(_mainForm);
-        // The first refresh runs in the background and is not awaited, so its exceptions are not
-        // observed here.
-        _adminForm.RefreshAllAsync();
+        _adminForm.RefreshAll();
     }
 
     private void OpenTaskManager()

@@ -41,15 +41,13 @@ internal static class UiTheme
     /// </summary>
     public static Panel CreateCard(Padding padding, Color? color = null)
     {
-        var panel = new SurfacePanel
+        return new SurfacePanel
         {
             BackColor = color ?? Surface,
             Padding = padding,
             Margin = Padding.Empty,
             Dock = DockStyle.Fill
         };
-
-        return panel;
     }
 
     public static void StyleMenu(MenuStrip menuStrip)
