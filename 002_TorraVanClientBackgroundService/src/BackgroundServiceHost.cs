@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using TorraVan.Client.Core.Models;
 using TorraVan.Client.Core.Configuration;
+using TorraVan.Client.Core.Platform;
 using TorraVan.Client.Core.Storage;
 using TorraVan.Client.Services.AutoUpdate;
 using TorraVan.Client.Services.Api;
@@ -137,7 +138,7 @@ internal sealed class BackgroundServiceHost
     /// </summary>
     private async Task<(string WebSocketUrl, string AccessToken)?> BuildWebSocketConnectInfoAsync(CancellationToken cancellationToken)
     {
-        using var api = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
+        using var api = new ApiClient(RuntimeInfo.ApiBaseUrl);
         var refresh = await _authSessionService.RefreshSessionAsync(api, "windows-background-service", cancellationToken).ConfigureAwait(false);
         if (refresh.Invalidated)
         {
@@ -161,7 +162,7 @@ internal sealed class BackgroundServiceHost
             ["username"] = payload.User.Username,
         });
 
-        var apiBase = new Uri(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl.TrimEnd('/'));
+        var apiBase = new Uri(RuntimeInfo.ApiBaseUrl.TrimEnd('/'));
         var builder = new UriBuilder(apiBase)
         {
             Scheme = apiBase.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase) ? "wss" : "ws",
@@ -336,7 +337,7 @@ internal sealed class BackgroundServiceHost
     /// </summary>
     private async Task DrainPendingRealtimeEventsAsync(string accessToken, CancellationToken cancellationToken)
     {
-        using var api = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
+        using var api = new ApiClient(RuntimeInfo.ApiBaseUrl);
         api.SetAccessToken(accessToken);
         var pendingEvents = await api.GetPendingRealtimeEventsAsync(cancellationToken).ConfigureAwait(false);
         if (pendingEvents.Count == 0)
@@ -377,7 +378,7 @@ internal sealed class BackgroundServiceHost
             return;
         }
 
-        using var api = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
+        using var api = new ApiClient(RuntimeInfo.ApiBaseUrl);
         api.SetAccessToken(accessToken);
         await api.AcknowledgeRealtimeEventsAsync([messageId], cancellationToken).ConfigureAwait(false);
     }
@@ -505,7 +506,7 @@ internal sealed class BackgroundServiceHost
                 ["executable_path"] = payload.Record.ExecutablePath,
                 ["save_path"] = payload.Record.SavePath,
             });
-            var api = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
+            var api = new ApiClient(RuntimeInfo.ApiBaseUrl);
             api.SetAccessTokenRefreshHandler(async ct => (await _authSessionService.RefreshSessionAsync(api, "windows-background-service", ct).ConfigureAwait(false)).Success);
             // A null result means the game did not start, and that maps to Success = false below.
             var started = await _gamePlaySessionTracker.LaunchAndTrackAsync(api, payload.Record, null, token).ConfigureAwait(false);

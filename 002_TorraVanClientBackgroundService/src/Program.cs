@@ -36,10 +36,9 @@ internal static class Program
             return;
         }
 
-        var createdNew = false;
         // Local\ scopes the name to the current session; createdNew is false when another instance
         // already holds it. The mutex stays held until Main returns.
-        using var mutex = new Mutex(true, "Local\\TorraVanGamePlatform.BackgroundService", out createdNew);
+        using var mutex = new Mutex(true, "Local\\TorraVanGamePlatform.BackgroundService", out var createdNew);
         if (!createdNew)
         {
             logService.Info("background.single_instance", "后台服务已在运行，本次启动已忽略。");
