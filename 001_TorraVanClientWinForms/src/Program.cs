@@ -1,5 +1,6 @@
 using TorraVan.Client.Core.Logging;
 using TorraVan.Client.Core.Models;
+using TorraVan.Client.Core.Platform;
 using TorraVan.Client.Services.Api;
 using TorraVan.Client.Services.Logging;
 
@@ -126,7 +127,7 @@ internal static class Program
         try
         {
             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-            using var apiClient = new ApiClient(TorraVan.Client.Core.Platform.RuntimeInfo.ApiBaseUrl);
+            using var apiClient = new ApiClient(RuntimeInfo.ApiBaseUrl);
             var uploadCoordinator = new ClientLogUploadCoordinator();
             uploadCoordinator.UploadCurrentSessionAsync(apiClient, logService, timeoutCts.Token).GetAwaiter().GetResult();
         }

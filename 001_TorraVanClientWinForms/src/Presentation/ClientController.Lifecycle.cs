@@ -332,7 +332,7 @@ private async Task CheckPlatformUpdateAsync(string trigger = "startup", string? 
             return;
         }
 
-        using var executionController = new TorraVan.Client.Services.Transfers.TaskExecutionController();
+        using var executionController = new TaskExecutionController();
         var progressSession = _taskProgressManager.CreateSession(_mainForm, new TaskProgressOptions
         {
             Title = "更新平台客户端",
