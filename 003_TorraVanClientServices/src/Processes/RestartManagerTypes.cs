@@ -32,3 +32,23 @@ internal struct RmProcessInfo
     [MarshalAs(UnmanagedType.Bool)]
     public bool bRestartable;
 }
+
+/// <summary>
+/// Sequential layout keeps the two 32-bit halves in native FILETIME order.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct FileTime
+{
+    public uint dwLowDateTime;
+    public uint dwHighDateTime;
+}
+
+/// <summary>
+/// Process id plus start time identify a process even if its id is reused.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+internal struct RmUniqueProcess
+{
+    public uint dwProcessId;
+    public FileTime ProcessStartTime;
+}
