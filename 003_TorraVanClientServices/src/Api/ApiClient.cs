@@ -728,10 +728,9 @@ public sealed class ApiClient : IDisposable
                 var lines = new List<string>();
                 foreach (var item in detailArray.OfType<JsonObject>())
                 {
-                    string field;
                     // Only the last path element is used as the field name. Entries with no
                     // message are skipped entirely, even when they name a field.
-                    field = item["loc"] is JsonArray locs && locs.Count > 0 ? locs[^1]?.ToString() ?? string.Empty : string.Empty;
+                    var field = item["loc"] is JsonArray locs && locs.Count > 0 ? locs[^1]?.ToString() ?? string.Empty : string.Empty;
                     var message = item["msg"]?.ToString() ?? string.Empty;
                     if (!string.IsNullOrWhiteSpace(field) && !string.IsNullOrWhiteSpace(message))
                     {
@@ -940,8 +939,7 @@ public sealed class ApiClient : IDisposable
 
     /// <summary>
     /// Both clients are built the same way, but each has its own handler and therefore its own
-    /// connection pool. Multiple HTTP/2 connections may be opened once one connection's stream
-    /// limit is reached.
+    /// connection pool.
     /// </summary>
     private static HttpClient CreateHttpClient()
     {

@@ -79,7 +79,7 @@ internal sealed class ProgressableStreamContent : HttpContent
                     double totalMb = _length / 1024d / 1024d;
                     message = $"已上传 {uploadedMb:F1}MB / {totalMb:F1}MB";
                     // HTTP content serialization reports as soon as local bytes are handed off.
-                    // Keep 100% for the final 200 response; otherwise the UI claims the release is
+                    // Keep 100% for the final 200 response; otherwise the UI claims the upload is
                     // complete while the server is still waiting or validating the multipart body.
                     if (totalRead >= _length)
                     {

@@ -221,7 +221,7 @@ public sealed class AutoUpdateCoordinator
             var release = await api.GetReleaseInfoAsync(record.GameId, cancellationToken).ConfigureAwait(false);
             var game = new GameSummary { Id = record.GameId, Title = string.IsNullOrWhiteSpace(release.Title) ? record.Title : release.Title, CurrentReleaseId = release.ReleaseId };
             using var executionController = new TaskExecutionController();
-            using var linked = cancellationToken.Register(executionController.Cancel);
+            using var cancellationRegistration = cancellationToken.Register(executionController.Cancel);
             var result = await _installationService.UpdateGameAsync(
                 api,
                 settings.GameLibraryPath,

@@ -78,7 +78,7 @@ public sealed class ChunkedContentUploadService
                 ["root_directory"] = report.RootDirectory,
                 ["temp_root"] = tempRoot,
             });
-            progress?.Invoke(0, "正在解压压缩包以生成块清单…");
+            progress?.Invoke(ExtractPhaseStart, "正在解压压缩包以生成块清单…");
             // Extraction takes no cancellation token, so cancel or pause is seen only after it
             // returns. Example: 50% maps to 0 + round(24 × 0.5) = 12.
             _sevenZipService.ExtractArchive(archivePath, extracted, (percent, detail) =>

@@ -158,8 +158,8 @@ public sealed class GameIntegrityService
 
         foreach (var entry in context.Manifest.GetManagedEntries())
         {
-            // Cancellation is checked per entry and inside hashing, so a long scan stops between
-            // files or mid-file and throws instead of returning a partial result.
+            // Cancellation is checked per entry, so a long scan stops between files and throws
+            // instead of returning a partial result.
             cancellationToken.ThrowIfCancellationRequested();
 
             var relativePath = NormalizeManagedRelativePath(entry.Path);

@@ -31,10 +31,9 @@ public sealed class LockingProcessService
             return Array.Empty<LockingProcessInfo>();
         }
 
-        var sessionHandle = 0U;
         // A 32-hex-digit GUID gives each session a distinct key for RmStartSession.
         var sessionKey = Guid.NewGuid().ToString("N")[..SessionKeyLength];
-        if (NativeMethods.RmStartSession(out sessionHandle, 0, sessionKey) != 0)
+        if (NativeMethods.RmStartSession(out var sessionHandle, 0, sessionKey) != 0)
         {
             return Array.Empty<LockingProcessInfo>();
         }
@@ -53,12 +52,11 @@ public sealed class LockingProcessService
                 return Array.Empty<LockingProcessInfo>();
             }
 
-            var needed = 0U;
             var count = 0U;
             var rebootReasons = 0U;
             // The first call passes no buffer just to learn the needed count; ERROR_MORE_DATA
             // (234) is the expected reply when processes exist.
-            var result = NativeMethods.RmGetList(sessionHandle, out needed, ref count, null, ref rebootReasons);
+            var result = NativeMethods.RmGetList(sessionHandle, out var needed, ref count, null, ref rebootReasons);
             if (result == 0 || result == ErrorMoreData)
             {
                 if (needed == 0)
@@ -141,13 +139,13 @@ public sealed class LockingProcessService
         internal static extern int RmStartSession(out uint pSessionHandle, int dwSessionFlags, string strSessionKey);
 
         [DllImport("rstrtmgr.dll")]
-        internal static extern int RmEndSession(uint pSessionHandle);
+        internal static extern int RmEndSession(uint dwSessionHandle);
 
         [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
         internal static extern int RmRegisterResources(
-            uint pSessionHandle,
+            uint dwSessionHandle,
             uint nFiles,
-            string[] rgsFilenames,
+            string[] rgsFileNames,
             uint nApplications,
             [In] object[]? rgApplications,
             uint nServices,

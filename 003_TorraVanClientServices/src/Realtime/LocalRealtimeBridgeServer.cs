@@ -7,8 +7,7 @@ namespace TorraVan.Client.Services.Realtime;
 
 /// <summary>
 /// 后台进程内的实时转发端。
-/// 只负责转发状态快照，不在后台进程里直接执行输入模拟。
-/// 真正的输入模拟由当前交互式桌面上的前台客户端完成。
+/// 只负责把实时事件转发给前台客户端。
 /// </summary>
 public sealed class LocalRealtimeBridgeServer
 {
@@ -60,8 +59,7 @@ public sealed class LocalRealtimeBridgeServer
 
     /// <summary>
     /// 后台服务循环入口。
-    /// 这里会持续监听前台客户端的连接，并维护最新会话、待发送状态快照和状态快照读取。
-    /// 真正的输入模拟仍然不在这里执行，而是交给交互式桌面上的前台客户端。
+    /// 这里会持续监听前台客户端的连接，并维护最新会话、待发送实时事件的补发和客户端状态读取。
     /// </summary>
     public async Task RunAsync(CancellationToken cancellationToken)
     {
@@ -94,7 +92,7 @@ public sealed class LocalRealtimeBridgeServer
                 var flushTask = FlushPendingMessagesAsync(session, linkedCancellationSource.Token);
                 var readTask = ReadLoopAsync(session, linkedCancellationSource.Token);
                 await Task.WhenAny(flushTask, readTask).ConfigureAwait(false);
-                // 前台会话一旦结束，当前后台实例的“状态快照读取”和“状态快照刷新”也应一起退出，
+                // 前台会话一旦结束，当前后台实例的“客户端状态读取”和“待发送事件补发”也应一起退出，
                 // 避免上一次连接残留的读写协程抢占下一次重连建立的同一根会话。
                 linkedCancellationSource.Cancel();
                 await Task.WhenAll(
@@ -140,7 +138,7 @@ public sealed class LocalRealtimeBridgeServer
     }
 
     /// <summary>
-    /// 向前台客户端推送一条状态快照。
+    /// 向前台客户端推送一条实时事件。
     /// 如果当前前台客户端没连上，这里会先把消息放进后台队列，等它重连后再补发。
     /// </summary>
     public async Task PublishAsync(RealtimeEnvelope envelope, CancellationToken cancellationToken)
@@ -181,7 +179,7 @@ public sealed class LocalRealtimeBridgeServer
         }
         catch
         {
-            // 当前版本仅流式发送状态快照，不再等待前台逐条确认。
+            // 这里只流式发送实时事件，不等待前台逐条确认。
             // 所以这里发送失败后只需要回退到待补发队列，等前台重连后补发即可。
             EnqueuePending(envelope);
             // A failed send drops the session so later publishes queue instead of retrying a
