@@ -131,7 +131,24 @@ public sealed class GameJobsTests : IDisposable
         Directory.Delete(Path.GetDirectoryName(save)!, true);
         var decision = await cloud.PrepareBeforeLaunchAsync(player, record);
         Assert.True(decision.ShouldRestoreRemote);
-        Assert.True((await cloud.RestoreFromCloudAsync(player, record, decision.Remote!)).Restored);
+        // As the client restores: its progress window, modal over the main window, is closed when the
+        // restore ends, and the main window answers again.
+        var restore = Task.Run(() => cloud.RestoreFromCloudAsync(player, record, decision.Remote!));
+        var previous = SynchronizationContext.Current;
+        bool mainWindowEnabled;
+        using (var mainWindow = new System.Windows.Forms.Form())
+        using (var dialog = new TorraVan.Client.WinForms.Dialogs.ProgressDialog("恢复云存档", record.Title))
+        {
+            mainWindow.Show();
+            dialog.Shown += (_, _) => restore.ContinueWith(_ => dialog.BeginInvoke(new Action(dialog.CloseProgrammatically)));
+            dialog.ShowDialog(mainWindow);
+            mainWindowEnabled = mainWindow.Enabled;
+        }
+
+        // The windows set WinForms' context on this thread, which pumps no messages for the awaits below.
+        SynchronizationContext.SetSynchronizationContext(previous);
+        Assert.True(mainWindowEnabled);
+        Assert.True((await restore).Restored);
         Assert.Equal("forest", File.ReadAllText(save));
         // A save the game still holds open cannot be backed up: the restore fails and leaves it be.
         using (new FileStream(save, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
